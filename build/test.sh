@@ -1,0 +1,23 @@
+#!/bin/bash
+# Builds GarteMex, the License Manager, the GPU helper, the stand-ins and the tests, then runs the
+# tests under Mono inside Xvfb and the stand-in Windows host, with a fresh host root and HOME.
+# Prints "N passed, N failed" on its own line; exits non-zero when a test fails.
+set -eo pipefail
+top=$(cd "$(dirname "$0")/.." && pwd)
+cd "$top"
+[ -x stubs/.out/pwsh/pwsh ] || [ ! -d stubs/powershell ] || dotnet tool install PowerShell --version 7.6.10 --tool-path stubs/.out/pwsh >/dev/null
+dotnet build build/Tests/Tests.csproj -c Release -nologo -v q
+runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+run=$(mktemp -d)
+export GARTEMEX_HOST=$run/host HOME=$run/home
+mkdir -p "$HOME"
+host=; [ -x stubs/host ] && host=$top/stubs/host
+set +e
+xvfb-run -a -s "-screen 0 1366x900x24" $host mono "$runner" "$top/build/Tests/bin/Release/net48/GarteMex.Tests.dll" \
+    -noappdomain -parallel none -nocolor -xml "$run/results.xml" "$@" > "$run/xunit.txt" 2>&1
+code=$?
+set -e
+cat "$run/xunit.txt"
+[ -f "$run/results.xml" ] || { echo "0 passed, 1 failed"; exit 1; }
+awk 'match($0,/<assembly [^>]*>/){s=substr($0,RSTART,RLENGTH); match(s,/ passed="[0-9]+"/); p+=substr(s,RSTART+9,RLENGTH-10); match(s,/ failed="[0-9]+"/); f+=substr(s,RSTART+9,RLENGTH-10)} END{printf "%d passed, %d failed\n",p,f}' "$run/results.xml"
+exit $code
