@@ -5,15 +5,16 @@
 set -eo pipefail
 top=$(cd "$(dirname "$0")/.." && pwd)
 cd "$top"
-[ -x stubs/.out/pwsh/pwsh ] || [ ! -d stubs/powershell ] || dotnet tool install PowerShell --version 7.6.10 --tool-path stubs/.out/pwsh >/dev/null
+[ -x stubs/.out/pwsh/pwsh ] || dotnet tool install PowerShell --version 7.6.10 --tool-path stubs/.out/pwsh >/dev/null
 dotnet build build/Tests/Tests.csproj -c Release -nologo -v q
+# The stand-ins build once, with the real HOME and its NuGet packages.
+stubs/host true
 runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 run=$(mktemp -d)
 export GARTEMEX_HOST=$run/host HOME=$run/home
 mkdir -p "$HOME"
-host=; [ -x stubs/host ] && host=$top/stubs/host
 set +e
-xvfb-run -a -s "-screen 0 1366x900x24" $host mono "$runner" "$top/build/Tests/bin/Release/net48/GarteMex.Tests.dll" \
+xvfb-run -a -s "-screen 0 1366x900x24" "$top/stubs/host" mono "$runner" "$top/build/Tests/bin/Release/net48/GarteMex.Tests.dll" \
     -noappdomain -parallel none -nocolor -xml "$run/results.xml" "$@" > "$run/xunit.txt" 2>&1
 code=$?
 set -e

@@ -88,7 +88,7 @@ namespace TorlaVo {
             };
         }
         static GpuSettingRow N(string key,string title,uint id,uint value,string target,string description,bool check) {
-            return new GpuSettingRow { Key=key,Title=title,Id=id,Desired=value,Target=target,Description=description,Selected=true,Device="Global driver profile" };
+            return new GpuSettingRow { Key=key,Title=title,Id=id,Desired=value,Target=target,Description=description,Selected=check,Device="Global driver profile" };
         }
         public static List<GpuSettingRow> Amd() {
             return new List<GpuSettingRow> {
@@ -105,7 +105,7 @@ namespace TorlaVo {
             };
         }
         static GpuSettingRow A(string key,string title,uint slot,uint value,string target,string desc,bool check) {
-            return new GpuSettingRow { Key=key,Title=title,Id=slot,Desired=value,Target=target,Description=desc,Selected=true };
+            return new GpuSettingRow { Key=key,Title=title,Id=slot,Desired=value,Target=target,Description=desc,Selected=check };
         }
         public static bool Same(GpuSettingValue a, GpuSettingValue b) {
             // Null on either side is never Same. Two absent values compare equal whatever their

@@ -27,10 +27,10 @@ namespace TorlaVo
             var scan = ButtonAt(panel, "2  Deep Component Scan", 280, 94, 245, 38, false);
             var repair = ButtonAt(panel, "3  Repair Windows Image", 540, 94, 245, 38, true);
             var sfc = ButtonAt(panel, "4  Verify & Repair Files", 800, 94, 240, 38, true);
-            check.Click += async delegate { await RunIntegrity("Quick-Component-Check", "DISM.exe", "/Online /Cleanup-Image /CheckHealth", false, check); };
-            scan.Click += async delegate { await RunIntegrity("Deep-Component-Scan", "DISM.exe", "/Online /Cleanup-Image /ScanHealth", false, scan); };
-            repair.Click += async delegate { await RunIntegrity("Repair-Windows-Image", "DISM.exe", "/Online /Cleanup-Image /RestoreHealth", true, repair); };
-            sfc.Click += async delegate { await RunIntegrity("Verify-Protected-System-Files", "sfc.exe", "/scannow", true, sfc); };
+            check.Click += async delegate { await RunIntegrityStep("Quick-Component-Check", "DISM.exe", "/Online /Cleanup-Image /CheckHealth", false, check); };
+            scan.Click += async delegate { await RunIntegrityStep("Deep-Component-Scan", "DISM.exe", "/Online /Cleanup-Image /ScanHealth", false, scan); };
+            repair.Click += async delegate { await RunIntegrityStep("Repair-Windows-Image", "DISM.exe", "/Online /Cleanup-Image /RestoreHealth", true, repair); };
+            sfc.Click += async delegate { await RunIntegrityStep("Verify-Protected-System-Files", "sfc.exe", "/scannow", true, sfc); };
             integrityCommandButtons = new[] { check, scan, repair, sfc };
             integrityAbortButton = ButtonAt(panel, "Abort", 900, 137, 140, 24, false);
             integrityAbortButton.Enabled = false;
@@ -257,7 +257,7 @@ namespace TorlaVo
             var choice = MessageBox.Show(this, "Abort the current Windows command? Any repair changes already made will remain. Windows servicing may take time to settle before another check.", "Abort Windows check", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
             if (choice != DialogResult.Yes) return;
             // Only the flag file is written here. The actual kill happens on the next poll of
-            // RunIntegrity, up to about 500 ms later.
+            // RunIntegrityStep's helper, up to about 250 ms later.
             try { File.WriteAllText(integrityAbortFile, "abort"); integrityAbortButton.Enabled = false; integrityAbortButton.Text = "Aborting..."; integrityProgressStatus.Text = "Abort requested · waiting for Windows command to exit"; }
             catch (Exception ex) { MessageBox.Show(this, ex.Message, "Abort unavailable"); }
         }
@@ -273,10 +273,10 @@ namespace TorlaVo
             integrityRunning = true;
             // The shared scan status text, its colour and the trigger button's colour are saved
             // here and restored in the finally block.
-            var previousStatus = scanStatus == null ? null : scanStatus.Text;
-            var previousStatusColor = scanStatus == null ? Color.Empty : scanStatus.ForeColor;
+            var previousStatus = dashboardScanStatus == null ? null : dashboardScanStatus.Text;
+            var previousStatusColor = dashboardScanStatus == null ? Color.Empty : dashboardScanStatus.ForeColor;
             var previousStart = trigger == null ? Color.Empty : trigger.BackColor;
-            if (scanStatus != null) { scanStatus.Text = "WORKING NOW · " + name; scanStatus.ForeColor = Color.FromArgb(255, 205, 117); }
+            if (dashboardScanStatus != null) { dashboardScanStatus.Text = "WORKING NOW · " + name; dashboardScanStatus.ForeColor = Color.FromArgb(255, 205, 117); }
             if (trigger != null) trigger.BackColor = Color.FromArgb(255, 155, 62);
             // The bar shows a marquee until Windows reports its first percentage. The progress
             // callback then switches it to Continuous.
@@ -496,7 +496,7 @@ namespace TorlaVo
                 if (integrityAbortFile != null) { try { File.Delete(integrityAbortFile); } catch { } }
                 integrityAbortFile = null;
                 if (integrityAbortButton != null) { integrityAbortButton.Enabled = false; integrityAbortButton.Text = "Abort"; }
-                if (scanStatus != null) { scanStatus.Text = previousStatus; scanStatus.ForeColor = previousStatusColor; }
+                if (dashboardScanStatus != null) { dashboardScanStatus.Text = previousStatus; dashboardScanStatus.ForeColor = previousStatusColor; }
                 if (trigger != null) trigger.BackColor = previousStart;
             }
         }

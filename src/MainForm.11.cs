@@ -305,7 +305,7 @@ public partial class MainForm : Form {
         Controls.Add(b);
         return b;
     }
-    static Label LabelAt(Control host, string text, int x, int y, int w, int h, int size, Color color) {
+    static Label LabelAt(Control host, string text, int x, int y, int w, int h, float size, Color color) {
         // Big page headings (on a tab page at y 34, size 25) and two fixed titles get the shadowed
         // title label, "GarteMex" gets the brand label, and everything else a plain label.
         Label lab = (host is TabPage && y == 34 && size == 25 || text == "Your PC at a glance" || text == "Let the magic begin") ? new ShadowTitleLabel() : text == "GarteMex" ? new NeonBrandLabel() : new Label();

@@ -256,34 +256,14 @@ namespace TorlaVo
             Label state = LabelAt(card, "", 20, 94, 470, 30, 8, Color.FromArgb(167, 210, 246));
             Button apply = ButtonAt(card, "Apply · 0 ms", 20, 132, 225, 30, true);
             Button restore = ButtonAt(card, "Restore", 265, 132, 225, 30, false);
-            // Shared refresh continuation for Apply, Restore, and initial hydration.
-            Action refresh = delegate { string current; state.Text = RegistryState(windowsMenu, out current) + remembered(windowsMenu.Id); };
-            // Both buttons stay disabled until the readiness check and its continuation have
-            // finished.
-            Func<bool,Task> run = delegate(bool remove)
-            {
-                apply.Enabled = restore.Enabled = false;
-                // The continuation does not run on the UI thread, so all control updates are sent
-                // back through BeginInvoke.
-                return ScheduleWindowReadinessForRestoreAsync(remove).ContinueWith(readiness => {
-                    Exception failure = null;
-                    // Any fault is reduced to its base exception so the failure message shows the
-                    // underlying cause rather than the aggregate wrapper.
-                    if (readiness.IsFaulted && readiness.Exception != null) { failure = readiness.Exception.GetBaseException(); }
-                    else if (readiness.Result) { ApplyOption(windowsMenu, remove); }
-                    // The buttons are re-enabled only when no other debloater operation is busy.
-                    // The state text is refreshed whether the change succeeded or not.
-                    BeginInvoke(new Action(delegate { apply.Enabled = restore.Enabled = !DebloaterBusy; refresh(); 
-                        if (failure != null) { Fail("Could not verify this Windows installation", failure); }
-                    else if (readiness.Result) { Report("Windows Menu Delay changes were applied.", true); } }));
-                });
-            };
-            // The returned task is not awaited. Completion is handled entirely inside the
-            // continuation.
-            apply.Click += delegate { var d = run(false); };
-            restore.Click += delegate { var d = run(true); };
+            // AdvancedSettingControls reads the state and runs Apply and Restore for this choice.
+            var menuDelay = new AdvancedSettingControls { choice = windowsMenu, state = state, apply = apply, restore = restore, self = this };
+            menuDelay.refresh = menuDelay.RefreshState;
+            menuDelay.run = menuDelay.RunChoice;
+            apply.Click += menuDelay.Apply;
+            restore.Click += menuDelay.Restore;
             // Fill in the current registry state when the card is first created.
-            refresh();
+            menuDelay.RefreshState();
         }
 
         private sealed class DebloatOption

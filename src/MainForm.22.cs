@@ -9,7 +9,7 @@ namespace TorlaVo
     public partial class MainForm : Form
     {
         // ===================== STARTUP =====================
-        private async void MainForm_Load(object sender, EventArgs e)
+        private async Task RunStarted()
         {
             string soundtrackError;
             // A soundtrack failure only disables the audio controls, and the rest of startup still

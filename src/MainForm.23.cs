@@ -17,7 +17,7 @@ namespace TorlaVo
         /// areas. Indexes 0..4 must line up across scanIncludes, names, phases, lastScan and the
         /// scan rows.
         /// </summary>
-        private async Task ScanSystem()
+        private async Task RunScan()
         {
             // Re-entry guard: the flag is set before the first await and cleared in finally, so a
             // second click while scanning is ignored.

@@ -47,9 +47,9 @@ namespace TorlaVo
             string[] results;
             try
             {
-                // ra must return at least as many entries as gamingChecks, since every index up to
+                // DetectGamingStatus must return at least as many entries as gamingChecks, since every index up to
                 // its length is read below.
-                results = await Task.Run(new Func<string[]>(ra));
+                results = await Task.Run(new Func<string[]>(DetectGamingStatus));
             }
             catch
             {

@@ -52,7 +52,7 @@ namespace TorlaVo
             public async void Apply(object sender,EventArgs e){await run(false);}
             public async void Restore(object sender,EventArgs e){await run(true);}
         }
-        private async void CheckForUpdates()
+        private async void CheckForNewVersionOnStartup()
         {
             Version v=await Task.Run(()=>UpdateChecker.Check());
             // The check can finish after the form closes or hides, so the prompt is shown only on

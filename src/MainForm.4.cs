@@ -14,6 +14,7 @@ public partial class MainForm : Form {
   public MainForm(Controller c, CustomerSettings saved, bool showStartupCover) {
     savedSettings = saved;
     controller = c;
+    helpTips = new ToolTip(); prerequisiteStatusRefreshes = new List<Action>(); advancedDebloaterChoices = new List<AdvancedDebloatChoice>(); soundtrack = new BackgroundMusicPlayer();
     Text = EditionName;
     FormBorderStyle = FormBorderStyle.None;
     var work = Screen.PrimaryScreen.WorkingArea;
@@ -210,15 +211,6 @@ public partial class MainForm : Form {
     // Only meters on the selected tab are repainted, and nothing happens while no tab is selected.
     if (Pages == null || Pages.SelectedTab == null) return;
     foreach (var meter in FindLiveMeters(Pages.SelectedTab)) meter.Invalidate();
-  }
-  /// <summary>
-  /// Searches the whole control tree depth-first, so meters nested inside panels are found as well.
-  /// </summary>
-  private System.Collections.Generic.IEnumerable<LiveMetersPanel> FindLiveMeters(Control host) {
-    foreach (Control child in host.Controls) {
-      if (child is LiveMetersPanel) yield return (LiveMetersPanel)child;
-      foreach (var nested in FindLiveMeters(child)) yield return nested;
-    }
   }
   private void AddComputerDetails() {
     var card = new Card { Location = new Point(30,648), Size=new Size(1060,230) };

@@ -74,7 +74,7 @@ namespace TorlaVo
                 // base for the CPU key is reapplied after each read so a confirmed value survives
                 // a refresh. The button is always re-enabled in finally, even when the read
                 // throws.
-                Button refresh = ButtonAt(dialog,"Refresh PC information",18,438,320,36,false); refresh.Click += async delegate { refresh.Enabled=false; refresh.Text="Refreshing..."; try { hardware=await Task.Factory.StartNew(()=>Hardware.Read()); hardware.BaseMHz=savedSettings.Base(hardware.CpuKey); specifications.Text=hardware.Specifications; recommendations.Text=hardware.Recommendations; UpdateBaseDisplay(); spec.Text=specifications.Text; advice.Text=recommendations.Text; } catch(Exception ex){ MessageBox.Show(dialog,ex.Message); } finally { refresh.Enabled=true; refresh.Text="Refresh PC information"; } };
+                Button refresh = ButtonAt(dialog,"Refresh PC information",18,438,320,36,false); refresh.Click += async delegate { refresh.Enabled=false; refresh.Text="Refreshing..."; try { await LoadHardware(); spec.Text=specifications.Text; advice.Text=recommendations.Text; } catch(Exception ex){ MessageBox.Show(dialog,ex.Message); } finally { refresh.Enabled=true; refresh.Text="Refresh PC information"; } };
                 Button done=ButtonAt(dialog,"Close",365,438,335,36,true); done.DialogResult=DialogResult.OK; dialog.AcceptButton=done; dialog.ShowDialog(this);
             }
         }
@@ -89,13 +89,6 @@ namespace TorlaVo
                     try { File.WriteAllText(dialog.FileName,"GARTEMEX GAMING - SYSTEM REPORT\r\n\r\n"+hardware.Report+"\r\nRECOMMENDATIONS\r\n\r\n"+hardware.Recommendations); MessageBox.Show(this,"The system report was saved.","System report",MessageBoxButtons.OK,MessageBoxIcon.Information);} catch(Exception ex){MessageBox.Show(this,"The report could not be saved. "+ex.Message,"System report",MessageBoxButtons.OK,MessageBoxIcon.Error);}
                 }
             }
-        }
-        async Task LoadHardware() {
-            // On success the saved base is applied before the display is refreshed, so the first
-            // view already shows a confirmed reference. On failure the base button is disabled,
-            // since confirming needs a detected CPU.
-            try { hardware=await Task.Factory.StartNew(()=>Hardware.Read()); hardware.BaseMHz=savedSettings.Base(hardware.CpuKey); UpdateBaseDisplay(); }
-            catch(Exception ex) { cpuIdentity.Text="Could not read CPU information: "+ex.Message; baseButton.Enabled=false; }
         }
         void UpdateBaseDisplay() {
             cpuIdentity.Text="Detected CPU: "+hardware.CpuName+(hardware.BaseMHz.HasValue?" · Base reference: "+hardware.BaseMHz.Value+" MHz":"");

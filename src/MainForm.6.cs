@@ -213,6 +213,15 @@ namespace TorlaVo
                 general.Controls.Add(control);
             }
             host.Controls.Add(general);
+            // The GPU optimization tab shares the host with General; the strip above switches them.
+            var gpu=new BufferedPanel{Location=Point.Empty,Size=host.ClientSize,BackColor=Color.Transparent,Tag="gaming-gpu-tab",Visible=false};
+            host.Controls.Add(gpu); AddGpuOptimizationTips(gpu);
+            var strip=new Panel{Location=new Point(host.Left,host.Top-28),Size=new Size(host.Width,28),BackColor=Color.Transparent,Tag="gaming-tabs-strip"};
+            page.Controls.Add(strip);
+            var generalButton=ButtonAt(strip,"General",0,0,140,26,true); var gpuButton=ButtonAt(strip,"GPU optimization",146,0,170,26,false);
+            // The layout skips a pass while the page size is unchanged, so the saved size is cleared.
+            Action<bool> show=g=>{host.AccessibleName=g?"gpu":"general";gpu.Visible=g;general.Visible=!g;generalButton.BackColor=g?VisualTheme.SecondaryButton:VisualTheme.PrimaryButton;gpuButton.BackColor=g?VisualTheme.PrimaryButton:VisualTheme.SecondaryButton;gamingLayoutClientSize=Size.Empty;ApplyCompactGamingLayout(page);RefreshResponsivePageScroll(page);};
+            generalButton.Click+=delegate{show(false);}; gpuButton.Click+=delegate{show(true);};
             page.Controls.Add(host); host.BringToFront();
             AddGlobalGpuCards(general);
             ApplyCompactGamingLayout(general);

@@ -248,7 +248,7 @@ namespace TorlaVo
                 gamingApply.Click += delegate { ApplyGamingImprovements(); };
                 gamingUndo = ButtonAt(applyCard, "Undo changes", 285, 82, 250, 36, false);
                 gamingUndo.Enabled = false;
-                gamingUndo.Click += delegate { UndoGamingImprovements(); };
+                gamingUndo.Click += OnGamingUndo;
                 LabelAt(applyCard, "RELATED WINDOWS SETTINGS", 630, 10, 390, 18, 8, Color.FromArgb(107, 187, 255));
                 LabelAt(applyCard, "Choose a shortcut to review Windows options.", 630, 29, 395, 18, 7, Color.FromArgb(167, 190, 220));
                 var sessionTools = new List<Button>();

@@ -365,19 +365,12 @@ public partial class MainForm : Form {
         SetHelp(group, "Analyze, Apply Boost, and Restore the previous setting.");
     }
 
-    string[] DetectGamingStatus() {
+    internal static string[] DetectGamingStatus() {
         // Slots in the result: 0 Game Mode, 1 dedicated-GPU verdict, 2 refresh rate, 3 background
         // recording, 4 the scanner summary, 5 power plan, 6 free space, 7 the adapter list.
         // Callers index by these positions, so the order must stay fixed.
         string[] result = new string[8];
-        try {
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\GameBar")) {
-                object value = key == null ? null : key.GetValue("AutoGameModeEnabled");
-                // A missing key or value counts as 0, so Game Mode reads as not enabled.
-                bool enabled = Convert.ToInt32(value ?? 0) == 1;
-                result[0] = enabled ? "Enabled · No change recommended" : "Available · Select to enable";
-            }
-        } catch { result[0] = "Status unavailable"; }
+        result[0] = GameModeStatus();
 
         uint maxRefresh = 0;
         var seenGpuNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -417,15 +410,7 @@ public partial class MainForm : Form {
         if (integratedGpus.Count > 0) graphicsLines.Add("Integrated GPU: " + string.Join("  |  ", integratedGpus.ToArray()));
         if (otherGpus.Count > 0) graphicsLines.Add("Other display adapter: " + string.Join("  |  ", otherGpus.ToArray()));
         result[7] = graphicsLines.Count == 0 ? "Graphics adapters unavailable" : string.Join("\r\n", graphicsLines.ToArray());
-        try {
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"System\GameConfigStore")) {
-                object value = key == null ? null : key.GetValue("GameDVR_Enabled");
-                // A missing value counts as 1, so background recording reads as on unless it is
-                // explicitly 0.
-                bool disabled = Convert.ToInt32(value ?? 1) == 0;
-                result[3] = disabled ? "Background recording disabled" : "Available · Select to disable background recording";
-            }
-        } catch { result[3] = "Status unavailable"; }
+        result[3] = CaptureStatus();
         // Only the second scan category is requested, and its summary is read from index 1.
         try { result[4] = PcScanner.Scan(new[] { false, true, false, false, false })[1].Summary; } catch { result[4] = "Status unavailable"; }
         string plan = CaptureCommand("powercfg.exe", "/getactivescheme").Trim();
@@ -441,6 +426,29 @@ public partial class MainForm : Form {
             result[6] = (drive.AvailableFreeSpace / 1073741824.0).ToString("0.0") + " GiB free on " + root;
         } catch { result[6] = "Storage status unavailable"; }
         return result;
+    }
+
+    // Slots 0 and 3 are read on their own too, for the Step 3 selectors (SetSelectedImprovementStates).
+    static string GameModeStatus() {
+        try {
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\GameBar")) {
+                object value = key == null ? null : key.GetValue("AutoGameModeEnabled");
+                // A missing key or value counts as 0, so Game Mode reads as not enabled.
+                bool enabled = Convert.ToInt32(value ?? 0) == 1;
+                return enabled ? "Enabled · No change recommended" : "Available · Select to enable";
+            }
+        } catch { return "Status unavailable"; }
+    }
+    static string CaptureStatus() {
+        try {
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"System\GameConfigStore")) {
+                object value = key == null ? null : key.GetValue("GameDVR_Enabled");
+                // A missing value counts as 1, so background recording reads as on unless it is
+                // explicitly 0.
+                bool disabled = Convert.ToInt32(value ?? 1) == 0;
+                return disabled ? "Background recording disabled" : "Available · Select to disable background recording";
+            }
+        } catch { return "Status unavailable"; }
     }
 
     static void AddDetectedGpu(string rawName, string rawVersion, HashSet<string> names, List<string> dedicated,

@@ -75,6 +75,7 @@ namespace TorlaVo
             // Index 6 is assumed to be the Activity page; changing the order in which pages are
             // added breaks this button.
             recovery.Click += delegate { Pages.SelectedIndex = 6; };
+            AddInternalToolsViewer(page);
         }
 
         private void PulseVisiblePageCards(Control host)
@@ -296,50 +297,6 @@ namespace TorlaVo
             }
             catch { }
             return false;
-        }
-
-        private async Task InstallPrerequisite(string path, string file, string detector, Button button, Label state)
-        {
-            if (!File.Exists(path)) { MessageBox.Show(this, "The offline package is not available.", "Package unavailable", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
-            // Declining the unsigned-package prompt returns before the button is disabled or state
-            // text changes.
-            if (!HasDigitalSignature(path) && MessageBox.Show(this, "This installer is not digitally signed. Install only if it came from the official GarteMex Gaming package.", "Verify installer", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
-            button.Enabled = false;
-            // The prior state is taken before running so a reinstall is not logged as a fixed
-            // issue.
-            bool wasInstalled = IsPrerequisiteInstalled(detector);
-            state.Text = "INSTALLING";
-            state.ForeColor = Color.FromArgb(255, 204, 96);
-            // The installer is awaited on a worker thread so the form stays responsive; the row
-            // controls are touched only after the await.
-            bool success = await Task.Run(delegate
-            {
-                ProcessStartInfo info = new ProcessStartInfo();
-                info.FileName = path;
-                if (Path.GetExtension(file).Equals(".msi", StringComparison.OrdinalIgnoreCase))
-                {
-                    info.FileName = "msiexec.exe";
-                    // MSI packages go through msiexec with /qn; other packages get silent
-                    // switches, with the web DirectX setup using its own /Q form.
-                    info.Arguments = "/i \"" + path + "\" /qn";
-                }
-                else info.Arguments = file == "dxwebsetup.exe" ? "/Q" : "/install /quiet /norestart";
-                info.UseShellExecute = false;
-                info.CreateNoWindow = true;
-                // Exit codes 0, 3010 and 1638 count as success, as does any run of the web DirectX
-                // setup, or detection afterwards finding the component.
-                using (Process process = Process.Start(info)) { process.WaitForExit(); return process.ExitCode == 0 || process.ExitCode == 3010 || process.ExitCode == 1638 || file == "dxwebsetup.exe" || IsPrerequisiteInstalled(detector); }
-            });
-            if (success && !wasInstalled)
-            {
-                RecordIssueFixed(detector, "Installed " + detector + " from the offline GarteMex Gaming package.");
-            }
-            // The final state comes from fresh detection, not from the exit code, so a reported
-            // success that left nothing installed shows as needing attention.
-            state.Text = IsPrerequisiteInstalled(detector) ? "INSTALLED" : "NEEDS ATTENTION";
-            state.ForeColor = IsPrerequisiteInstalled(detector) ? Color.FromArgb(104, 232, 176) : Color.FromArgb(255, 104, 140);
-            button.Text = IsPrerequisiteInstalled(detector) ? "Reinstall" : "Install";
-            button.Enabled = true;
         }
 
         private void AddActivityPage()

@@ -9,16 +9,6 @@ using Microsoft.Win32;
 
 namespace TorlaVo {
     public partial class MainForm : Form {
-        Button memoryClean;
-        Label dashboardScanStatus, windowsCleanupSummary;
-        Label[] scanSummaries, scanDetails, scanTimes, windowsCleanupTitles, windowsCleanupInfo;
-        CheckBox[] windowsCleanupChecks;
-        Card[] scanRows;
-        Card dashboardScanCard;
-        Control dashboardScannerWorkspace, dashboardWindowsCleanupCard;
-        DashboardScanOrb dashboardOrb;
-        Control dashboardHeader, dashboardMeters, dashboardMemory;
-        readonly List<Control> dashboardSideCards = new List<Control>();
 
         void ApplyNeonDesign() {
             NeonSurface(this); BackColor = Color.FromArgb(30, 86, 126);

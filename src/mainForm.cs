@@ -203,7 +203,7 @@ namespace TorlaVo {
         /// time it was stored, so later changes to the control's bounds do not update it.
         /// </summary>
         private readonly Dictionary<Control, Rectangle> integrityLayoutBounds = new Dictionary<Control, Rectangle>();
-        private double integrityDesignWidth;
+        private double integrityDesignWidth = 1060;
         private bool neonSizing;
         /// <summary>
         /// A HashSet, so adding the same control twice leaves a single entry.
