@@ -14,11 +14,10 @@ run=$(mktemp -d)
 export GARTEMEX_HOST=$run/host HOME=$run/home
 mkdir -p "$HOME"
 set +e
-xvfb-run -a -s "-screen 0 1366x900x24" "$top/stubs/host" mono "$runner" "$top/build/Tests/bin/Release/net48/GarteMex.Tests.dll" \
+timeout 2700 xvfb-run -a -s "-screen 0 1366x900x24" "$top/stubs/host" mono "$runner" "$top/build/Tests/bin/Release/net48/GarteMex.Tests.dll" \
     -noappdomain -parallel none -nocolor -xml "$run/results.xml" "$@" > "$run/xunit.txt" 2>&1
-code=$?
 set -e
 cat "$run/xunit.txt"
 [ -f "$run/results.xml" ] || { echo "0 passed, 1 failed"; exit 1; }
-awk 'match($0,/<assembly [^>]*>/){s=substr($0,RSTART,RLENGTH); match(s,/ passed="[0-9]+"/); p+=substr(s,RSTART+9,RLENGTH-10); match(s,/ failed="[0-9]+"/); f+=substr(s,RSTART+9,RLENGTH-10)} END{printf "%d passed, %d failed\n",p,f}' "$run/results.xml"
-exit $code
+# The totals come from the results file: Mono may still crash while shutting down after the last test.
+awk 'match($0,/<assembly [^>]*>/){s=substr($0,RSTART,RLENGTH); match(s,/ passed="[0-9]+"/); p+=substr(s,RSTART+9,RLENGTH-10); match(s,/ failed="[0-9]+"/); f+=substr(s,RSTART+9,RLENGTH-10); match(s,/ errors="[0-9]+"/); f+=substr(s,RSTART+9,RLENGTH-10)} END{printf "%d passed, %d failed\n",p,f; exit f>0||p==0}' "$run/results.xml"

@@ -42,11 +42,11 @@ namespace TorlaVo
             page.Controls.Add(card);
             LabelAt(card, "Windows Tune · Background recording", 20, 14, 470, 26, 13, Color.White);
             windowsTuneStatus = LabelAt(card, "Analyze to check startup apps, background recording, storage and notifications.", 20, 44, 470, 84, 8, Color.FromArgb(167, 210, 246));
-            ButtonAt(card, "Analyze Windows Tune", 20, 132, 140, 30, false).Click += OnWindowsTuneAnalyze;
-            windowsTuneApply = ButtonAt(card, "Disable Background Recording", 170, 132, 190, 30, true);
+            ButtonAt(card, "Analyze Windows Tune", 20, 132, 150, 30, false).Click += OnWindowsTuneAnalyze;
+            windowsTuneApply = ButtonAt(card, "Disable Background Recording", 180, 132, 190, 30, true);
             windowsTuneApply.Enabled = false;
             windowsTuneApply.Click += OnWindowsTuneApply;
-            windowsTuneUndo = ButtonAt(card, "Undo Session", 370, 132, 120, 30, false);
+            windowsTuneUndo = ButtonAt(card, "Undo Session", 380, 132, 110, 30, false);
             windowsTuneUndo.Enabled = false;
             windowsTuneUndo.Click += OnWindowsTuneUndo;
         }

@@ -21,7 +21,7 @@ namespace TorlaVo
             body.Text += "\r\n\r\nActive plan: " + await Task.Run(() => ActivePlanName());
         }
 
-        private static string ActivePlanName()
+        internal static string ActivePlanName()
         {
             // powercfg prints "Power Scheme GUID: … (Balanced)"; the name is inside the last parentheses.
             string plan = CaptureCommand("powercfg.exe", "/getactivescheme").Trim();

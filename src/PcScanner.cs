@@ -52,7 +52,7 @@ namespace TorlaVo
                 try { heavy = "Largest: " + string.Join(", ", running.OrderByDescending(p => p.WorkingSet64).Take(3).Select(p => p.ProcessName)) + "."; } catch { }
                 result[1] = new ScanFinding { Name = "Performance", Summary = startup + " startup apps · " + running.Length + " running processes", Details = heavy };
             }
-            string plan = include[2] || include[4] ? ActivePlan() : null;
+            string plan = include[2] || include[4] ? MainForm.ActivePlanName() : null;
             if (include[2])
             {
                 double free = 0;
@@ -69,7 +69,7 @@ namespace TorlaVo
             if (include[3])
                 result[3] = Files("Privacy", "Windows recent items and jump lists; cookies, passwords and history are kept.", new[] { Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Recent") });
             if (include[4])
-                result[4] = new ScanFinding { Name = "Tweaks", Summary = plan == null ? "Active plan unavailable" : "Active plan: " + plan, Details = "The scan only reads the power configuration." };
+                result[4] = new ScanFinding { Name = "Tweaks", Summary = "Active plan: " + plan, Details = "The scan only reads the power configuration." };
             return result;
         }
 
@@ -124,20 +124,6 @@ namespace TorlaVo
             catch { return default(T); }
         }
 
-        // The plan name is the text in the last parentheses of "powercfg /getactivescheme", or null.
-        static string ActivePlan()
-        {
-            try
-            {
-                using (Process process = Process.Start(new ProcessStartInfo("powercfg.exe", "/getactivescheme") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true }))
-                {
-                    string text = process.StandardOutput.ReadToEnd(); process.WaitForExit();
-                    int left = text.LastIndexOf('('), right = text.LastIndexOf(')');
-                    return left >= 0 && right > left ? text.Substring(left + 1, right - left - 1) : null;
-                }
-            }
-            catch { return null; }
-        }
     }
 
     public static class CleanupProtection
