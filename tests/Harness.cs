@@ -21,6 +21,8 @@ namespace TorlaVo.Tests
 
         Window()
         {
+            // The program starts in the host root (stubs/host), but the runner moves to the tests' folder.
+            System.IO.Directory.SetCurrentDirectory(Environment.GetEnvironmentVariable("GARTEMEX_HOST"));
             var ready = new ManualResetEvent(false);
             ui = new Thread(() =>
             {
