@@ -9,12 +9,14 @@ cd "$top"
 dotnet build build/Tests/Tests.csproj -c Release -nologo -v q
 # The stand-ins build once, with the real HOME and its NuGet packages.
 stubs/host true
-runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+# The runner sits beside the tests, so the program's base folder holds Redist/ as it does beside GarteMex.exe.
+bin=$top/build/Tests/bin/Release/net48
+cp "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.* "$bin/"
 run=$(mktemp -d)
 export GARTEMEX_HOST=$run/host HOME=$run/home
 mkdir -p "$HOME"
 set +e
-timeout 2700 xvfb-run -a -s "-screen 0 1366x900x24" "$top/stubs/host" mono "$runner" "$top/build/Tests/bin/Release/net48/GarteMex.Tests.dll" \
+timeout 2700 xvfb-run -a -s "-screen 0 1366x900x24" "$top/stubs/host" mono "$bin/xunit.console.exe" "$bin/GarteMex.Tests.dll" \
     -noappdomain -parallel none -nocolor -xml "$run/results.xml" "$@" > "$run/xunit.txt" 2>&1
 set -e
 cat "$run/xunit.txt"
