@@ -15,10 +15,13 @@ cp "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/n
 run=$(mktemp -d)
 export GARTEMEX_HOST=$run/host HOME=$run/home
 mkdir -p "$HOME"
-set +e
-timeout 2700 xvfb-run -a -s "-screen 0 1366x900x24" "$top/stubs/host" mono "$bin/xunit.console.exe" "$bin/GarteMex.Tests.dll" \
-    -noappdomain -parallel none -nocolor -xml "$run/results.xml" "$@" > "$run/xunit.txt" 2>&1
-set -e
+setsid timeout 2700 xvfb-run -a -s "-screen 0 1366x900x24" "$top/stubs/host" mono "$bin/xunit.console.exe" "$bin/GarteMex.Tests.dll" \
+    -noappdomain -parallel none -nocolor -xml "$run/results.xml" "$@" > "$run/xunit.txt" 2>&1 &
+# Mono can hang while shutting down after the results are written; a minute later the run is ended.
+pid=$!
+while kill -0 $pid 2>/dev/null && [ ! -s "$run/results.xml" ]; do sleep 2; done
+for i in $(seq 60); do kill -0 $pid 2>/dev/null || break; sleep 1; done
+kill -- -$pid 2>/dev/null || true
 cat "$run/xunit.txt"
 [ -f "$run/results.xml" ] || { echo "0 passed, 1 failed"; exit 1; }
 # The totals come from the results file: Mono may still crash while shutting down after the last test.
