@@ -37,7 +37,12 @@ namespace TorlaVo.Tests
         public void ScanCleanAndRestoreThroughTheRescueCenter()
         {
             var w = Window.Instance;
-            // The program runs in the host root, which plays C:\Windows; the test runner left it.
+            // The stand-in PowerShell (a .NET program) keeps its pipes in the host temp folder
+            // while it runs, as start-up's status checks do; Windows keeps pipes elsewhere.
+            string temp = Path.Combine(Root, "Temp");
+            w.WaitFor(() => Directory.GetFiles(temp, "clr-debug-pipe-*").Length == 0, 120);
+            // What earlier jobs left in the temp folder goes, so the scan counts only the seeded files.
+            foreach (string old in Directory.GetFileSystemEntries(temp)) try { if (Directory.Exists(old)) Directory.Delete(old, true); else File.Delete(old); } catch { }
             string[] moved = {
                 Seed(Path.Combine(Root, "Temp", "a.tmp"), 3000), Seed(Path.Combine(Root, "Temp", "sub", "b.log"), 5000),
                 Seed(Path.Combine(Home, ".config", "Microsoft", "Windows", "Recent", "r.lnk"), 700),
@@ -53,9 +58,6 @@ namespace TorlaVo.Tests
                 var info = Field<Label[]>(w, "windowsCleanupInfo");
                 w.Do(() => includes[1].Checked = false);
 
-                // The stand-in PowerShell (a .NET program) keeps its pipes in the host temp folder
-                // while it runs, as start-up's status checks do; Windows keeps pipes elsewhere.
-                w.WaitFor(() => Directory.GetFiles(Path.Combine(Root, "Temp"), "clr-debug-pipe-*").Length == 0, 120);
                 // Scan: every checked area and Windows category measures the seeded files.
                 PressOrb(w, orb);
                 w.WaitFor(() => orb.Completed && !Field<bool>(w, "scanning"), 120);
