@@ -32,6 +32,8 @@ namespace TorlaVo.Tests
                 Form.Shown += (s, e) => ready.Set();
                 Application.Run(Form);
             });
+            // Mono waits at exit for a UI thread that still runs its loop, so the loop is ended first.
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { Form.BeginInvoke((Action)Application.ExitThread); ui.Join(10000); };
             ui.SetApartmentState(ApartmentState.STA);
             ui.IsBackground = true;
             ui.Start();
