@@ -76,8 +76,10 @@ namespace TorlaVo
                 ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing,
                 AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCells,
             };
-            grid.DefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(16, 35, 58), ForeColor = Color.White, SelectionBackColor = Color.FromArgb(64, 42, 130), SelectionForeColor = Color.White, WrapMode = DataGridViewTriState.True, Padding = new Padding(4) };
-            grid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(26, 55, 88), ForeColor = Color.FromArgb(101, 220, 255) };
+            grid.DefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(16, 35, 58), ForeColor = Color.White, SelectionBackColor = Color.FromArgb(64, 42, 130), SelectionForeColor = Color.White, WrapMode = DataGridViewTriState.True, Padding = new Padding(4), Font = this.Font };
+            grid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(26, 55, 88), ForeColor = Color.FromArgb(101, 220, 255), Font = this.Font };
+            // Windows takes these styles' font from the grid (the form's) and makes a one-line row 28 pixels high; Mono does neither (its row sizing leaves out the padding) and then paints no text.
+            grid.RowTemplate.MinimumHeight = 28;
             grid.GridColor = Color.FromArgb(35, 62, 90);
             grid.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "Include", Width = 65 });
             grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Section", Width = 145, ReadOnly = true });

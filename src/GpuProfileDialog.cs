@@ -89,9 +89,12 @@ namespace TorlaVo
                 SelectionBackColor = Color.FromArgb(52, 45, 100),
                 SelectionForeColor = Color.White,
                 Padding = new Padding(4),
-                WrapMode = DataGridViewTriState.True
+                WrapMode = DataGridViewTriState.True,
+                Font = this.Font
             };
-            grid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(24, 48, 75), ForeColor = accent };
+            grid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(24, 48, 75), ForeColor = accent, Font = this.Font };
+            // Windows takes these styles' font from the grid (the form's) and makes a one-line row 28 pixels high; Mono does neither (its row sizing leaves out the padding) and then paints no text.
+            grid.RowTemplate.MinimumHeight = 28;
             grid.GridColor = Color.FromArgb(34, 58, 82);
             grid.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "Include", Width = 65 });
             grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Setting", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, ReadOnly = true });

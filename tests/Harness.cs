@@ -26,8 +26,7 @@ namespace TorlaVo.Tests
             var ready = new ManualResetEvent(false);
             ui = new Thread(() =>
             {
-                // Mono's grid cannot paint the GPU dialog's column headers (DESIGN §3); that is not the program's fault.
-                Application.ThreadException += (s, e) => { if (!("" + e.Exception.StackTrace).Contains("DataGridViewColumnHeaderCell.Paint")) lock (Errors) Errors.Add(e.Exception); };
+                Application.ThreadException += (s, e) => { lock (Errors) Errors.Add(e.Exception); };
                 Form = new MainForm(new Controller(new WindowsPower(), Settings), Settings, true);
                 Form.Shown += (s, e) => ready.Set();
                 Application.Run(Form);
