@@ -355,6 +355,8 @@ public static class WindowsCleanup
             // Windows-managed cleanup is handed to DISM with explicit administrator approval.
             if (category.WindowsManaged) { result.NeedsDismCleanup = true; continue; }
             foreach (string file in category.Files) {
+                // A file that is already gone (the Cleanup area may have moved it) is passed over.
+                if (!File.Exists(file)) continue;
                 // A false return from Store, or an exception, counts as skipped, and the loop goes
                 // on with the next file.
                 try { long bytes; if (RescueCenter.Store(rescue, file, serial++, out bytes)) { result.Moved++; result.Bytes += bytes; } else result.Skipped++; }

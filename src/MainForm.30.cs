@@ -156,13 +156,16 @@ namespace TorlaVo
             if (scanning || lastScan == null) return;
             bool[] selected = windowsCleanupChecks.Select(c => c.Checked).ToArray();
             bool windows = windowsCleanupResults != null && selected.Any(x => x), dism = false;
-            int files = 0; long bytes = 0;
-            foreach (int i in new[] { 0, 3 }) if (scanIncludes[i].Checked && lastScan[i] != null) { files += lastScan[i].Candidates.Length; bytes += lastScan[i].CandidateBytes; }
+            // The Cleanup area and the "Temporary files" category both cover the user's temp folder, so each path counts once.
+            HashSet<string> paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (int i in new[] { 0, 3 }) if (scanIncludes[i].Checked && lastScan[i] != null) paths.UnionWith(lastScan[i].Candidates);
             for (int i = 0; windows && i < selected.Length; i++)
             {
                 if (!selected[i]) continue;
-                if (windowsCleanupResults[i].WindowsManaged) dism = true; else { files += windowsCleanupResults[i].Files.Count; bytes += windowsCleanupResults[i].Bytes; }
+                if (windowsCleanupResults[i].WindowsManaged) dism = true; else paths.UnionWith(windowsCleanupResults[i].Files);
             }
+            int files = paths.Count;
+            long bytes = paths.Sum(p => { try { return new FileInfo(p).Length; } catch { return 0L; } });
             if (MessageBox.Show(this, "Move " + files.ToString("N0") + " files (" + SizeText(bytes) + ") to Rescue Center?\r\n\r\nFiles currently in use will be skipped. Passwords, cookies, history and personal documents are excluded." + (dism ? "\r\n\r\nWindows-managed items run DISM component cleanup and need administrator approval." : ""), "Clean selected findings", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
             await ResolveScanResults(false);
             // A failed resolve has already reported itself and keeps the results for another try.

@@ -37,18 +37,18 @@ namespace TorlaVo.Tests
         public void ScanCleanAndRestoreThroughTheRescueCenter()
         {
             var w = Window.Instance;
-            // The stand-in PowerShell (a .NET program) keeps its pipes in the host temp folder
+            // The stand-in PowerShell (a .NET program) keeps its pipes in the user's temp folder
             // while it runs, as start-up's status checks do; Windows keeps pipes elsewhere.
-            string temp = Path.Combine(Root, "Temp");
+            string temp = Path.GetTempPath();
             w.WaitFor(() => Directory.GetFiles(temp, "clr-debug-pipe-*").Length == 0, 120);
-            // What earlier jobs left in the temp folder goes, so the scan counts only the seeded files.
-            foreach (string old in Directory.GetFileSystemEntries(temp)) try { if (Directory.Exists(old)) Directory.Delete(old, true); else File.Delete(old); } catch { }
+            // What earlier jobs left in both temp folders goes, so the scan counts only the seeded files.
+            foreach (string old in Directory.GetFileSystemEntries(temp).Concat(Directory.GetFileSystemEntries(Path.Combine(Root, "Temp")))) try { if (Directory.Exists(old)) Directory.Delete(old, true); else File.Delete(old); } catch { }
             string[] moved = {
-                Seed(Path.Combine(Root, "Temp", "a.tmp"), 3000), Seed(Path.Combine(Root, "Temp", "sub", "b.log"), 5000),
+                Seed(Path.Combine(temp, "a.tmp"), 3000), Seed(Path.Combine(temp, "sub", "b.log"), 5000), Seed(Path.Combine(Root, "Temp", "c.tmp"), 1000),
                 Seed(Path.Combine(Home, ".config", "Microsoft", "Windows", "Recent", "r.lnk"), 700),
                 Seed(Path.Combine(Local, "Microsoft", "Windows", "INetCache", "y"), 2048),
                 Seed(Path.Combine(Root, "SoftwareDistribution", "DeliveryOptimization", "Cache", "x.bin"), 4096) };
-            string[] kept = { Seed(Path.Combine(Root, "Temp", "Cookies"), 100), Seed(Path.Combine(Home, "Documents", "x.txt"), 100) };
+            string[] kept = { Seed(Path.Combine(temp, "Cookies"), 100), Seed(Path.Combine(Home, "Documents", "x.txt"), 100) };
             try
             {
                 w.Open("Dashboard");
@@ -71,8 +71,8 @@ namespace TorlaVo.Tests
                     Assert.Equal("Managed by Windows · approval required", info[0].Text);
                     Assert.Equal("2.0 KiB · 1 files", info[2].Text);
                     Assert.Equal("0.0 KiB · 0 files", info[4].Text);
-                    // The host's temp folder is also its Windows\Temp, so the category lists it twice.
-                    Assert.Equal("15.6 KiB · 4 files", info[6].Text);
+                    // The user's temp folder and Windows\Temp.
+                    Assert.Equal("8.8 KiB · 3 files", info[6].Text);
                     Assert.Equal("4.0 KiB · 1 files", info[7].Text);
                     Assert.Equal("Scan complete  ·  3 files ready for review", Field<Label>(w, "dashboardScanStatus").Text);
                 });
@@ -88,7 +88,8 @@ namespace TorlaVo.Tests
                 // Clean: one confirmation, then the findings and checked categories go to the Rescue Center.
                 w.Open("Dashboard");
                 PressOrb(w, orb);
-                Assert.Contains("Move 9 files", w.Answer("Clean selected findings", DialogResult.Yes));
+                // The Cleanup area and the Temporary files category share the user's temp folder; each seeded file counts once.
+                Assert.Contains("Move 6 files (15.5 KiB)", w.Answer("Clean selected findings", DialogResult.Yes));
                 w.WaitFor(() => Field<Label>(w, "dashboardScanStatus").Text.StartsWith("Cleanup complete"), 120);
                 w.Do(() =>
                 {
@@ -96,7 +97,8 @@ namespace TorlaVo.Tests
                     Assert.Equal("2 files removed", summaries[0].Text);
                     Assert.Equal("1 files removed", summaries[3].Text);
                     Assert.Equal("Resolved", Field<Label[]>(w, "scanTimes")[0].Text);
-                    Assert.StartsWith("2 files moved to Rescue Center · 6.0 KiB", Field<Label>(w, "windowsCleanupSummary").Text);
+                    Assert.StartsWith("3 files moved to Rescue Center · 7.0 KiB", Field<Label>(w, "windowsCleanupSummary").Text);
+                    Assert.DoesNotContain("skipped", Field<Label>(w, "windowsCleanupSummary").Text);
                 });
                 Assert.All(moved, f => Assert.False(File.Exists(f), f));
                 Assert.All(kept, f => Assert.True(File.Exists(f), f));
@@ -104,17 +106,19 @@ namespace TorlaVo.Tests
                 // Restore: the sessions are listed, and each press brings the newest one back.
                 TabPage activity = w.Open("Activity & recovery");
                 string listed = w.Do(() => Field<RichTextBox>(w, "rescueHistory").Text);
+                Assert.Matches("3 items  ·  .* restorable", listed);
                 Assert.Matches("2 items  ·  .* restorable", listed);
                 Assert.Matches("1 items  ·  .* restorable", listed);
                 w.Click("Restore Latest Cleanup", activity);
                 string shown = w.Answer("Rescue Center", DialogResult.OK);
-                Assert.Contains("Restored 2 items.", shown);
+                Assert.Contains("Restored 3 items.", shown);
                 // Each area's cleanup is a session of its own; each press restores the newest.
                 for (int i = 0; i < 10 && shown.Contains("Restored"); i++) { w.Click("Restore Latest Cleanup", activity); shown = w.Answer("Restore", DialogResult.OK); }
                 Assert.Contains("No cleanup session is available to restore.", shown);
                 Assert.All(moved, f => Assert.True(File.Exists(f), f));
                 Assert.Equal(3000, new FileInfo(moved[0]).Length);
-                Assert.StartsWith("No cleanup items are ready to restore", w.Do(() => Field<RichTextBox>(w, "rescueHistory").Text));
+                // The list is refreshed once the last restore's message has closed.
+                w.WaitFor(() => Field<RichTextBox>(w, "rescueHistory").Text.StartsWith("No cleanup items are ready to restore"), 10);
                 Assert.Empty(w.Errors);
             }
             finally { foreach (string f in moved.Concat(kept)) File.Delete(f); }

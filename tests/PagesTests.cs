@@ -169,6 +169,15 @@ namespace TorlaVo.Tests
             Assert.Equal(saved, File.ReadAllText(points));
             // Only the restore point Windows created is recorded.
             Assert.Equal(recorded + 1, Count(ActivityStore.History(), entry));
+            // The System tools viewer lists it among the restore points.
+            TabPage tools = w.Open("System tools");
+            ListBox sections = w.Do(() => Window.Controls<ListBox>(tools).Single());
+            RichTextBox view = w.Do(() => Window.Controls<RichTextBox>(tools).Single());
+            w.Do(() => sections.SelectedIndex = 0);
+            w.WaitFor(() => !view.Text.StartsWith("Loading "));
+            w.Do(() => sections.SelectedIndex = Array.IndexOf(InternalTools.Titles, "Restore points"));
+            w.WaitFor(() => view.Text.StartsWith("SYSTEM RESTORE POINTS"));
+            Assert.Matches(@"Description: GarteMex Gaming\s+CreationTime: \d{14}\.\d{6}\+000\s+RestorePointType: 12", w.Do(() => view.Text));
         }
 
         [Fact]

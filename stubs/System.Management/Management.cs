@@ -1,12 +1,15 @@
 // Stand-in for Windows' WMI as seen through System.Management: the members GarteMex calls. The
 // queries (SELECT props FROM class [WHERE prop = value]) are answered from this Linux machine
-// (/proc, /sys, /etc/os-release, DriveInfo) and the stand-in GPUs in $GARTEMEX_HOST/gpu/adapters.txt.
+// (/proc, /sys, /etc/os-release, DriveInfo) and the host root $GARTEMEX_HOST: the stand-in GPUs in
+// gpu/adapters.txt, the services in services.txt, the security products in antivirus.txt, and the
+// restore points that the Checkpoint-Computer stand-in keeps in RestorePoints.json.
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Web.Script.Serialization;
 
 namespace System.Management
 {
@@ -98,6 +101,17 @@ namespace System.Management
                 // Linux reports millidegrees Celsius; WMI reports tenths of a kelvin.
                 foreach (string zone in Dirs("/sys/class/thermal", "thermal_zone*"))
                     if (Read(zone + "/temp") != null) rows.Add(Row("InstanceName", Read(zone + "/type"), "CurrentTemperature", (uint)Math.Round(long.Parse(Read(zone + "/temp")) / 100.0 + 2731.5)));
+            if (scope == @"root\securitycenter2" && wmiClass == "antivirusproduct") rows.AddRange(HostLines("antivirus.txt"));
+            if (scope == @"root\default" && wmiClass == "systemrestore")
+            {
+                string file = HostFile("RestorePoints.json");
+                object[] points = File.Exists(file) ? new JavaScriptSerializer().Deserialize<object[]>(File.ReadAllText(file)) ?? new object[0] : new object[0];
+                // WMI numbers the restore point types; the cmdlet takes their names.
+                string[] types = { "APPLICATION_INSTALL", "APPLICATION_UNINSTALL", "", "", "", "", "", "", "", "", "DEVICE_DRIVER_INSTALL", "", "MODIFY_SETTINGS", "CANCELLED_OPERATION" };
+                foreach (Dictionary<string, object> point in points.OfType<Dictionary<string, object>>())
+                    rows.Add(Row("SequenceNumber", (uint)rows.Count + 1, "Description", point["Description"], "RestorePointType", (uint)Math.Max(0, Array.IndexOf(types, point["RestorePointType"])),
+                        "CreationTime", DateTime.Parse((string)point["CreationTime"], CultureInfo.InvariantCulture).ToUniversalTime().ToString("yyyyMMddHHmmss.ffffff", CultureInfo.InvariantCulture) + "+000"));
+            }
             if (scope == @"root\wmi" || scope == @"root\securitycenter2" || scope == @"root\default") return rows;
             if (scope != @"root\cimv2") throw new ManagementException("Invalid namespace ");
             switch (wmiClass)
@@ -135,15 +149,14 @@ namespace System.Management
                     break;
                 case "win32_videocontroller":
                 case "win32_pnpentity":
-                    // adapters.txt: one adapter per line, TAB-separated Property=Value pairs; # starts a comment.
-                    string adapters = Path.Combine(Environment.GetEnvironmentVariable("GARTEMEX_HOST") ?? ".", "gpu", "adapters.txt");
-                    foreach (string line in File.Exists(adapters) ? File.ReadAllLines(adapters) : new string[0])
+                    foreach (var adapter in HostLines(Path.Combine("gpu", "adapters.txt")))
                     {
-                        if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#")) continue;
-                        var adapter = line.Split('\t').Where(p => p.Contains('=')).ToDictionary(p => p.Substring(0, p.IndexOf('=')), p => (object)p.Substring(p.IndexOf('=') + 1), StringComparer.OrdinalIgnoreCase);
                         var a = new ManagementObject(adapter);
                         rows.Add(wmiClass == "win32_videocontroller" ? adapter : Row("Name", a["Name"], "PNPDeviceID", a["PNPDeviceID"], "DeviceID", a["PNPDeviceID"], "PNPClass", "Display", "Manufacturer", a["AdapterCompatibility"]));
                     }
+                    break;
+                case "win32_service":
+                    rows.AddRange(HostLines("services.txt"));
                     break;
                 case "win32_baseboard":
                     if (Dmi("board_vendor") != null || Dmi("board_name") != null)
@@ -177,6 +190,17 @@ namespace System.Management
                     break;
             }
             return rows;
+        }
+
+        static string HostFile(string name) { return Path.Combine(Environment.GetEnvironmentVariable("GARTEMEX_HOST") ?? ".", name); }
+
+        // A host state file: one object per line, TAB-separated Property=Value pairs; # starts a comment.
+        static IEnumerable<Dictionary<string, object>> HostLines(string name)
+        {
+            string file = HostFile(name);
+            foreach (string line in File.Exists(file) ? File.ReadAllLines(file) : new string[0])
+                if (line.Trim().Length > 0 && !line.TrimStart().StartsWith("#"))
+                    yield return line.Split('\t').Where(p => p.Contains('=')).ToDictionary(p => p.Substring(0, p.IndexOf('=')), p => (object)p.Substring(p.IndexOf('=') + 1), StringComparer.OrdinalIgnoreCase);
         }
 
         static Dictionary<string, object> Row(params object[] pairs)
