@@ -75,12 +75,7 @@ namespace TorlaVo.Tests
         {
             var w = Window.Instance; TabPage page = Open(w);
             w.Click("Advanced Debloater", page);
-            Func<string, string, string> filter = (category, search) => w.Do(() =>
-            {
-                Window.Controls<ComboBox>(page).First(c => c.Items.Contains("All categories")).SelectedItem = category;
-                Window.Controls<TextBox>(page).First(t => t.AccessibleName == "Search Advanced Debloater settings").Text = search;
-                return Window.Controls<Label>(page).First(l => l.Text.EndsWith(" guided controls")).Text;
-            });
+            Func<string, string, string> filter = (category, search) => Filter(w, page, category, search);
             Assert.Equal("69 options · 13 automatic preferences · 56 guided controls", filter("All categories", ""));
             Assert.Equal("3 options · 0 automatic preferences · 3 guided controls", filter("Cleanup", ""));
             Assert.Equal("2 options · 2 automatic preferences · 0 guided controls", filter("All categories", "quick access"));
@@ -113,14 +108,26 @@ namespace TorlaVo.Tests
             DataGridView grid = w.Do(() => Window.Controls<DataGridView>(dialog).Single());
             string[] items = w.Do(() => grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[2].Value).ToArray());
             Assert.Equal(8, items.Length);
-            Assert.Equal(new[] { Tips, "Remove Get Help", "Turn off AutoPlay" }, new[] { items[1], items[5], items[7] });
+            Assert.Equal(new[] { Tips, "Remove Get Help", "Turn off Edge startup boost" }, new[] { items[1], items[5], items[7] });
             // An unchecked item stays out of the run.
             w.Do(() => { grid.Rows[1].Cells[0].Value = false; });
             w.Click("Apply selected changes", grid.Parent);
             string report = Apply(w, page, "Apply 5 Windows setting(s) and remove 2 app(s)?", false);
-            Assert.Matches("(?s)OPERATION FINISHED.*Done: Disable telemetry.*Done: Remove Get Help.*Additional preference results:.*after sign-in: saved preference verified.*AutoPlay: saved preference verified", report);
+            Assert.Matches("(?s)OPERATION FINISHED.*Done: Disable telemetry.*Done: Remove Get Help.*Additional preference results:.*background activity: saved preference verified. Restart Edge.*startup boost: saved preference verified. Restart Edge", report);
             Assert.DoesNotContain("lock screen", report);
-            Assert.Equal(1, Value(@"Software\Microsoft\Windows\CurrentVersion\Explorer\AutoplayHandlers", "DisableAutoplay"));
+            // Both Edge preferences are written, and each row's Restore on the Advanced Debloater puts the original back.
+            string edge = @"Software\Policies\Microsoft\Edge\Recommended";
+            Assert.Equal(new object[] { 0, 0 }, new[] { Value(edge, "BackgroundModeEnabled"), Value(edge, "StartupBoostEnabled") });
+            w.Click("Advanced Debloater", page);
+            Filter(w, page, "All categories", "Edge");
+            foreach (string id in new[] { "edge-background", "edge-startup" })
+            {
+                w.Click(w.Do(() => Advanced(page, id, "Restore")));
+                w.Answer("Restore this preference", DialogResult.Yes);
+                w.Answer("Preference saved", DialogResult.OK);
+            }
+            Assert.Equal(new object[] { null, null }, new[] { Value(edge, "BackgroundModeEnabled"), Value(edge, "StartupBoostEnabled") });
+            w.Click("Windows settings", page);
         }
 
         [Fact]
@@ -201,6 +208,17 @@ namespace TorlaVo.Tests
         static string Badge(Control root, string title) { return Row(root, title).Controls.OfType<Label>().First(l => "debloater-row-status".Equals(l.Tag)).Text; }
         static Button Restore(Control root, string title) { return Row(root, title).Controls.OfType<Button>().First(b => b.Text == "Restore"); }
         static void Check(Control root, string title, bool on) { Row(root, title).Controls.OfType<CheckBox>().Single().Checked = on; }
+        // Shows the Advanced Debloater rows of a category that match a search; returns the count line.
+        static string Filter(Window w, Control page, string category, string search)
+        {
+            return w.Do(() =>
+            {
+                Window.Controls<ComboBox>(page).First(c => c.Items.Contains("All categories")).SelectedItem = category;
+                Window.Controls<TextBox>(page).First(t => t.AccessibleName == "Search Advanced Debloater settings").Text = search;
+                return Window.Controls<Label>(page).First(l => l.Text.EndsWith(" guided controls")).Text;
+            });
+        }
+
         static Button Advanced(Control root, string id, string text) { return Window.Controls<Panel>(root).First(p => id.Equals(p.Tag)).Controls.OfType<Button>().First(b => b.Text == text); }
 
         // A catalog entry (the private DebloatOption) as the page loaded it.
