@@ -81,7 +81,7 @@ namespace TorlaVo {
         /// </summary>
         private System.Windows.Forms.Timer gamingSessionTimer;
         private bool boostUnlimitedRequested, readingHardware, scanning, gamingSnapshot, gamingAnalyzed, gamingGameModeChanged, gamingCaptureChanged, gamingSessionOwnsSnapshot, loadingCpuControls, windowsTuneSnapshot, integrityRunning, prerequisiteInstalling;
-        private int integrityActiveStep, integrityFailedStep;
+        private int integrityActiveStep = -1, integrityFailedStep = -1;
         private uint activeFrequency, activeBoost;
         private int optimizationStep;
         private object oldGameModeAuto, oldGameModeAllow, oldCapture, oldTuneCapture, oldTuneCapturePolicy;

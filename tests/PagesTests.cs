@@ -186,6 +186,8 @@ namespace TorlaVo.Tests
             TabPage page = w.Open("Activity & recovery");
             ProgressBar bar = w.Do(() => Window.Controls<ProgressBar>(page).Single());
             Label[] cards = w.Do(() => Window.Controls<Panel>(page).Where(p => Convert.ToString(p.Tag) == "integrity-step").Select(p => p.Controls.OfType<Label>().Last()).ToArray());
+            // While no step runs, no card reads as running.
+            Assert.DoesNotContain("In progress", w.Do(() => cards.Select(c => c.Text).ToArray()));
             File.WriteAllText(Path.Combine(Root, "System32", "damaged"), "");
             string[] steps = { "1  Quick Component Check=damage that can be repaired", "2  Deep Component Scan=damage that can be repaired",
                 "3  Repair Windows Image=Windows repaired the component store", "4  Verify & Repair Files=Windows did not find damaged system files" };
