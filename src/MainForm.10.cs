@@ -302,6 +302,7 @@ namespace TorlaVo
                 bool abortRequested = false;
 
                 var completed = new System.Threading.Tasks.TaskCompletionSource<int>();
+                bool sfc = executable.Equals("sfc.exe", StringComparison.OrdinalIgnoreCase);
                 var psi = new ProcessStartInfo
                 {
                     FileName = executable,
@@ -310,8 +311,9 @@ namespace TorlaVo
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
                     CreateNoWindow = true,
-                    StandardOutputEncoding = Encoding.Unicode,
-                    StandardErrorEncoding = Encoding.Unicode
+                    // sfc.exe writes UTF-16 when redirected; DISM writes single-byte text.
+                    StandardOutputEncoding = sfc ? Encoding.Unicode : Encoding.Default,
+                    StandardErrorEncoding = sfc ? Encoding.Unicode : Encoding.Default
                 };
                 // The child process receives the abort flag path through the GARTEMEX_ABORT_FILE
                 // environment variable. This method itself reacts to the flag by killing the
@@ -477,7 +479,7 @@ namespace TorlaVo
                 if (repair) output.AppendLine("If protected files were repaired, restart Windows before treating the result as applied.");
                 integrityOutput.Text = output.ToString();
                 if (exitCode == 0 || exitCode == 3010)
-                    ShowResultMessage("Windows integrity", name + " finished successfully." + (output.ToString().IndexOf("restart", StringComparison.OrdinalIgnoreCase) >= 0 || exitCode == 3010 ? " Restart Windows to finish applying repairs." : ""), "Completed");
+                    ShowResultMessage("Windows integrity", name + " finished successfully." + (fullOutput.IndexOf("restart", StringComparison.OrdinalIgnoreCase) >= 0 || exitCode == 3010 ? " Restart Windows to finish applying repairs." : ""), "Completed");
                 else
                     ShowResultMessage("Windows integrity", abortRequested ? name + " was aborted." : name + " finished with exit code " + exitCode + Environment.NewLine + Environment.NewLine + LastUsefulLines(output.ToString(), 1200), "Needs attention");
             }

@@ -376,7 +376,7 @@ public partial class MainForm : Form {
     /// </summary>
     static CardIconKind IconKind(string text) {
         var t=(text ?? "").ToLowerInvariant();
-        if (t.Contains("memory") || t.Contains("ram")) return CardIconKind.Memory;
+        if (t.Contains("memory") || System.Text.RegularExpressions.Regex.IsMatch(t, @"\bram\b")) return CardIconKind.Memory;
         if (t.Trim()=="cleanup") return CardIconKind.Cleanup;
         if (t.Contains("cpu") || t.Contains("processor") || t.Contains("frequency")) return CardIconKind.Cpu;
         if (t.Contains("game") || t.Contains("gaming") || t.Contains("gpu")) return CardIconKind.Game;

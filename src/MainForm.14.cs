@@ -230,7 +230,8 @@ namespace TorlaVo
             row.Controls.Add(state); state.Tag = "debloater-row-status"; state.Anchor = AnchorStyles.Top | AnchorStyles.Right; state.TextAlign = ContentAlignment.MiddleRight; state.Padding = new Padding(0, 0, 5, 0); state.Font = new Font("Segoe UI", 7F, FontStyle.Bold); state.BorderStyle = BorderStyle.None;
             // Keeps the status badge 210 pixels from the row's right edge and shrinks the text to
             // end 54 pixels before it, with a 40-pixel minimum. It reruns on row resize, row
-            // layout and host layout, so rows follow scroll bar changes.
+            // layout and host layout, so rows follow scroll bar changes; the host's handler is
+            // removed when the row is disposed.
             Action alignStatus = () =>
             {
                 state.Left = row.ClientSize.Width - 210;
@@ -238,7 +239,9 @@ namespace TorlaVo
             };
             row.Resize += delegate { alignStatus(); };
             row.Layout += delegate { alignStatus(); };
-            host.Layout += delegate { alignStatus(); };
+            LayoutEventHandler hostLayout = delegate { alignStatus(); };
+            host.Layout += hostLayout;
+            row.Disposed += delegate { host.Layout -= hostLayout; };
             host.Controls.Add(row); alignStatus(); return row;
         }
     }

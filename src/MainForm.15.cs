@@ -22,6 +22,9 @@ namespace TorlaVo
         private void RenderDebloaterCategory()
         {
             if (debloaterOptionRows == null || debloaterCategory.SelectedItem == null) return;
+            // The old rows are disposed to free their handles; the cached checkboxes are taken out
+            // first, since the new rows reuse them.
+            foreach (Control old in debloaterOptionRows.Controls.Cast<Control>().ToArray()) { foreach (CheckBox kept in old.Controls.OfType<CheckBox>().ToArray()) old.Controls.Remove(kept); old.Dispose(); }
             debloaterOptionRows.Controls.Clear();
             debloaterGroupChoices.Clear();
             debloaterGroupFeatures.Clear();
@@ -122,6 +125,7 @@ namespace TorlaVo
             if (!debloaterAppsActive) { debloaterAppsDirty = true; return; }
             if (debloaterAppRenderTimer != null) debloaterAppRenderTimer.Stop();
             debloaterAppRows.SuspendLayout();
+            foreach (Control old in debloaterAppRows.Controls.Cast<Control>().ToArray()) { foreach (CheckBox kept in old.Controls.OfType<CheckBox>().ToArray()) old.Controls.Remove(kept); old.Dispose(); }
             debloaterAppRows.Controls.Clear();
             string term = (debloaterAppSearch.Text ?? "").Trim();
             // The search term is matched case-insensitively against label, description and id; an
@@ -211,8 +215,9 @@ namespace TorlaVo
         private static string DebloaterPsQuote(string value)
         {
             // PowerShell single-quoted strings escape a quote by doubling it, so a path such as
-            // C:\O'Neil becomes 'C:\O''Neil'; null becomes ''.
-            return "'" + (value ?? "").Replace("'", "''") + "'";
+            // C:\O'Neil becomes 'C:\O''Neil'; null becomes ''. The typographic single quotes are
+            // quotes to PowerShell too.
+            return "'" + System.Text.RegularExpressions.Regex.Replace((value ?? ""), "['\u2018\u2019\u201A\u201B]", "$0$0") + "'";
         }
 
         private void PreloadDebloaterStatus()

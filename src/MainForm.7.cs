@@ -232,7 +232,7 @@ namespace TorlaVo
                     delegate { return PcBoostTools.ReadNetworkThrottlingStatus(); },
                     delegate { return PcBoostTools.CaptureNetworkThrottlingBoost(); },
                     delegate { return PcBoostTools.ApplyNetworkThrottlingBoost(); },
-                    delegate(GamingRegistrySnapshot saved) { return PcBoostTools.RestoreNetworkThrottlingBoost(saved); }, 0);
+                    delegate(GamingRegistrySnapshot saved) { return PcBoostTools.RestoreNetworkThrottlingBoost(saved); }, 3);
                 // Adds the Fast Startup card to the same Step 4 row as the registry boosts.
                 AddFastStartupCard(boostRow);
                 var applyCard = new Card

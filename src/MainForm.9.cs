@@ -8,6 +8,7 @@ using System.Drawing.Text;
 using System.IO;
 using System.Management;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
@@ -165,7 +166,7 @@ namespace TorlaVo
 
             // Each row holds category, display name, architecture label, description, installer
             // file name under Redist, and the text matched against installed programs; columns 4
-            // and 5 drive detection and install.
+            // and 5 drive detection and install, and the detector also carries column 2.
             string[,] items = {
                 {"RECOMMENDED CORE", "Visual C++ 2015–2022", "x86", "Modern 32-bit games and launchers", "vcredist2015_2017_2019_2022_x86.exe", "Microsoft Visual C++ 2015-2022 Redistributable (x86)"},
                 {"RECOMMENDED CORE", "Visual C++ 2015–2022", "x64", "Modern 64-bit games and launchers", "vcredist2015_2017_2019_2022_x64.exe", "Microsoft Visual C++ 2015-2022 Redistributable (x64)"},
@@ -213,7 +214,7 @@ namespace TorlaVo
                 LabelAt(row, items[index, 2], 196, 7, 48, 18, 8.0f, Color.FromArgb(123, 218, 255));
                 LabelAt(row, items[index, 3], 14, 27, 330, 15, 7.0f, Color.FromArgb(190, 216, 239));
 
-                string installer = items[index, 4], detector = items[index, 5];
+                string installer = items[index, 4], detector = items[index, 5] + "|" + items[index, 2];
                 string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Redist", installer);
                 bool installed = IsPrerequisiteInstalled(detector);
                 bool trusted = HasDigitalSignature(path);
@@ -251,16 +252,41 @@ namespace TorlaVo
             if (scrollFreeViewsReady) PaginatePage(page);
         }
 
+        // WINTRUST_FILE_INFO and WINTRUST_DATA as WinVerifyTrust reads them.
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct TrustFileInfo { public int Size; public string FilePath; public IntPtr File, KnownSubject; }
+        [StructLayout(LayoutKind.Sequential)]
+        private struct TrustData { public int Size; public IntPtr PolicyCallbackData, SipClientData; public int UiChoice, RevocationChecks, UnionChoice; public IntPtr FileInfo; public int StateAction; public IntPtr StateData, UrlReference; public int ProvFlags, UiContext; public IntPtr SignatureSettings; }
+        [DllImport("wintrust.dll")] private static extern int WinVerifyTrust(IntPtr window, ref Guid action, ref TrustData data);
+
         private static bool HasDigitalSignature(string path)
         {
-            // Any failure to read a certificate, including an unsigned or missing file, is treated
-            // as unsigned; this checks only that a certificate is embedded.
-            try { if (!File.Exists(path)) return false; X509Certificate.CreateFromSignedFile(path); return true; }
+            // Windows checks the Authenticode signature: the file must still match its signed hash
+            // and the certificate must chain to a trusted root. Any failure, including an unsigned,
+            // self-signed, modified or missing file, is treated as unsigned.
+            IntPtr file = IntPtr.Zero;
+            try
+            {
+                if (!File.Exists(path)) return false;
+                var info = new TrustFileInfo { Size = Marshal.SizeOf(typeof(TrustFileInfo)), FilePath = path };
+                file = Marshal.AllocHGlobal(info.Size);
+                Marshal.StructureToPtr(info, file, false);
+                // No UI (2), a file (1), and the generic Authenticode policy, WINTRUST_ACTION_GENERIC_VERIFY_V2.
+                var data = new TrustData { Size = Marshal.SizeOf(typeof(TrustData)), UiChoice = 2, UnionChoice = 1, FileInfo = file };
+                Guid action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+                return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
+            }
             catch { return false; }
+            finally { if (file != IntPtr.Zero) { Marshal.DestroyStructure(file, typeof(TrustFileInfo)); Marshal.FreeHGlobal(file); } }
         }
 
         private static bool IsPrerequisiteInstalled(string name)
         {
+            // The row's architecture follows a '|'. An x64 entry names x64 in its display name and
+            // an x86 one never does (the Visual C++ 2005 x86 entry names no architecture at all).
+            string[] parts = name.Split('|');
+            name = parts[0];
+            string architecture = parts.Length > 1 ? parts[1] : "";
             // The .NET 7 desktop runtime is detected by a 7.0.* folder under Program Files\dotnet
             // instead of by uninstall entries.
             if (name == ".NET 7 Windows Desktop Runtime (x64)")
@@ -290,8 +316,9 @@ namespace TorlaVo
                         string display = Convert.ToString(key.GetValue("DisplayName"));
                         // Matching is a case-insensitive substring test, so a short detector such
                         // as "DirectX" or "Microsoft Visual C++ 2005" matches any entry that
-                        // contains it, including both architectures.
-                        if (display.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                        // contains it; an x86 or x64 row also needs its own architecture.
+                        bool x64 = display.IndexOf("x64", StringComparison.OrdinalIgnoreCase) >= 0;
+                        if (display.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0 && (architecture == "x64" ? x64 : architecture != "x86" || !x64)) return true;
                     }
                 }
             }

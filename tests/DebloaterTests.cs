@@ -29,11 +29,16 @@ namespace TorlaVo.Tests
             w.Click("Refresh status", page);
             WaitForStatus(w, page);
             Assert.Equal("NOT FULLY APPLIED", w.Do(() => Badge(page, Tips)));
+            Control row = w.Do(() => Row(page, Tips));
+            int handlers = w.Do(() => LayoutHandlers(row.Parent));
             // Windows changes outside GarteMex: lock screen tips are turned off and Weather is removed.
             Host("& reg.exe import '" + Regfiles + "/Disable_Lockscreen_Tips.reg'; Get-AppxPackage Microsoft.BingWeather | Remove-AppxPackage");
             w.Click("Refresh status", page);
             WaitForStatus(w, page);
             Assert.Equal("APPLIED", w.Do(() => Badge(page, Tips)));
+            // The refresh drew new rows: the old ones are disposed and leave no handler on the list,
+            // and the row's checkbox is kept.
+            Assert.True(w.Do(() => row.IsDisposed && LayoutHandlers(Row(page, Tips).Parent) == handlers && !Row(page, Tips).Controls.OfType<CheckBox>().Single().IsDisposed));
             w.Click("Remove apps", page);
             Assert.Equal(new[] { "NOT INSTALLED", "INSTALLED" }, w.Do(() => new[] { Badge(page, "Weather"), Badge(page, "Microsoft Copilot") }));
             w.Click("Windows settings", page);
@@ -204,6 +209,13 @@ namespace TorlaVo.Tests
             return w.Do(() => Window.Text(details.Parent));
         }
 
+        // The handlers on a control's Layout event (Mono keeps them under Control.LayoutEvent).
+        static int LayoutHandlers(Control list)
+        {
+            var events = (System.ComponentModel.EventHandlerList)typeof(System.ComponentModel.Component).GetProperty("Events", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list);
+            Delegate layout = events[typeof(Control).GetField("LayoutEvent", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)];
+            return layout == null ? 0 : layout.GetInvocationList().Length;
+        }
         static Control Row(Control root, string title) { return Window.Controls<Label>(root).First(l => l.Text == title).Parent; }
         static string Badge(Control root, string title) { return Row(root, title).Controls.OfType<Label>().First(l => "debloater-row-status".Equals(l.Tag)).Text; }
         static Button Restore(Control root, string title) { return Row(root, title).Controls.OfType<Button>().First(b => b.Text == "Restore"); }

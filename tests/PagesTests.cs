@@ -85,10 +85,13 @@ namespace TorlaVo.Tests
             TabPage page = w.Open("Prerequisites");
             Card openAl = Row(page, "OpenAL", "Any");
             Assert.Equal("UNVERIFIED PACKAGE", w.Do(() => State(openAl)));
-            // Installed outside GarteMex: only a scan finds it.
-            using (Process installer = Process.Start(Redist("oalinst.exe"))) installer.WaitForExit();
+            // Installed outside GarteMex: only a scan finds them. Only the x86 row of Visual C++ 2005
+            // reads installed, though both rows match the name.
+            foreach (string file in new[] { "oalinst.exe", "vcredist2005_x86.exe" })
+                using (Process installer = Process.Start(Redist(file))) installer.WaitForExit();
             w.Click("Scan Installed Components", page);
             w.WaitFor(() => State(openAl) == "INSTALLED" && Install(openAl).Text == "Reinstall");
+            Assert.Equal(new[] { "INSTALLED", "UNVERIFIED PACKAGE" }, w.Do(() => new[] { State(Row(page, "Visual C++ 2005", "x86")), State(Row(page, "Visual C++ 2005", "x64")) }));
             Assert.Equal("INTERNET REQUIRED", w.Do(() => State(Row(page, "DirectX Runtime", "Web"))));
             Assert.Equal(17, w.Do(() => page.Controls.OfType<Card>().Count(c => Convert.ToString(c.Tag) == "prerequisite-row" && new[] { "INSTALLED", "UNVERIFIED PACKAGE", "INTERNET REQUIRED" }.Contains(State(c)))));
         }
