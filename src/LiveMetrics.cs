@@ -643,9 +643,9 @@ namespace TorlaVo
                 else if (_dxgiAdapterLuids.Count == 0)
                 {
                     // In the WMI-name fallback, the Nth counter LUID is given the Nth WMI name.
-                    // LUIDs beyond the name list are skipped.
+                    // LUIDs beyond the name list are skipped and not kept as groups.
                     int probeIdx = luidOrder.IndexOf(luid);
-                    if (probeIdx >= _gpuNames.Count) continue;
+                    if (probeIdx >= _gpuNames.Count) { _gpuByLuid.Remove(luid); continue; }
                     g.Name = _gpuNames[probeIdx];
                     g.IsNvidia = _gpuNameIsNv[probeIdx];
                 }

@@ -252,10 +252,10 @@ namespace TorlaVo {
             foreach (Control control in page.Controls) {
                 if (page.Text == "Windows Debloater" && (ReferenceEquals(control, debloaterSettingsPanel) || ReferenceEquals(control, debloaterAppsPanel) || ReferenceEquals(control, advancedDebloaterPanel) || ReferenceEquals(control, debloaterReportPanel)))continue;
                 if (control is Label && titles.Contains((Label)control))continue;
-                // Each control's first-seen location is cached and restored before layout.
-                // Repeated calls therefore start from the same positions instead of compounding
-                // the scaling.
-                Point original;if(!originalContentPositions.TryGetValue(control,out original)){original=control.Location;originalContentPositions[control]=original;}control.Location=original;source.Add(control);}
+                // Each control's first-seen location, and the height of one shrunk below, is cached
+                // and restored before layout. Repeated calls therefore start from the same
+                // positions and heights instead of compounding the scaling.
+                Point original;if(!originalContentPositions.TryGetValue(control,out original)){original=control.Location;originalContentPositions[control]=original;}control.Location=original;int height;if(originalContentHeights.TryGetValue(control,out height))control.Height=height;source.Add(control);}
             source.Sort((a,b)=>{int rows=originalContentPositions[a].Y.CompareTo(originalContentPositions[b].Y);if(rows!=0)return rows;return originalContentPositions[a].X.CompareTo(originalContentPositions[b].X);});            List<ContentRow> rows=new List<ContentRow>();
             // A control starting within 3 px above the current row's bottom joins that row, so
             // slightly overlapping controls share one row.
@@ -270,15 +270,15 @@ namespace TorlaVo {
             foreach(ContentRow row in rows){int rowHeight=row.Bottom-row.Top;int scaledRowHeight=Math.Max(30,(int)Math.Round(rowHeight*rowScale));int cardHeight=0;foreach(Control item in row.Items)if(item is Card)cardHeight=Math.Max(cardHeight,item.Height);scaledRowHeight=Math.Max(scaledRowHeight,cardHeight);
                 // Only tall (>45 px) non-card, non-button items shrink, and only to a minimum of
                 // 36 px. Activity items of 250 px or more are kept, like cards.
-                foreach(Control item in row.Items){Point p=originalContentPositions[item];item.Location=new Point(p.X,top2+(int)Math.Round((p.Y-row.Top)*rowScale));bool protectedCard=item is Card||(page.Text=="Activity"&&item.Height>=250);if(rowScale<.98&&!protectedCard&&!(item is Button)&&item.Height>45)item.Height=Math.Max(36,(int)Math.Round(item.Height*rowScale));groups[groups.Count-1].Add(item);}
+                foreach(Control item in row.Items){Point p=originalContentPositions[item];item.Location=new Point(p.X,top2+(int)Math.Round((p.Y-row.Top)*rowScale));bool protectedCard=item is Card||(page.Text=="Activity"&&item.Height>=250);if(rowScale<.98&&!protectedCard&&!(item is Button)&&item.Height>45){if(!originalContentHeights.ContainsKey(item))originalContentHeights[item]=item.Height;item.Height=Math.Max(36,(int)Math.Round(item.Height*rowScale));}groups[groups.Count-1].Add(item);}
                 top2+=scaledRowHeight+gap;
             }
             contentViews[page]=groups;
             page.AutoScroll=true;page.AutoScrollMinSize=new Size(0,AdaptivePageHeight);
             List<Button> oldItems = new List<Button>();
-            // Buttons in the 135..190 band are hidden and remembered so the next call can remove
-            // them.
-            foreach (Control c in page.Controls) if (c is Button && c.Top >= 135 && c.Top < 190) { c.Visible = false; oldItems.Add((Button)c); }
+            // Buttons in the 135..190 band that are not the page's own content are hidden and
+            // remembered so the next call can remove them.
+            foreach (Control c in page.Controls) if (c is Button && !source.Contains(c) && c.Top >= 135 && c.Top < 190) { c.Visible = false; oldItems.Add((Button)c); }
             contentViewButtons[page] = oldItems;
             if(page.Text=="CPU & Performance")PolishCpuPage(page);
             if(page.Text=="Activity")PolishActivityPage(page);

@@ -41,9 +41,10 @@ namespace TorlaVo
         static Button MakeButton(string text, int width) { return new Button { Text = text, Width = width, Height = 33, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(74, 43, 163), ForeColor = Color.White }; }
         /// <summary>
         /// This builds a PowerShell single-quoted literal, where a doubled quote is the only escape
-        /// needed. For example, O'Brien becomes 'O''Brien'.
+        /// needed. For example, O'Brien becomes 'O''Brien'. PowerShell also takes the typographic
+        /// single quotes as quotes, so they are doubled too.
         /// </summary>
-        static string Q(string value) { return "'" + value.Replace("'", "''") + "'"; }
+        static string Q(string value) { return "'" + System.Text.RegularExpressions.Regex.Replace(value, "['\u2018\u2019\u201A\u201B]", "$0$0") + "'"; }
         void ApplySelection()
         {
             // EndEdit commits a checkbox click still in edit mode. Without it, the last toggle

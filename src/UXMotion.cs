@@ -275,12 +275,16 @@ public static class NeonArt
 {
     /// <summary>
     /// The image is loaded once, on first use. It is null when the resource is missing, and every
-    /// painter then draws without it.
+    /// painter then draws without it. It is a copy, because a bitmap read from a stream needs
+    /// that stream for as long as it is drawn.
     /// </summary>
     static readonly Lazy<Image> artwork=new Lazy<Image>(() => {
         using(var stream=System.Reflection.Assembly.GetExecutingAssembly()
             .GetManifestResourceStream("TorlaVo.NeonBackdrop.png"))
-            return stream==null?null:new Bitmap(stream);
+        {
+            if(stream==null) return null;
+            using(var decoded=new Bitmap(stream)) return new Bitmap(decoded);
+        }
     });
     public static void Background(Graphics g,Rectangle bounds)
     {

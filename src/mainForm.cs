@@ -185,6 +185,7 @@ namespace TorlaVo {
         /// stays until it is removed even if its control is disposed.
         /// </summary>
         private readonly Dictionary<Control, Point> originalContentPositions = new Dictionary<Control, Point>();
+        private readonly Dictionary<Control, int> originalContentHeights = new Dictionary<Control, int>();
         private readonly Dictionary<TabPage, List<List<Control>>> contentViews = new Dictionary<TabPage, List<List<Control>>>();
         private readonly Dictionary<TabPage, List<Button>> contentViewButtons = new Dictionary<TabPage, List<Button>>();
         private readonly Dictionary<TabPage, int> responsiveContentWidths = new Dictionary<TabPage, int>();

@@ -27,7 +27,7 @@ namespace ZalneLor
         protected Label Label(string text, int y, int height) { var l = new Label { Text = text, Location = new Point(24, y), Size = new Size(612, height), ForeColor = Muted }; Controls.Add(l); return l; }
         protected TextBox Field(int y, bool readOnly) { var t = new TextBox { Location = new Point(24, y), Size = new Size(612, 28), ReadOnly = readOnly, BackColor = System.Drawing.Color.FromArgb(30, 34, 54), ForeColor = System.Drawing.Color.White }; Controls.Add(t); return t; }
         protected Button Action(string text, int x, int y, int width) { var b = new Button { Text = text, Location = new Point(x, y), Size = new Size(width, 38), BackColor = System.Drawing.Color.FromArgb(92, 66, 212), ForeColor = System.Drawing.Color.White, FlatStyle = FlatStyle.Flat }; b.FlatAppearance.BorderSize = 0; Controls.Add(b); return b; }
-        protected void Error(Exception error) { MessageBox.Show(this, error.Message, "GarteMex licensing", MessageBoxButtons.OK, MessageBoxIcon.Asterisk); }
+        protected void Error(Exception error) { MessageBox.Show(this, error.Message, "GarteMex licensing", MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }
     public sealed class ActivationWindow : LicenseWindow
     {
