@@ -319,7 +319,7 @@ namespace TorlaVo
                 // environment variable. This method itself reacts to the flag by killing the
                 // process from the polling loop.
                 psi.EnvironmentVariables["GARTEMEX_ABORT_FILE"] = integrityAbortFile;
-                var process = new Process { StartInfo = psi, EnableRaisingEvents = true };
+                using var process = new Process { StartInfo = psi, EnableRaisingEvents = true };
                 var outputLock = new object();
                 var state = new System.Text.StringBuilder();
                 // Output and error events arrive on thread-pool threads. They are queued here so a
@@ -403,7 +403,8 @@ namespace TorlaVo
                 {
                     DataReceivedEventArgs item;
                     // TryTake with an infinite timeout blocks until an item arrives. The loop ends
-                    // only through the break above, after both end markers have been seen.
+                    // through the break below, after both end markers have been seen, or when a
+                    // failed start has closed the queue.
                     while (waiting.TryTake(out item, Timeout.Infinite))
                     {
                         // Two null markers mean stdout and stderr have both closed. Only then does
@@ -416,7 +417,8 @@ namespace TorlaVo
                 // TrySetResult tolerates a repeated signal. The exit code is read inside the
                 // Exited handler, after the process has ended.
                 process.Exited += delegate { completed.TrySetResult(process.ExitCode); };
-                process.Start();
+                // If the start fails, the queue is closed so the reader task ends as well.
+                try { process.Start(); } catch { waiting.CompleteAdding(); throw; }
                 process.BeginOutputReadLine(); process.BeginErrorReadLine();
                 appendOutput("Operation: " + name + Environment.NewLine + "Windows tool: " + executable + " " + arguments + Environment.NewLine + repair.ToString().ToLowerInvariant() + Environment.NewLine + Environment.NewLine);
                 while (!completed.Task.IsCompleted)
@@ -471,7 +473,7 @@ namespace TorlaVo
                     integrityActiveStep = -1;
                     integrityFailedStep = -1;
                 }
-                else if (!abortRequested) { integrityActiveStep = -1; integrityFailedStep = stepIndex; }
+                else { integrityActiveStep = -1; if (!abortRequested) integrityFailedStep = stepIndex; }
                 UpdateIntegrityStepCards();
                 output.AppendLine();
                 output.AppendLine("Result: " + (exitCode == 0 || exitCode == 3010 ? "Succeeded" : abortRequested ? "Aborted" : "Needs attention") + " (exit code " + exitCode + ").");
@@ -487,6 +489,8 @@ namespace TorlaVo
             {
                 integrityOutput.Text = "Could not run Windows integrity check." + Environment.NewLine + Environment.NewLine + ex.Message;
                 if (integrityProgressStatus != null) integrityProgressStatus.Text = "Could not start the selected Windows check.";
+                if (integrityProgressBar != null) integrityProgressBar.Style = ProgressBarStyle.Continuous;
+                integrityActiveStep = -1; integrityFailedStep = stepIndex; UpdateIntegrityStepCards();
                 ShowResultMessage("Windows integrity", ex.Message, "Not completed");
             }
             finally

@@ -350,19 +350,18 @@ namespace TorlaVo
                     };
                     using (Process process = Process.Start(startInfo))
                     {
-                        // Standard output is read to the end before standard error; if the script
-                        // filled the error pipe first, both sides could wait on each other, so
-                        // keep error output small or read it asynchronously when changing this.
-                        string output = process.StandardOutput.ReadToEnd();
-                        string errors = process.StandardError.ReadToEnd();
-                        // The 30-second limit only starts after both streams have closed, so a
-                        // script that hangs while holding its pipes open blocks on ReadToEnd
-                        // rather than hitting this timeout.
+                        // Both streams are read asynchronously, so neither pipe can fill up and
+                        // stall the script, and a script that hangs while holding its pipes open
+                        // still reaches the 30-second limit below.
+                        Task<string> outputRead = process.StandardOutput.ReadToEndAsync();
+                        Task<string> errorsRead = process.StandardError.ReadToEndAsync();
                         if (!process.WaitForExit(30000))
                         {
                             try { process.Kill(); } catch { }
                             throw new TimeoutException("Windows status check took too long.");
                         }
+                        string output = outputRead.Result;
+                        string errors = errorsRead.Result;
                         // A non-zero exit discards all parsed lines, because the loop below is
                         // never reached; the summary then reports a failure and every state falls
                         // back to UNKNOWN.

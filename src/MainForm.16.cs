@@ -461,8 +461,9 @@ namespace TorlaVo
                 UpdateDebloaterSelectionGuidePosition();
                 debloaterPage.PerformLayout();
                 // The page scrolls so the report sits 110 pixels below the top, limited at 0. The
-                // layout is run first so debloaterReportPanel.Top reflects the new height.
-                debloaterPage.AutoScrollPosition = new Point(0, Math.Max(0, debloaterReportPanel.Top - 110));
+                // layout is run first so debloaterReportPanel.Top reflects the new height; Top is
+                // offset by the current scroll, which is added back.
+                debloaterPage.AutoScrollPosition = new Point(0, Math.Max(0, debloaterReportPanel.Top - debloaterPage.AutoScrollPosition.Y - 110));
             }
             if (debloaterStatusSummary != null)
             {
@@ -620,9 +621,10 @@ namespace TorlaVo
                     if (item.Id == "DisableTelemetry")
                     {
                         // For telemetry, the scheduled tasks are turned back on as well as the
-                        // registry import. Tasks that no longer exist are skipped.
+                        // registry import. Tasks that no longer exist, or whose folder is gone,
+                        // are skipped.
                         script.AppendLine(". " + DebloaterPsQuote(Path.Combine(root, "Scripts", "Features", "Telemetry-ScheduledTasks.ps1")));
-                        script.AppendLine("foreach($task in Get-TelemetryScheduledTasks){$existing=@(Get-ScheduledTask -TaskPath $task.Path -ErrorAction Stop | Where-Object {$_.TaskName -eq $task.Name});if($existing.Count){Enable-ScheduledTask -TaskPath $task.Path -TaskName $task.Name -ErrorAction Stop | Out-Null;if((Get-ScheduledTask -TaskPath $task.Path -TaskName $task.Name -ErrorAction Stop).State -eq 'Disabled'){throw 'A telemetry task could not be re-enabled.'}}}");
+                        script.AppendLine("foreach($task in Get-TelemetryScheduledTasks){$existing=@(Get-ScheduledTask -TaskPath $task.Path -ErrorAction SilentlyContinue | Where-Object {$_.TaskName -eq $task.Name});if($existing.Count){Enable-ScheduledTask -TaskPath $task.Path -TaskName $task.Name -ErrorAction Stop | Out-Null;if((Get-ScheduledTask -TaskPath $task.Path -TaskName $task.Name -ErrorAction Stop).State -eq 'Disabled'){throw 'A telemetry task could not be re-enabled.'}}}");
                     }
                 }
                 else

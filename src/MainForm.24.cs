@@ -174,6 +174,9 @@ namespace TorlaVo
 
         private async Task ApplyWindowsTune()
         {
+            // Apply stays off while it runs, so a second click cannot read the new zeros as the
+            // values to restore; the analysis below offers it again when recording is on.
+            windowsTuneApply.Enabled = false;
             try
             {
                 // Both previous values and whether they existed are read before anything is
@@ -197,6 +200,7 @@ namespace TorlaVo
             }
             catch (Exception ex)
             {
+                windowsTuneApply.Enabled = true;
                 MessageBox.Show(this, "Background recording could not be changed. " + ex.Message, "Windows Tune", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
         }

@@ -208,12 +208,12 @@ namespace TorlaVo
             catch (Win32Exception ex)
             {
                 // Native error 1223 means the user cancelled the elevation prompt; no step failed,
-                // so the failed marker stays cleared.
+                // so the failed marker stays cleared. Any other error marks the step as failed.
                 bool cancelled = ex.NativeErrorCode == 1223;
                 integrityProgressStatus.Text = cancelled ? "Administrator approval was cancelled." : "Windows could not start the repair tool.";
                 integrityPercent.Text = cancelled ? "Cancelled" : "Could not start";
                 integritySummary.Text = cancelled ? "Administrator approval was cancelled." : ex.Message;
-                integrityFailedStep = -1;
+                integrityFailedStep = cancelled ? -1 : integrityActiveStep;
             }
             catch (Exception)
             {

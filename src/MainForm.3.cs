@@ -8,6 +8,8 @@ namespace TorlaVo
 {
 public partial class MainForm : Form
 {
+// The rows share these fonts, so rebuilding the list makes no new ones.
+static readonly Font AdvancedDebloaterTitleFont = new Font("Segoe UI Semibold", 10F), AdvancedDebloaterButtonFont = new Font("Segoe UI Semibold", 8F);
 void RenderAdvancedDebloater()
 {
     if (advancedDebloaterRows == null) return;
@@ -26,14 +28,14 @@ void RenderAdvancedDebloater()
     try
     {
         // Removing a control from the collection does not dispose it, so each old row is disposed
-        // explicitly to release its handles and fonts before the list is rebuilt.
+        // explicitly to release its handles before the list is rebuilt.
         foreach (Control old in advancedDebloaterRows.Controls.Cast<Control>().ToArray()) { advancedDebloaterRows.Controls.Remove(old); old.Dispose(); }
         foreach (AdvancedDebloatChoice item in items)
         {
             // The row width leaves room for the vertical scroll bar and is never less than 200
             // pixels, even when the list is very narrow.
             Panel row = new Panel { Width = Math.Max(200, advancedDebloaterRows.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 8), Height = 160, Margin = new Padding(0, 0, 0, 8), BackColor = Color.FromArgb(20, 44, 67), Tag = item.Id };
-            Label title = LabelAt(row, item.Title, 12, 8, row.Width - 24, 32, 10, Color.White); title.Font = new Font("Segoe UI Semibold", 10F); title.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+            Label title = LabelAt(row, item.Title, 12, 8, row.Width - 24, 32, 10, Color.White); title.Font = AdvancedDebloaterTitleFont; title.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             Label description = LabelAt(row, item.Description, 12, 43, row.Width - 24, 56, 8, Color.FromArgb(190, 216, 239)); description.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             string status; bool customised;
             // If reading the status fails, the row is treated as customised, which disables both
@@ -42,8 +44,8 @@ void RenderAdvancedDebloater()
             catch { status = "Status unavailable · review before applying"; customised = true; }
             Label state = LabelAt(row, status, 12, 106, row.Width - 245, 42, 8, Color.FromArgb(167, 210, 246));
             state.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-            Button open = ButtonAt(row, item.Uri != null ? (item.Uri.StartsWith("ms-settings:") ? "Open settings" : "View guidance") : "Apply", row.Width - 222, 114, 100, 28, true); open.Anchor = AnchorStyles.Top | AnchorStyles.Right; open.Font = new Font("Segoe UI Semibold", 8F);
-            Button restore = ButtonAt(row, "Restore", row.Width - 112, 114, 100, 28, false); restore.Anchor = AnchorStyles.Top | AnchorStyles.Right; restore.Font = new Font("Segoe UI Semibold", 8F);
+            Button open = ButtonAt(row, item.Uri != null ? (item.Uri.StartsWith("ms-settings:") ? "Open settings" : "View guidance") : "Apply", row.Width - 222, 114, 100, 28, true); open.Anchor = AnchorStyles.Top | AnchorStyles.Right; open.Font = AdvancedDebloaterButtonFont;
+            Button restore = ButtonAt(row, "Restore", row.Width - 112, 114, 100, 28, false); restore.Anchor = AnchorStyles.Top | AnchorStyles.Right; restore.Font = AdvancedDebloaterButtonFont;
             // Restore is offered only for automatic preferences that have a saved backup, so there
             // is always an original value to write back.
             open.Enabled = !customised; restore.Enabled = item.Uri == null && !customised && BoostBackupStore.Exists(AdvancedDebloatStore.BackupName(item));

@@ -129,10 +129,10 @@ public partial class MainForm : Form {
             gamingSessionTimer.Dispose();
             gamingSessionTimer = null;
         }
-        // Reading ProcessName can throw once the process is gone. The catch still clears the
-        // field, so later checks treat the session as ended.
+        // Reading ProcessName can throw once the process is gone. The catch still releases the
+        // process and clears the field, so later checks treat the session as ended.
         try { if (gamingSessionProcess != null) { var ignored = gamingSessionProcess.ProcessName; gamingSessionProcess.Dispose(); gamingSessionProcess = null; } }
-        catch { gamingSessionProcess = null; }
+        catch { gamingSessionProcess.Dispose(); gamingSessionProcess = null; }
 
         if (gamingSessionOwnsSnapshot) {
             try {
