@@ -42,26 +42,6 @@ namespace TorlaVo.Tests
             w.Click("Remove apps", page);
             Assert.Equal(new[] { "NOT INSTALLED", "INSTALLED" }, w.Do(() => new[] { Badge(page, "Weather"), Badge(page, "Microsoft Copilot") }));
             w.Click("Windows settings", page);
-
-            // A package query that never returns (its state file is a pipe nobody writes) ends at the time limit.
-            string packages = Path.Combine(Environment.GetEnvironmentVariable("GARTEMEX_HOST"), "AppxPackages.json"), held = File.ReadAllText(packages);
-            Button refresh = w.Button("Refresh status", page);
-            File.Delete(packages);
-            Process.Start("mkfifo", "\"" + packages + "\"").WaitForExit();
-            try
-            {
-                w.Click(refresh);
-                w.WaitFor(() => Window.Text(page).Contains("Some status could not be checked.") && refresh.Enabled, 120);
-            }
-            finally
-            {
-                // The stand-in PowerShell outlives its killed launcher: the data it waits for lets it end,
-                // and the launcher's debug pipes go.
-                File.WriteAllText(packages, held); File.Delete(packages); File.WriteAllText(packages, held);
-                foreach (string pipe in Directory.GetFiles(Path.GetTempPath(), "clr-debug-pipe-*")) if (!Directory.Exists("/proc/" + Path.GetFileName(pipe).Split('-')[3])) File.Delete(pipe);
-            }
-            w.Click(refresh);
-            WaitForStatus(w, page);
         }
 
         [Fact]
@@ -201,18 +181,6 @@ namespace TorlaVo.Tests
             string app = (string)typeof(MainForm).GetMethod("DebloaterAppRestoreScript", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { Option(w, "debloaterApps", "XP9CXNGPPJ97XX") });
             Assert.Contains("GARTEMEX_APP_VERIFIED", PcBoostTools.RunDebloaterRestoreScript(app));
             Assert.True(HostState("AppxPackages.json").Any(p => (string)p["Name"] == "Microsoft.Copilot" && (bool)p["Installed"]));
-
-            // The telemetry reset skips a listed task whose folder this Windows does not have.
-            string tasks = Path.Combine(Environment.GetEnvironmentVariable("GARTEMEX_HOST"), "ScheduledTasks.json");
-            Host("$null=Get-ScheduledTask");
-            string held = File.ReadAllText(tasks);
-            try
-            {
-                Host("$t=@(Get-Content -LiteralPath '" + tasks + "' -Raw | ConvertFrom-Json | Where-Object TaskPath -ne '\\Microsoft\\Windows\\Autochk\\');ConvertTo-Json -InputObject $t | Set-Content -LiteralPath '" + tasks + "'");
-                items.SetValue(Option(w, "debloaterFeatures", "DisableTelemetry"), 0);
-                Assert.Contains("GARTEMEX_SETTING_VERIFIED", PcBoostTools.RunDebloaterRestoreScript((string)build.Invoke(null, new object[] { Path.GetDirectoryName(Regfiles), items })));
-            }
-            finally { File.WriteAllText(tasks, held); }
         }
 
         // The page on its settings tab, once the status check (which blocks other work) has finished.

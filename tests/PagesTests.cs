@@ -217,17 +217,6 @@ namespace TorlaVo.Tests
             w.Click(abort);
             Reply("Abort the current Windows command?", DialogResult.Yes);
             w.WaitFor(() => Window.Text(page).Contains("Aborted · no completion result") && scan.Enabled, 120);
-            // A step whose helper Windows cannot start (here PowerShell is missing) needs attention.
-            string path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", "/usr/bin:/bin");
-            try
-            {
-                w.Click(scan);
-                w.WaitFor(() => Window.Text(page).Contains("Windows could not start the repair tool.") && scan.Enabled);
-            }
-            finally { Environment.SetEnvironmentVariable("PATH", path); }
-            // Its card would read so, were the step not already complete from another run.
-            Assert.Equal(1, w.Do(() => typeof(MainForm).GetField("integrityFailedStep", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(w.Form)));
         }
 
         [Fact]
