@@ -376,7 +376,7 @@ public static class WindowsCleanup
             string dism = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "dism.exe");
             // Single quotes, typographic ones included, are doubled because the paths sit inside
             // PowerShell single-quoted strings.
-            string command = "& '" + dism.Replace("'", "''") + "' /Online /Cleanup-Image /StartComponentCleanup 2>&1 | Out-File -LiteralPath '" + System.Text.RegularExpressions.Regex.Replace(log, "['\u2018\u2019\u201A\u201B]", "$0$0") + "' -Encoding UTF8";
+            string command = "& '" + dism.Replace("'", "''") + "' /Online /Cleanup-Image /StartComponentCleanup 2>&1 | Out-File -LiteralPath " + MainForm.DebloaterPsQuote(log) + " -Encoding UTF8";
             // The runas verb requires UseShellExecute to be true; a declined elevation prompt
             // raises Win32Exception, caught below.
             ProcessStartInfo info = new ProcessStartInfo("powershell.exe", "-NoProfile -ExecutionPolicy Bypass -Command \"" + command.Replace("\"", "\\\"") + "\"") { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Minimized };

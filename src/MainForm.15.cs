@@ -212,7 +212,7 @@ namespace TorlaVo
             debloaterAppRows.Controls.Add(row);
         }
 
-        private static string DebloaterPsQuote(string value)
+        internal static string DebloaterPsQuote(string value)
         {
             // PowerShell single-quoted strings escape a quote by doubling it, so a path such as
             // C:\O'Neil becomes 'C:\O''Neil'; null becomes ''. The typographic single quotes are

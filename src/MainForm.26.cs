@@ -74,7 +74,7 @@ namespace TorlaVo
                 // Wraps a value in PowerShell single quotes and doubles any inner single quote,
                 // typographic ones included, so paths and arguments are passed literally with no
                 // variable expansion.
-                Func<string, string> quote = delegate(string x) { return DebloaterPsQuote(x); };
+                Func<string, string> quote = DebloaterPsQuote;
                 // The helper writes the tool's exit code to the exit file, or -2 when the abort
                 // file appeared and it stopped the tool. Reading $p.Handle early keeps the exit
                 // code available after the process ends.

@@ -42,9 +42,9 @@ namespace TorlaVo
         /// <summary>
         /// This builds a PowerShell single-quoted literal, where a doubled quote is the only escape
         /// needed. For example, O'Brien becomes 'O''Brien'. PowerShell also takes the typographic
-        /// single quotes as quotes, so they are doubled too.
+        /// single quotes as quotes, so they are doubled too, as the debloater's quoting does.
         /// </summary>
-        static string Q(string value) { return "'" + System.Text.RegularExpressions.Regex.Replace(value, "['\u2018\u2019\u201A\u201B]", "$0$0") + "'"; }
+        static string Q(string value) { return MainForm.DebloaterPsQuote(value); }
         void ApplySelection()
         {
             // EndEdit commits a checkbox click still in edit mode. Without it, the last toggle
