@@ -374,8 +374,8 @@ public static class WindowsCleanup
             // reads it back afterwards.
             log = Path.Combine(Path.GetTempPath(), "GarteMex-Dism-" + Guid.NewGuid().ToString("N") + ".log");
             string dism = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "dism.exe");
-            // Single quotes, typographic ones included, are doubled because the paths sit inside
-            // PowerShell single-quoted strings.
+            // Single quotes are doubled, for the log path typographic ones too, because the paths
+            // sit inside PowerShell single-quoted strings.
             string command = "& '" + dism.Replace("'", "''") + "' /Online /Cleanup-Image /StartComponentCleanup 2>&1 | Out-File -LiteralPath " + MainForm.DebloaterPsQuote(log) + " -Encoding UTF8";
             // The runas verb requires UseShellExecute to be true; a declined elevation prompt
             // raises Win32Exception, caught below.

@@ -90,7 +90,7 @@ namespace TorlaVo
                 if (!_gpuGroups[gi].Static)
                     foreach (System.Diagnostics.PerformanceCounter c in _gpuGroups[gi].Ctrs.Values) { try { c.NextValue(); } catch { } }
             for (int di = 0; di < _disks.Count; di++)
-                try { if (_disks[di].Pc != null) _disks[di].Pc.NextValue(); } catch { }
+                try { if (_disks[di].Counter != null) _disks[di].Counter.NextValue(); } catch { }
             foreach (System.Diagnostics.PerformanceCounter c in _netCounters) { try { c.NextValue(); } catch { } }
 
             try
@@ -405,7 +405,7 @@ namespace TorlaVo
                     // Their order is the order in which the category returns them.
                     if (nm == "_Total") continue;
                     if (n >= 2) break;
-                    try { _disks.Add(new DiskSlot { Name = ShortDisk(nm), Pc = new System.Diagnostics.PerformanceCounter("PhysicalDisk", "% Disk Time", nm) }); n++; } catch { }
+                    try { _disks.Add(new DiskSlot { Name = ShortDisk(nm), Counter = new System.Diagnostics.PerformanceCounter("PhysicalDisk", "% Disk Time", nm) }); n++; } catch { }
                 }
             }
             catch { }
@@ -538,8 +538,8 @@ namespace TorlaVo
             {
                 try
                 {
-                    if (pc.Pc == null) throw new InvalidOperationException("Disk counter unavailable");
-                    float pct = pc.Pc.NextValue();
+                    if (pc.Counter == null) throw new InvalidOperationException("Disk counter unavailable");
+                    float pct = pc.Counter.NextValue();
                     snap.Rows.Add(new Row { Label = pc.Name, Pct = Math.Min(100, pct), Value = (int)pct + "%", BarColor = Color.FromArgb(255, 150, 32) });
                 }
                 catch

@@ -263,7 +263,7 @@ namespace TorlaVo
             // restored even when its status is not APPLIED. A row with several ids restores only
             // the parts shown as applied.
             DebloatOption[] restorableIds = featureIds == null ? new DebloatOption[0] : featureIds
-                .Select(ur)
+                .Select(FindDebloaterFeature)
                 .Where(HasDebloaterUndo)
                 .Where(f => featureIds.Length == 1 || GetDebloaterFeatureState(f.Id) == "APPLIED")
                 .ToArray();
@@ -276,7 +276,7 @@ namespace TorlaVo
             string confirmation = app != null
                 ? "Restore this app for your current Windows account? If its files are missing, Microsoft Store will open so you can install it. Availability depends on the app and Windows version."
                 : "Reset this setting using its supported undo action? This returns it to the documented default; it does not reconstruct previous custom values. Other rows will not be reset.";
-            if (restorableIds.Any(us))
+            if (restorableIds.Any(IsWslFeature))
                 confirmation += "\n\nDisabling WSL and Virtual Machine Platform can affect Linux environments and other virtualization tools.";
 
             if (MessageBox.Show(this, title + "\n\n" + confirmation, "Restore this item", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
@@ -324,9 +324,9 @@ namespace TorlaVo
 
                 // After certain feature ids are reset, the matching app is also restored, so that
                 // setting does not stay enabled with no app behind it.
-                if (app == null && restorableIds.Any(ut))
+                if (app == null && restorableIds.Any(IsCopilotFeature))
                 {
-                    var copilot = debloaterApps.FirstOrDefault(uu);
+                    var copilot = debloaterApps.FirstOrDefault(IsCopilotApp);
                     if (copilot != null)
                     {
                         string appScript = await Task.Run(delegate { return PcBoostTools.RunDebloaterRestoreScript("if([System.Security.Principal.WindowsIdentity]::GetCurrent().User.Value -ne " + DebloaterPsQuote(sid) + "){throw 'Restore must run as the same Windows account.'}\r\n" + DebloaterAppRestoreScript(copilot)); });

@@ -192,9 +192,9 @@ namespace TorlaVo
                         // Passes the whole lastScan array with flags that pick which one area
                         // Clean handles on this call.
                         CleanupResult result = await Task.Run(() => PcScanner.Clean(lastScan, idx == 0, idx == 3));
-                        combined.Deleted += result.Deleted; combined.Failed += result.Failed; combined.Bytes += result.Bytes;
-                        scanActivity.AppendText("  Removed: " + result.Deleted.ToString("N0") + " files\r\n  Skipped: " + result.Failed.ToString("N0") + " files\r\n\r\n");
-                        scanSummaries[i].Text = result.Deleted.ToString("N0") + " files removed";
+                        combined.Moved += result.Moved; combined.Failed += result.Failed; combined.Bytes += result.Bytes;
+                        scanActivity.AppendText("  Removed: " + result.Moved.ToString("N0") + " files\r\n  Skipped: " + result.Failed.ToString("N0") + " files\r\n\r\n");
+                        scanSummaries[i].Text = result.Moved.ToString("N0") + " files removed";
                         scanDetails[i].Text = result.Failed == 0 ? "Resolved successfully." : result.Failed.ToString("N0") + " unavailable files were skipped.";
                     }
                     else { reviewed++; scanActivity.AppendText("  Checked and reviewed. No automatic system change was required.\r\n\r\n"); scanSummaries[i].Text = "Reviewed"; scanDetails[i].Text = "No automatic change was applied to this category."; }
@@ -203,8 +203,8 @@ namespace TorlaVo
                     // with no other await.
                     await Task.Yield();
                 }
-                scanActivity.AppendText("COMPLETE\r\n\r\n" + combined.Deleted.ToString("N0") + " files removed  ·  " + combined.Failed.ToString("N0") + " skipped  ·  " + reviewed + " categories reviewed");
-                scanProgress.Text = "Complete  ·  " + combined.Deleted.ToString("N0") + " files removed";
+                scanActivity.AppendText("COMPLETE\r\n\r\n" + combined.Moved.ToString("N0") + " files removed  ·  " + combined.Failed.ToString("N0") + " skipped  ·  " + reviewed + " categories reviewed");
+                scanProgress.Text = "Complete  ·  " + combined.Moved.ToString("N0") + " files removed";
                 // Only a confirmed resolve resets the orb for the next scan.
                 if (confirm && dashboardOrb != null) { dashboardOrb.Completed = false; dashboardOrb.Progress = 0; SetOrbCleanPosition(false); }
                 if (dashboardScanStatus != null) dashboardScanStatus.Text = confirm ? "Cleanup complete  ·  ready for the next system scan" : "Finishing cleanup...";

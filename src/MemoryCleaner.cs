@@ -30,6 +30,6 @@ namespace TorlaVo
     internal class DiskSlot
     {
         public string Name = "Disk";
-        public PerformanceCounter Pc;
+        public PerformanceCounter Counter;
     }
 }

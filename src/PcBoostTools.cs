@@ -52,7 +52,7 @@ namespace TorlaVo
         const string UltimateTemplate = "e9a42b02-d5df-448d-aa00-03f14749eb61";
         const string Parking = " SUB_PROCESSOR CPMINCORES ";
 
-        // F1 Ultimate Performance Plan
+        // Ultimate Performance Plan
         public static string GetPowerPlanStatus()
         {
             return Try(delegate
@@ -80,7 +80,7 @@ namespace TorlaVo
 
         public static string RestoreActivePowerPlan(string schemeGuid) { return Try(delegate { return Activate(schemeGuid, "The original power plan is active again."); }); }
 
-        // F2 Disable CPU Core Parking: minimum unparked cores in % for plugged in (AC) and battery (DC)
+        // Disable CPU Core Parking: minimum unparked cores in % for plugged in (AC) and battery (DC)
         public static string GetCoreParkingStatus()
         {
             return Try(delegate
@@ -94,7 +94,7 @@ namespace TorlaVo
         public static string ApplyCoreParking(CoreParkingSnapshot saved) { return SetParking(saved.Scheme, 100, 100, "Core parking off: every core stays unparked."); }
         public static string RestoreCoreParking(CoreParkingSnapshot saved) { return SetParking(saved.Scheme, saved.Ac, saved.Dc, "The original core parking setting is back."); }
 
-        // F3 Foreground scheduling (PC Boost card and Gaming tile share the value)
+        // Foreground scheduling (PC Boost card and Gaming tile share the value)
         public static string GetForegroundSchedulingStatus() { return Status(Foreground, 38, "Win32 priority split"); }
         public static RegistryValueSnapshot CaptureForegroundScheduling() { return Read(Foreground)[0]; }
         public static string SetForegroundScheduling() { return Write("Win32 priority split set to 38 (short, variable quanta favouring the foreground app).", Foreground, Dword(38)); }
@@ -103,13 +103,13 @@ namespace TorlaVo
         public static string ApplyForegroundSchedulingBoost() { return SetForegroundScheduling(); }
         public static string RestoreForegroundSchedulingBoost(GamingRegistrySnapshot s) { return Write("The original priority split is back.", Foreground, s.Values); }
 
-        // F4 Xbox Game Bar (the Settings › Gaming switch)
+        // Xbox Game Bar (the Settings › Gaming switch)
         public static string GetGameBarStatus() { return Number(GameBar, 1) != 0 ? "Xbox Game Bar: On" : "✓ Xbox Game Bar: Off"; }
         public static RegistryActionSnapshot CaptureGameBar() { return new RegistryActionSnapshot { Values = Read(GameBar) }; }
         public static string SetGameBar(bool enabled) { return Write("Xbox Game Bar turned " + (enabled ? "on." : "off."), GameBar, Dword(enabled ? 1 : 0)); }
         public static string RestoreGameBar(RegistryActionSnapshot s) { return Write("The original Xbox Game Bar setting is back.", GameBar, s.Values); }
 
-        // F5 Power Throttling ("turned off" appears only when it is off)
+        // Power Throttling ("turned off" appears only when it is off)
         public static string GetPowerThrottlingStatus() { return Number(Throttling, 0) == 1 ? "✓ Power throttling is turned off" : "Power throttling: on (Windows default)"; }
         public static PowerThrottlingSnapshot CapturePowerThrottling()
         {
@@ -126,7 +126,7 @@ namespace TorlaVo
             return result;
         }
 
-        // F6 Hardware-accelerated GPU scheduling: HwSchMode 2 = on, 1 = off, absent = driver default
+        // Hardware-accelerated GPU scheduling: HwSchMode 2 = on, 1 = off, absent = driver default
         public static string GetHagsStatus()
         {
             int mode = Number(Hags, 0);
@@ -136,7 +136,7 @@ namespace TorlaVo
         public static string SetHags(bool on) { return Write("Hardware-accelerated GPU scheduling turned " + (on ? "on" : "off") + ". Restart Windows to apply.", Hags, Dword(on ? 2 : 1)); }
         public static string RestoreHags(RegistryActionSnapshot s) { return Write("The original GPU scheduling setting is back. Restart Windows to apply.", Hags, s.Values); }
 
-        // F7 GPU Maximum Performance: the global DirectX graphics preference
+        // GPU Maximum Performance: the global DirectX graphics preference
         public static RegistryValueSnapshot CaptureGpuPowerSetting() { return Read(GpuPreference)[0]; }
         public static string SetGpuMaxPerf()
         {
@@ -147,7 +147,7 @@ namespace TorlaVo
         }
         public static string RestoreGpuPowerSetting(RegistryValueSnapshot s) { return Write("The original graphics preference is back.", GpuPreference, s); }
 
-        // F8 Performance Mode Visuals
+        // Performance Mode Visuals
         public static string GetVisualEffectsStatus()
         {
             RegistryValueSnapshot[] now = Read(Visuals);
@@ -158,7 +158,7 @@ namespace TorlaVo
         public static string ApplyPerformanceVisuals() { return Write("Performance visual preset applied. Sign out and back in to see every change.", Visuals, PerformanceVisuals); }
         public static string RestoreVisualEffects(VisualEffectsSnapshot s) { return Write("The original visual effects are back. Sign out and back in to see every change.", Visuals, s.Values); }
 
-        // F9 Transparency (absent = on) and F10 thumbnails (IconsOnly 0 or absent = thumbnails)
+        // Transparency (absent = on) and thumbnails (IconsOnly 0 or absent = thumbnails)
         public static bool GetTransparencyEnabled() { return Number(Transparency, 1) != 0; }
         public static RegistryValueSnapshot CaptureTransparency() { return Read(Transparency)[0]; }
         public static string SetTransparency(bool on) { return Write("Transparency effects turned " + (on ? "on." : "off."), Transparency, Dword(on ? 1 : 0)); }
@@ -168,7 +168,7 @@ namespace TorlaVo
         public static string SetThumbnailPreviews(bool on) { return Write(on ? "Thumbnail previews turned on." : "Generic icons turned on.", IconsOnly, Dword(on ? 0 : 1)); }
         public static string RestoreThumbnailSetting(RegistryValueSnapshot s) { return Write("The original thumbnail setting is back.", IconsOnly, s); }
 
-        // F11-F13 Gaming Step 4 tiles
+        // Gaming Step 4 tiles
         public static string ReadGamesSchedulerStatus()
         {
             RegistryValueSnapshot[] now = Read(GamesTask);
@@ -188,7 +188,7 @@ namespace TorlaVo
         public static string ApplyNetworkThrottlingBoost() { return Write("Network throttling turned off.", NetworkThrottling, Dword(unchecked((int)0xFFFFFFFF))); }
         public static string RestoreNetworkThrottlingBoost(GamingRegistrySnapshot s) { return Write("The original network throttling is back.", NetworkThrottling, s.Values); }
 
-        // F14 Fast Startup
+        // Fast Startup
         public static string ReadFastStartup()
         {
             RegistryValueSnapshot now = Read(Hiberboot)[0];
@@ -215,7 +215,7 @@ namespace TorlaVo
             });
         }
 
-        // F15 Service grouping: services share svchost processes while RAM is below the threshold.
+        // Service grouping: services share svchost processes while RAM is below the threshold.
         public static RegistryActionSnapshot CaptureServiceGroupingAction() { return new RegistryActionSnapshot { Values = Read(SvcHostSplit) }; }
         public static string ApplyServiceGroupingAction()
         {
@@ -224,7 +224,7 @@ namespace TorlaVo
         }
         public static string RestoreServiceGroupingAction(RegistryActionSnapshot s) { return Write("The original service grouping is back. Restart Windows to apply.", SvcHostSplit, s.Values); }
 
-        // F16 Elevated runners
+        // Elevated runners
         public static string RunTaskPreset(string script) { return RunElevated(script, Timeout.Infinite); }
         public static string RunDebloaterRestoreScript(string script) { return RunElevated(script, Timeout.Infinite); }
         public static string WriteAdvancedPreference(string path, string name, RegistryValueSnapshot wanted)

@@ -17,7 +17,7 @@ namespace TorlaVo
 
     public class CleanupResult
     {
-        public int Deleted, Failed;
+        public int Moved, Failed;
         public long Bytes;
     }
 
@@ -87,7 +87,7 @@ namespace TorlaVo
                 if (finding == null) continue;
                 foreach (string file in finding.Candidates)
                 {
-                    try { long bytes; if (RescueCenter.Store(rescue, file, serial++, out bytes)) { result.Deleted++; result.Bytes += bytes; } else result.Failed++; }
+                    try { long bytes; if (RescueCenter.Store(rescue, file, serial++, out bytes)) { result.Moved++; result.Bytes += bytes; } else result.Failed++; }
                     catch { result.Failed++; }
                 }
             }

@@ -44,7 +44,7 @@ namespace TorlaVo
         /// needed. For example, O'Brien becomes 'O''Brien'. PowerShell also takes the typographic
         /// single quotes as quotes, so they are doubled too, as the debloater's quoting does.
         /// </summary>
-        static string Q(string value) { return MainForm.DebloaterPsQuote(value); }
+        static string PsQuote(string value) { return MainForm.DebloaterPsQuote(value); }
         void ApplySelection()
         {
             // EndEdit commits a checkbox click still in edit mode. Without it, the last toggle
@@ -68,7 +68,7 @@ namespace TorlaVo
             if (running) return;
             string json = new JavaScriptSerializer().Serialize(items);
             // The JSON is passed as Base64 because that alphabet contains no single quote. It can
-            // therefore sit inside a Q-quoted literal with no further escaping of the task names.
+            // therefore sit inside a PsQuote-quoted literal with no further escaping of the task names.
             string encoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
             // A GUID in the file name keeps progress files from separate runs from colliding.
             string progress = Path.Combine(Path.GetTempPath(), "GarteMex-task-progress-" + Guid.NewGuid().ToString("N") + ".txt");
@@ -110,9 +110,9 @@ namespace TorlaVo
         public static string BuildScript(bool restoring, string encoded, string backup) { return BuildScript(restoring, encoded, backup, ""); }
         public static string BuildScript(bool restoring, string encoded, string backup, string progress)
         {
-            // The flag is emitted as a PowerShell boolean literal, not as C# text, because
+            // The restore flag is emitted as a PowerShell boolean literal, not as C# text, because
             // PowerShell treats any non-empty string as true.
-            string flag = restoring ? "$true" : "$false";
+            string restoreLiteral = restoring ? "$true" : "$false";
             // The script keeps only the first original state seen for each task. On Apply, a task
             // that already matches its target is counted as done and never backed up. A backup
             // entry is added only just before a real change, and only if that Path and Name are
@@ -125,7 +125,7 @@ namespace TorlaVo
             // RESULT: marker. A restore that skips any task reports PARTIAL, and zero completed
             // items reports NONE.
             return @"
-$backup=" + Q(backup) + @"; $restore=" + flag + @"; $payload=" + Q(encoded) + @"; $progress=" + Q(progress) + @"
+$backup=" + PsQuote(backup) + @"; $restore=" + restoreLiteral + @"; $payload=" + PsQuote(encoded) + @"; $progress=" + PsQuote(progress) + @"
 $ErrorActionPreference='Stop'
 if($restore){if(!(Test-Path -LiteralPath $backup)){throw 'No saved original task states were found.'};$desired=@((ConvertFrom-Json -InputObject (Get-Content -LiteralPath $backup -Raw)))}else{$desired=@((ConvertFrom-Json -InputObject ([Text.Encoding]::UTF8.GetString([Convert]::FromBase64String($payload)))))}
 $saved=@();if(Test-Path -LiteralPath $backup){$saved=@((ConvertFrom-Json -InputObject (Get-Content -LiteralPath $backup -Raw)));if(!$saved.Count){throw 'The saved task backup is empty or invalid.'}}

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace TorlaVo.Tests
 {
-    // Issue 9: the Windows Debloater page and its package on the stand-in host. Each test uses catalog
+    // The Windows Debloater page and its package on the stand-in host. Each test uses catalog
     // items the others leave alone, so any order passes.
     public class DebloaterTests
     {

@@ -30,12 +30,12 @@ unsigned waveOutSetVolume(void *device, uint32_t volume)
     return 0;
 }
 
-typedef struct { uint32_t a; uint16_t b, c; uint8_t d[8]; } GUID;
+typedef struct { uint32_t Data1; uint16_t Data2, Data3; uint8_t Data4[8]; } GUID;
 
 static void text(char *s, const GUID *g)
 {
-    sprintf(s, "%08x-%04x-%04x-%02x%02x-%02x%02x%02x%02x%02x%02x", g->a, g->b, g->c,
-        g->d[0], g->d[1], g->d[2], g->d[3], g->d[4], g->d[5], g->d[6], g->d[7]);
+    sprintf(s, "%08x-%04x-%04x-%02x%02x-%02x%02x%02x%02x%02x%02x", g->Data1, g->Data2, g->Data3,
+        g->Data4[0], g->Data4[1], g->Data4[2], g->Data4[3], g->Data4[4], g->Data4[5], g->Data4[6], g->Data4[7]);
 }
 
 /* A scheme exists when its GUID starts a line of power/schemes ("guid name"). */
@@ -93,8 +93,8 @@ uint32_t PowerGetActiveScheme(void *root, GUID **scheme)
     if (n != 11) return 2;
     /* The caller frees this with LocalFree (Marshal.FreeHGlobal, which is free() under Mono). */
     *scheme = malloc(sizeof(GUID));
-    (*scheme)->a = x[0]; (*scheme)->b = x[1]; (*scheme)->c = x[2];
-    for (i = 0; i < 8; i++) (*scheme)->d[i] = x[3 + i];
+    (*scheme)->Data1 = x[0]; (*scheme)->Data2 = x[1]; (*scheme)->Data3 = x[2];
+    for (i = 0; i < 8; i++) (*scheme)->Data4[i] = x[3 + i];
     return 0;
 }
 
