@@ -89,19 +89,19 @@ namespace TorlaVo
             // Boost above 6 is rejected as corrupt, not clamped.
             if (!uint.TryParse(e.GetAttribute("frequency"), out f) || !uint.TryParse(e.GetAttribute("boost"), out b) || b > 6)
                 throw new InvalidDataException("The saved original settings are invalid.");
-            bool bf = e.HasAttribute("batteryFrequency"), bb = e.HasAttribute("batteryBoost");
+            bool hasBatteryFrequency = e.HasAttribute("batteryFrequency"), hasBatteryBoost = e.HasAttribute("batteryBoost");
             uint batteryFrequency, batteryBoost;
             // Battery values must be both present or both absent; exactly one of them means a
             // damaged record.
-            if (bf != bb || (bf && (!uint.TryParse(e.GetAttribute("batteryFrequency"), out batteryFrequency) || !uint.TryParse(e.GetAttribute("batteryBoost"), out batteryBoost) || batteryBoost > 6)))
+            if (hasBatteryFrequency != hasBatteryBoost || (hasBatteryFrequency && (!uint.TryParse(e.GetAttribute("batteryFrequency"), out batteryFrequency) || !uint.TryParse(e.GetAttribute("batteryBoost"), out batteryBoost) || batteryBoost > 6)))
                 throw new InvalidDataException("The saved battery settings are invalid.");
             return new Snapshot
             {
                 Plan = plan,
                 Frequency = f,
                 Boost = b,
-                BatteryFrequency = bf ? uint.Parse(e.GetAttribute("batteryFrequency")) : (uint?)null,
-                BatteryBoost = bb ? uint.Parse(e.GetAttribute("batteryBoost")) : (uint?)null
+                BatteryFrequency = hasBatteryFrequency ? uint.Parse(e.GetAttribute("batteryFrequency")) : (uint?)null,
+                BatteryBoost = hasBatteryBoost ? uint.Parse(e.GetAttribute("batteryBoost")) : (uint?)null
             };
         }
 

@@ -39,7 +39,7 @@ namespace TorlaVo
       // are disposed with the control.
       readonly Font scanTitleFont = new Font("Segoe UI Semibold", 16f);
       readonly Font scanProgressFont = new Font("Segoe UI", 7f);
-      readonly Font scanIconFont = new Font("Segoe UI Semibold", 7f);
+      readonly Font scanStepFont = new Font("Segoe UI Semibold", 7f);
 
       public DashboardScanOrb()
       {
@@ -210,24 +210,24 @@ namespace TorlaVo
             // least 220 px, because smaller controls have no room for them.
             if(Width >= 220 && Height >= 220) {
                string[] labels = {"CLEAN", "PERF", "PRIV", "TUNE"};
-               int cardinal = Math.Max(ringRadius + 14, (int)(152 * scale));
+               int labelRadius = Math.Max(ringRadius + 14, (int)(152 * scale));
                for(int i = 0; i < 4; i++) {
                   // Labels run clockwise from the top: i = 0 is at -90 degrees and i = 1 at 0
                   // degrees, to the right.
                   double radians = (-90 + i * 90) * Math.PI / 180;
                   // The offsets of 24 and 8 centre each 48x16 label box on its point.
-                  int cx = center.X + (int)(Math.Cos(radians) * cardinal) - 24, cy = center.Y + (int)(Math.Sin(radians) * cardinal) - 8;
+                  int cx = center.X + (int)(Math.Cos(radians) * labelRadius) - 24, cy = center.Y + (int)(Math.Sin(radians) * labelRadius) - 8;
                   // Labels with an index below Progress are shown green as done; the others are
                   // blue.
                   Color color = i < Progress ? Color.FromArgb(75, 211, 151) : Color.FromArgb(116, 178, 226);
-                  TextRenderer.DrawText(e.Graphics, labels[i], scanIconFont, new Rectangle(cx, cy, 48, 16), color, TextFormatFlags.HorizontalCenter);
+                  TextRenderer.DrawText(e.Graphics, labels[i], scanStepFont, new Rectangle(cx, cy, 48, 16), color, TextFormatFlags.HorizontalCenter);
                }
             }
          }
       }
       protected override void Dispose(bool disposing)
       {
-         if(disposing) { timer.Dispose(); scanTitleFont.Dispose(); scanProgressFont.Dispose(); scanIconFont.Dispose(); if(null != halo) { halo.Dispose(); halo = null; } }
+         if(disposing) { timer.Dispose(); scanTitleFont.Dispose(); scanProgressFont.Dispose(); scanStepFont.Dispose(); if(null != halo) { halo.Dispose(); halo = null; } }
          base.Dispose(disposing);
       }
    }
@@ -304,7 +304,7 @@ namespace TorlaVo
          base.OnPaint(e);
          var g=e.Graphics; g.SmoothingMode=System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
          // The radius is 31% of the smaller side, so at 44x44 the circle is about 27 px across.
-         float size=Math.Min(Width,Height),center=Width/2f, innerCenter=Height/2f, radius=size*.31f; RectangleF r=new RectangleF(center-radius,innerCenter-radius,radius*2,radius*2);
+         float size=Math.Min(Width,Height),centerX=Width/2f, centerY=Height/2f, radius=size*.31f; RectangleF r=new RectangleF(centerX-radius,centerY-radius,radius*2,radius*2);
          using(var baseRing=new Pen(Color.FromArgb(70,115,101,220),3f)) g.DrawEllipse(baseRing,r);
          using(var glow=new Pen(Color.FromArgb(35,80,202,255),8f){StartCap=System.Drawing.Drawing2D.LineCap.Round,EndCap=System.Drawing.Drawing2D.LineCap.Round})
              g.DrawArc(glow,r,angle,105f);
@@ -312,7 +312,7 @@ namespace TorlaVo
              g.DrawArc(front,r,angle,105f);
          using(var tail=new Pen(Color.FromArgb(230,180,124,255),2f){StartCap=System.Drawing.Drawing2D.LineCap.Round,EndCap=System.Drawing.Drawing2D.LineCap.Round})
              g.DrawArc(tail,r,angle+115f,45f);
-         using(var dot=new SolidBrush(Color.FromArgb(180,157,119,255))) g.FillEllipse(dot,center-2,innerCenter-2,4,4);
+         using(var dot=new SolidBrush(Color.FromArgb(180,157,119,255))) g.FillEllipse(dot,centerX-2,centerY-2,4,4);
       }
       protected override void Dispose(bool disposing)
       {

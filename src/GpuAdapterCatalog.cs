@@ -25,8 +25,8 @@ namespace TorlaVo
             catch (DllNotFoundException) { return adapters; }
             // DXGI_ADAPTER_DESC1: Description @0, VendorId @256, three SIZE_T memory sizes, then
             // AdapterLuid (low, high) and Flags.
-            int luid = 272 + 3 * IntPtr.Size;
-            IntPtr desc = Marshal.AllocHGlobal(luid + 16);
+            int luidOffset = 272 + 3 * IntPtr.Size;
+            IntPtr desc = Marshal.AllocHGlobal(luidOffset + 16);
             try
             {
                 IntPtr adapter;
@@ -36,9 +36,9 @@ namespace TorlaVo
                     int status = GpuNativeLibrary.Slot<GetDesc>(adapter, 10)(adapter, desc);
                     GpuNativeLibrary.Slot<Release>(adapter, 2)(adapter);
                     // Flag 2 is the software adapter (Microsoft Basic Render Driver), which never gets a bar.
-                    if (status != 0 || (Marshal.ReadInt32(desc, luid + 8) & 2) != 0) continue;
+                    if (status != 0 || (Marshal.ReadInt32(desc, luidOffset + 8) & 2) != 0) continue;
                     adapters.Add(new GpuAdapterInfo { Name = Marshal.PtrToStringUni(desc), VendorId = (uint)Marshal.ReadInt32(desc, 256),
-                        Luid = "0x" + Marshal.ReadInt32(desc, luid + 4).ToString("X8") + "_0x" + Marshal.ReadInt32(desc, luid).ToString("X8") });
+                        Luid = "0x" + Marshal.ReadInt32(desc, luidOffset + 4).ToString("X8") + "_0x" + Marshal.ReadInt32(desc, luidOffset).ToString("X8") });
                 }
             }
             finally { Marshal.FreeHGlobal(desc); GpuNativeLibrary.Slot<Release>(factory, 2)(factory); }

@@ -75,36 +75,36 @@ namespace TorlaVo {
     public static class GpuPresetCatalog {
         public static List<GpuSettingRow> Nvidia() {
             return new List<GpuSettingRow> {
-                N("power","Power management",274197361,1,"Prefer maximum performance","Optional. May increase heat, fan activity and power use; benefits depend on the workload.",false),
-                N("texture","Texture filtering quality",13510289,20,"High performance","Trades some texture quality for performance in applicable games.",true),
-                N("trilinear","Trilinear optimization",3066610,1,"On","Texture-filtering optimization; impact varies by game and graphics API.",true),
-                N("fps","Max Frame Rate",277041154,0,"Off","Removes the global driver frame cap. Game-specific and in-game caps can still apply.",true),
-                N("vsync","Vertical Sync",11041231,138504007,"Off","Optional raw-FPS choice. Can cause tearing and change VRR behavior.",false),
-                N("aa","Antialiasing mode",276757595,0,"Application-controlled","Lets the game control antialiasing rather than forcing a driver override.",true),
-                N("fxaa","Driver FXAA",276089202,0,"Off","Disables driver FXAA; does not disable every in-game antialiasing method.",true),
-                N("mfaa","Driver MFAA",10011052,0,"Off","Disables the driver multi-frame sampled antialiasing option.",true),
-                N("thread","Threaded optimization",549528094,0,"Auto","Lets the driver choose rather than forcing this setting on globally.",true),
-                N("rbar","rBAR - Enable",983226,1,"Enabled","Profile-controlled Resizable BAR behavior. Requires compatible hardware, firmware and driver support. This does not enable BIOS ReBAR or guarantee that games use it. May regress some games.",false)
+                NvidiaRow("power","Power management",274197361,1,"Prefer maximum performance","Optional. May increase heat, fan activity and power use; benefits depend on the workload.",false),
+                NvidiaRow("texture","Texture filtering quality",13510289,20,"High performance","Trades some texture quality for performance in applicable games.",true),
+                NvidiaRow("trilinear","Trilinear optimization",3066610,1,"On","Texture-filtering optimization; impact varies by game and graphics API.",true),
+                NvidiaRow("fps","Max Frame Rate",277041154,0,"Off","Removes the global driver frame cap. Game-specific and in-game caps can still apply.",true),
+                NvidiaRow("vsync","Vertical Sync",11041231,138504007,"Off","Optional raw-FPS choice. Can cause tearing and change VRR behavior.",false),
+                NvidiaRow("aa","Antialiasing mode",276757595,0,"Application-controlled","Lets the game control antialiasing rather than forcing a driver override.",true),
+                NvidiaRow("fxaa","Driver FXAA",276089202,0,"Off","Disables driver FXAA; does not disable every in-game antialiasing method.",true),
+                NvidiaRow("mfaa","Driver MFAA",10011052,0,"Off","Disables the driver multi-frame sampled antialiasing option.",true),
+                NvidiaRow("thread","Threaded optimization",549528094,0,"Auto","Lets the driver choose rather than forcing this setting on globally.",true),
+                NvidiaRow("rbar","rBAR - Enable",983226,1,"Enabled","Profile-controlled Resizable BAR behavior. Requires compatible hardware, firmware and driver support. This does not enable BIOS ReBAR or guarantee that games use it. May regress some games.",false)
             };
         }
-        static GpuSettingRow N(string key,string title,uint id,uint value,string target,string description,bool check) {
+        static GpuSettingRow NvidiaRow(string key,string title,uint id,uint value,string target,string description,bool check) {
             return new GpuSettingRow { Key=key,Title=title,Id=id,Desired=value,Target=target,Description=description,Selected=check,Device="Global driver profile" };
         }
         public static List<GpuSettingRow> Amd() {
             return new List<GpuSettingRow> {
-                A("chill","Radeon Chill",4,0,"Off","Stops dynamic driver FPS limiting. Does not remove in-game caps.",true),
-                A("frtc","Frame Rate Target Control",9,0,"Off","Disables this driver frame-rate limiter where supported.",true),
-                A("aa","Antialiasing mode",10,0,"Application-controlled","Lets each game manage its own antialiasing.",true),
-                A("morph","Morphological antialiasing",11,0,"Off","Disables additional morphological antialiasing where supported.",true),
-                A("aniso","Anisotropic filtering override",12,0,"Application-controlled","Disables the driver's forced filtering level; games keep their own setting.",true),
-                A("tess","Tessellation mode",13,0,"AMD optimized","Keeps the vendor-optimized mode rather than forcing a low global limit.",true),
-                A("antilag","Radeon Anti-Lag",3,1,"On","Optional responsiveness feature; not a guaranteed FPS increase. Can interact with other Radeon features.",false),
-                A("boost","Radeon Boost",5,1,"On","Optional dynamic-resolution feature in supported games; can reduce image quality during movement.",false),
-                A("enhanced","Enhanced Sync",7,1,"On","Optional presentation setting. Test compatibility and frame pacing in your games.",false),
-                A("vsync","Wait for Vertical Refresh",8,0,"Always off","Optional, primarily OpenGL-related control. Can cause tearing; not a universal DirectX V-Sync override.",false)
+                AmdRow("chill","Radeon Chill",4,0,"Off","Stops dynamic driver FPS limiting. Does not remove in-game caps.",true),
+                AmdRow("frtc","Frame Rate Target Control",9,0,"Off","Disables this driver frame-rate limiter where supported.",true),
+                AmdRow("aa","Antialiasing mode",10,0,"Application-controlled","Lets each game manage its own antialiasing.",true),
+                AmdRow("morph","Morphological antialiasing",11,0,"Off","Disables additional morphological antialiasing where supported.",true),
+                AmdRow("aniso","Anisotropic filtering override",12,0,"Application-controlled","Disables the driver's forced filtering level; games keep their own setting.",true),
+                AmdRow("tess","Tessellation mode",13,0,"AMD optimized","Keeps the vendor-optimized mode rather than forcing a low global limit.",true),
+                AmdRow("antilag","Radeon Anti-Lag",3,1,"On","Optional responsiveness feature; not a guaranteed FPS increase. Can interact with other Radeon features.",false),
+                AmdRow("boost","Radeon Boost",5,1,"On","Optional dynamic-resolution feature in supported games; can reduce image quality during movement.",false),
+                AmdRow("enhanced","Enhanced Sync",7,1,"On","Optional presentation setting. Test compatibility and frame pacing in your games.",false),
+                AmdRow("vsync","Wait for Vertical Refresh",8,0,"Always off","Optional, primarily OpenGL-related control. Can cause tearing; not a universal DirectX V-Sync override.",false)
             };
         }
-        static GpuSettingRow A(string key,string title,uint slot,uint value,string target,string desc,bool check) {
+        static GpuSettingRow AmdRow(string key,string title,uint slot,uint value,string target,string desc,bool check) {
             return new GpuSettingRow { Key=key,Title=title,Id=slot,Desired=value,Target=target,Description=desc,Selected=check };
         }
         public static bool Same(GpuSettingValue a, GpuSettingValue b) {

@@ -21,7 +21,7 @@ namespace TorlaVo
         private readonly Button refresh;
         private GpuDriverReport current;
         private bool busy;
-        private bool painting;
+        private bool populatingGrid;
         private readonly HashSet<string> selected = new HashSet<string>();
 
         /// <summary>
@@ -126,23 +126,23 @@ namespace TorlaVo
             grid.CurrentCellDirtyStateChanged += (s, e) => { if (grid.IsCurrentCellDirty) grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };
             grid.CellValueChanged += (s, e) =>
             {
-                // The painting flag suppresses this handler while Present is filling rows.
+                // The populatingGrid flag suppresses this handler while Present is filling rows.
                 // Otherwise every added row would alter the selection set.
-                if (painting || e.RowIndex < 0 || e.ColumnIndex != 0) return;
+                if (populatingGrid || e.RowIndex < 0 || e.ColumnIndex != 0) return;
                 var row = grid.Rows[e.RowIndex].Tag as GpuSettingRow;
                 if (row == null) return;
                 // A tick on an unsupported row is reverted. That writes the cell again and
                 // re-enters this handler, which then stops because the value is false.
                 if (!row.Supported) { grid.Rows[e.RowIndex].Cells[0].Value = false; return; }
                 if (Convert.ToBoolean(grid.Rows[e.RowIndex].Cells[0].Value)) selected.Add(row.Key); else selected.Remove(row.Key);
-                Buttons();
+                UpdateButtons();
             };
             grid.SelectionChanged += (s, e) => { var row = grid.CurrentRow == null ? null : grid.CurrentRow.Tag as GpuSettingRow; detail.Text = row == null ? "Select a setting to read its effect." : row.Title + "\r\n" + row.Description; };
             Shown += async (s, e) => await RefreshDriver();
             // Closing is blocked while a driver operation is in flight, so its result is not lost
             // and the form is not disposed under it.
             FormClosing += (s, e) => { if (busy) { e.Cancel = true; status.Text = "Please wait for the current driver operation to finish."; } };
-            Buttons();
+            UpdateButtons();
         }
 
         private static Button Button(string text, int width, Color accent)
@@ -152,7 +152,7 @@ namespace TorlaVo
             return button;
         }
 
-        private void Buttons()
+        private void UpdateButtons()
         {
             // Apply stays disabled while a backup exists. This stops a second apply from
             // overwriting the saved originals with values that were already changed.
@@ -198,7 +198,7 @@ namespace TorlaVo
                 selected.Clear();
                 foreach (var r in report.Rows.Where(x => x.Supported && x.Selected)) selected.Add(r.Key);
             }
-            painting = true;
+            populatingGrid = true;
             grid.Rows.Clear();
             foreach (var r in report.Rows)
             {
@@ -209,10 +209,10 @@ namespace TorlaVo
                 grid.Rows[i].Cells[0].ReadOnly = !r.Supported;
                 if (!r.Supported) grid.Rows[i].DefaultCellStyle.ForeColor = Color.Gray;
             }
-            painting = false;
+            populatingGrid = false;
             status.Text = report.Message;
             if (report.Rows.Count == 0) detail.Text = "No supported controls could be read. Check that the matching GPU driver is installed, then refresh.";
-            Buttons();
+            UpdateButtons();
         }
 
         private async Task RefreshDriver()
@@ -220,12 +220,12 @@ namespace TorlaVo
             // The busy flag is only read and written on the UI thread, so it prevents overlapping
             // driver calls from repeated clicks or from Shown firing during a refresh.
             if (busy) return;
-            busy = true; Buttons(); status.Text = "Reading current driver settings…";
+            busy = true; UpdateButtons(); status.Text = "Reading current driver settings…";
             Func<GpuDriverReport> worker = Read;
             GpuDriverReport report;
             // The read runs off the UI thread. After the await, IsDisposed is checked because the
             // form may have been disposed while the task ran.
-            try { report = await Task.Run(worker); } catch { status.Text = "Settings could not be read. Check your graphics driver and refresh."; busy = false; if (!IsDisposed) Buttons(); return; }
+            try { report = await Task.Run(worker); } catch { status.Text = "Settings could not be read. Check your graphics driver and refresh."; busy = false; if (!IsDisposed) UpdateButtons(); return; }
             busy = false;
             // After a refresh the selection is rebuilt from the report's suggested rows, so
             // earlier ticks are discarded.
@@ -289,12 +289,12 @@ namespace TorlaVo
                 // the originals are still on disk and the Restore button becomes usable.
                 BoostBackupStore.Capture(backupName, () => new GpuProfileBackup { Vendor = vendor, Identity = current.Identity, Edits = edits });
             }
-            busy = true; Buttons(); status.Text = undo ? "Restoring saved global settings…" : "Applying selected global settings…";
+            busy = true; UpdateButtons(); status.Text = undo ? "Restoring saved global settings…" : "Applying selected global settings…";
             Func<GpuDriverReport> worker = () => run(request);
             GpuDriverReport report;
             // On an exception the busy flag is cleared and only the buttons are refreshed. The
             // grid keeps showing the last report.
-            try { report = await Task.Run(worker); } catch { status.Text = "The operation could not be completed. Original values, if saved, remain available for Restore."; busy = false; if (!IsDisposed) Buttons(); return; }
+            try { report = await Task.Run(worker); } catch { status.Text = "The operation could not be completed. Original values, if saved, remain available for Restore."; busy = false; if (!IsDisposed) UpdateButtons(); return; }
             busy = false;
             // The backup is removed only after a restore reports success. A failed or partial
             // restore keeps it, so the user can try again.

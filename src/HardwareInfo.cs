@@ -49,10 +49,10 @@ namespace TorlaVo
                 // Each suffix array is paired by index with its frequency array. The two must keep
                 // the same length and order, or a model picks up a neighbour's clock or throws
                 // IndexOutOfRange.
-                string[] v = { "8945HS", "8845HS", "8840HS", "8840U", "8645HS", "8640HS", "8640U", "8540U", "8440U" };
-                uint[] f = { 4000, 3800, 3300, 3300, 4300, 3500, 3500, 3200, 3000 };
-                for (int i = 0; i < v.Length; i++)
-                    if (Regex.IsMatch(name, @"\b" + v[i] + @"\b", RegexOptions.IgnoreCase)) return f[i];
+                string[] suffix = { "8945HS", "8845HS", "8840HS", "8840U", "8645HS", "8640HS", "8640U", "8540U", "8440U" };
+                uint[] freq = { 4000, 3800, 3300, 3300, 4300, 3500, 3500, 3200, 3000 };
+                for (int i = 0; i < suffix.Length; i++)
+                    if (Regex.IsMatch(name, @"\b" + suffix[i] + @"\b", RegexOptions.IgnoreCase)) return freq[i];
             }
             if (amd && ryzen && !pro)
             {

@@ -11,9 +11,9 @@ namespace TorlaVo
     {
         private readonly Dictionary<string, List<float>> history = new Dictionary<string, List<float>>();
         private DateTime historyStamp;
-        private readonly Timer _timer = new Timer { Interval = 1000 };
-        private readonly Font _lf = new Font("Segoe UI", 7f);
-        private readonly Font _vf = new Font("Segoe UI Semibold", 10f);
+        private readonly Timer _timer = new Timer { Interval = LiveMetrics.RefreshIntervalMilliseconds };
+        private readonly Font _labelFont = new Font("Segoe UI", 7f);
+        private readonly Font _valueFont = new Font("Segoe UI Semibold", 10f);
         public event Action<DateTime> RefreshChanged;
         public bool HideIntegratedGpu { get; set; }
 
@@ -35,7 +35,7 @@ namespace TorlaVo
         protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); _timer.Start(); }
         protected override void Dispose(bool disposing)
         {
-            if (disposing) { _timer.Dispose(); _lf.Dispose(); _vf.Dispose(); }
+            if (disposing) { _timer.Dispose(); _labelFont.Dispose(); _valueFont.Dispose(); }
             base.Dispose(disposing);
         }
 
@@ -80,9 +80,9 @@ namespace TorlaVo
             // A divider is drawn only between cells, never before the first.
             if (x > 0) using (Pen d = new Pen(Color.FromArgb(40, 107, 156)))
                     g.DrawLine(d, x, y + 6, x, y + h - 12);
-            TextRenderer.DrawText(g, row.Label, _lf, new Rectangle(x + left, y + 5, w - left * 2, 14),
+            TextRenderer.DrawText(g, row.Label, _labelFont, new Rectangle(x + left, y + 5, w - left * 2, 14),
                 Color.FromArgb(167, 190, 220), TextFormatFlags.SingleLine);
-            TextRenderer.DrawText(g, row.Value, _vf, new Rectangle(x + left, y + 17, w - left * 2, 20),
+            TextRenderer.DrawText(g, row.Value, _valueFont, new Rectangle(x + left, y + 17, w - left * 2, 20),
                 Color.White, TextFormatFlags.SingleLine);
             using (Pen d = new Pen(Color.FromArgb(40, 107, 156))) g.DrawLine(d, x + left, y + 38, x + w - left, y + 38);
             int bx = x + left, by = y + 42, bw = w - left * 2, bh = 5;
@@ -91,7 +91,7 @@ namespace TorlaVo
             // missing value fills nothing.
             int fill = row.HasValue ? (int)(bw * Math.Max(0f, Math.Min(100f, row.Pct)) / 100f) : 0;
             if (fill > 0) using (SolidBrush cur = new SolidBrush(row.BarColor)) g.FillRectangle(cur, bx, by, fill, bh);
-            TextRenderer.DrawText(g, row.HasValue ? (((int)row.Pct) + "%") : "Not reported", _lf,
+            TextRenderer.DrawText(g, row.HasValue ? (((int)row.Pct) + "%") : "Not reported", _labelFont,
                 new Rectangle(x + left, y + 49, w - left * 2, 14), Color.FromArgb(140, 180, 220), TextFormatFlags.SingleLine);
         }
 
@@ -108,10 +108,10 @@ namespace TorlaVo
             NeonGlyph.Draw(g, row.Label.IndexOf("CPU", StringComparison.OrdinalIgnoreCase) >= 0
                           ? "pc boost" : "system", new Rectangle(x + 11, y + 10, 24, 24), accent);
             bool network = row.Label == "Network";
-            TextRenderer.DrawText(g, network ? "Network · auto scale" : row.Label, _lf,
+            TextRenderer.DrawText(g, network ? "Network · auto scale" : row.Label, _labelFont,
                 new Rectangle(x + 42, y + 8, w - 54, 16), Color.FromArgb(178, 207, 237),
                 TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
-            TextRenderer.DrawText(g, row.Value, _vf, new Rectangle(x + 11, y + 30, w - 24, 22), Color.White,
+            TextRenderer.DrawText(g, row.Value, _valueFont, new Rectangle(x + 11, y + 30, w - 24, 22), Color.White,
                 TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
 
             int left = x + 12, right = x + w - 16, top = y + 54, bottom = y + h - 11;
@@ -124,7 +124,7 @@ namespace TorlaVo
             // instead.
             if (!history.TryGetValue(row.Label, out hv) || hv.Count < 2)
             {
-                TextRenderer.DrawText(g, row.HasValue ? "Collecting live history…" : "Not reported", _lf,
+                TextRenderer.DrawText(g, row.HasValue ? "Collecting live history…" : "Not reported", _labelFont,
                     new Rectangle(left, top, w - 25, 20), Color.FromArgb(125, 164, 200));
                 return;
             }

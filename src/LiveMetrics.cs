@@ -155,29 +155,29 @@ namespace TorlaVo
                         {
                             // Read both pipes on background threads and bound the
                             // wait so a full stderr pipe cannot stall this loop.
-                            Thread terrd = new Thread(new ThreadStart(delegate
+                            Thread stderrReader = new Thread(new ThreadStart(delegate
                             {
                                 try { p.StandardError.ReadToEnd(); } catch { }
                             }));
-                            terrd.IsBackground = true;
-                            try { terrd.Start(); } catch { }
+                            stderrReader.IsBackground = true;
+                            try { stderrReader.Start(); } catch { }
 
                             string captured = null;
-                            Thread toutrd = new Thread(new ThreadStart(delegate
+                            Thread stdoutReader = new Thread(new ThreadStart(delegate
                             {
                                 try { captured = p.StandardOutput.ReadToEnd(); } catch { }
                             }));
-                            toutrd.IsBackground = true;
+                            stdoutReader.IsBackground = true;
                             try
                             {
-                                toutrd.Start();
+                                stdoutReader.Start();
                                 // Waits at most 4 s for stdout. On timeout the process is killed,
                                 // which closes the pipe so the reader thread can finish within one
                                 // more interval. Output captured up to that point is still parsed.
-                                if (!toutrd.Join(4000))
+                                if (!stdoutReader.Join(4000))
                                 {
                                     try { if (!p.HasExited) p.Kill(); } catch { }
-                                    toutrd.Join(RefreshIntervalMilliseconds);
+                                    stdoutReader.Join(RefreshIntervalMilliseconds);
                                 }
                                 result = captured;
                             }
@@ -251,13 +251,13 @@ namespace TorlaVo
                     {
                         // Both pipes are drained for the same reason as in the polling loop: a
                         // full pipe would stall the probe until its timeout.
-                        Thread terrd = new Thread(new ThreadStart(delegate { try { p.StandardOutput.ReadToEnd(); } catch { } }));
-                        Thread terre = new Thread(new ThreadStart(delegate { try { p.StandardError.ReadToEnd(); } catch { } }));
-                        terrd.IsBackground = true; terre.IsBackground = true;
-                        terrd.Start(); terre.Start();
+                        Thread stdoutReader = new Thread(new ThreadStart(delegate { try { p.StandardOutput.ReadToEnd(); } catch { } }));
+                        Thread stderrReader = new Thread(new ThreadStart(delegate { try { p.StandardError.ReadToEnd(); } catch { } }));
+                        stdoutReader.IsBackground = true; stderrReader.IsBackground = true;
+                        stdoutReader.Start(); stderrReader.Start();
                         if (p.WaitForExit(3000) && p.ExitCode == 0) ok = true;
                         try { if (!p.HasExited) p.Kill(); } catch { }
-                        terrd.Join(RefreshIntervalMilliseconds); terre.Join(RefreshIntervalMilliseconds);
+                        stdoutReader.Join(RefreshIntervalMilliseconds); stderrReader.Join(RefreshIntervalMilliseconds);
                     }
                     catch { }
                     try { if (!p.HasExited) p.Kill(); } catch { }
@@ -285,9 +285,8 @@ namespace TorlaVo
                         using (ManagementObjectSearcher sr = new ManagementObjectSearcher("root\\wmi", "SELECT CurrentTemperature FROM MSAcpi_ThermalZoneTemperature"))
                         using (ManagementObjectCollection coll = sr.Get())
                         {
-                            foreach (ManagementObject mo in coll)
+                            foreach (ManagementObject m in coll)
                             {
-                                ManagementObject m = mo;
                                 try
                                 {
                                     // The value is in tenths of a kelvin. For example, 3032 gives
@@ -327,8 +326,8 @@ namespace TorlaVo
                 foreach (GpuAdapterInfo adapter in GpuAdapterCatalog.Enumerate())
                 {
                     // Some laptops have both Intel and NVIDIA adapters exposed by
-                    // DXGI. Mark only the real Intel graphics controller as the
-                    // integrated adapter, never a discrete NVIDIA/AMD card.
+                    // DXGI. Mark only a known integrated (Intel or AMD Radeon)
+                    // graphics controller as integrated, never a discrete card.
                     if (IsKnownIntegratedGpu(adapter.Name)) _integratedGpuLabels.Add(ShortGpu(adapter.Name));
                     _dxgiAdapterLuids.Add(adapter.Luid);
                     _gpuNamesByLuid[adapter.Luid] = ShortGpu(adapter.Name);
@@ -350,7 +349,6 @@ namespace TorlaVo
                     {
                         foreach (ManagementObject m in vcoll)
                         {
-                            ManagementObject mgpu = m;
                             try
                             {
                                 string g = Convert.ToString(m["Name"]);
@@ -363,7 +361,7 @@ namespace TorlaVo
                                 _gpuNames.Add(ShortGpu(g)); _gpuNameIsNv.Add(l.Contains("nvidia") || l.Contains("geforce") || l.Contains("quadro") || l.Contains("tesla"));
                                 if (_gpuNames.Count >= 8) break;
                             }
-                            finally { if (mgpu != null) ((IDisposable)mgpu).Dispose(); }
+                            finally { if (m != null) ((IDisposable)m).Dispose(); }
                         }
                     }
                 }
@@ -534,17 +532,17 @@ namespace TorlaVo
                 snap.Rows.Add(new Row { Label = "RAM", Pct = 0, Value = "Not reported", BarColor = Color.FromArgb(160, 80, 255), HasValue = false });
             }
             // A disk whose counter could not be created still gets a "Not reported" row.
-            foreach (DiskSlot pc in _disks)
+            foreach (DiskSlot disk in _disks)
             {
                 try
                 {
-                    if (pc.Counter == null) throw new InvalidOperationException("Disk counter unavailable");
-                    float pct = pc.Counter.NextValue();
-                    snap.Rows.Add(new Row { Label = pc.Name, Pct = Math.Min(100, pct), Value = (int)pct + "%", BarColor = Color.FromArgb(255, 150, 32) });
+                    if (disk.Counter == null) throw new InvalidOperationException("Disk counter unavailable");
+                    float pct = disk.Counter.NextValue();
+                    snap.Rows.Add(new Row { Label = disk.Name, Pct = Math.Min(100, pct), Value = (int)pct + "%", BarColor = Color.FromArgb(255, 150, 32) });
                 }
                 catch
                 {
-                    snap.Rows.Add(new Row { Label = pc.Name, Pct = 0, Value = "Not reported", BarColor = Color.FromArgb(255, 150, 32), HasValue = false });
+                    snap.Rows.Add(new Row { Label = disk.Name, Pct = 0, Value = "Not reported", BarColor = Color.FromArgb(255, 150, 32), HasValue = false });
                 }
             }
             if (!_netOk || _netCounters.Count == 0)
@@ -718,7 +716,6 @@ namespace TorlaVo
                         {
                             foreach (ManagementObject item in collection)
                             {
-                                ManagementObject obj = item;
                                 try
                                 {
                                     string instance = Convert.ToString(item["Name"]);
@@ -731,7 +728,7 @@ namespace TorlaVo
                                     // 100. Negative values count as 0.
                                     usage[adapter] = Math.Min(100f, previous + (float)Math.Max(0d, raw));
                                 }
-                                finally { if (obj != null) ((IDisposable)obj).Dispose(); }
+                                finally { if (item != null) ((IDisposable)item).Dispose(); }
                             }
                         }
                     }
@@ -773,7 +770,6 @@ namespace TorlaVo
                             {
                                 foreach (ManagementObject m in coll)
                                 {
-                                    ManagementObject sensor = m;
                                     try
                                     {
                                         if (!string.Equals(Convert.ToString(m["SensorType"]), "Temperature", StringComparison.OrdinalIgnoreCase)) continue;
@@ -795,7 +791,7 @@ namespace TorlaVo
                                         // overwrites it.
                                         if (!temperatures.TryGetValue(gpuKey, out existing) || sensorName.IndexOf("core", StringComparison.OrdinalIgnoreCase) >= 0) temperatures[gpuKey] = observed;
                                     }
-                                    finally { if (sensor != null) ((IDisposable)sensor).Dispose(); }
+                                    finally { if (m != null) ((IDisposable)m).Dispose(); }
                                 }
                             }
                         }

@@ -108,8 +108,8 @@ public class ButtonMotion : IDisposable
         }
         Rectangle r = new Rectangle(1, 1, owner.Width - 3, owner.Height - 3);
         using var path = Motion.Round(r, 7);
-        Color C = Motion.Blend(fill, VisualTheme.ButtonHover, hover * .10f);
-        using (var fillGradient = new LinearGradientBrush(r, C,
+        Color gradientTop = Motion.Blend(fill, VisualTheme.ButtonHover, hover * .10f);
+        using (var fillGradient = new LinearGradientBrush(r, gradientTop,
             Motion.Blend(fill, Color.FromArgb(7, 16, 30), .24f), 90))
             g.FillPath(fillGradient, path);
         if (running && Motion.Enabled) {
