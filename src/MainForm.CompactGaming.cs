@@ -19,13 +19,13 @@ namespace TorlaVo
    Label subtitle=page.Controls.OfType<Label>().FirstOrDefault(x=>x.Text.StartsWith("Analyze this gaming setup"));
    // A page tagged "gaming-general-tab" is the General tab nested inside the section tab panel; it
    // uses tighter margins and tops, and measures its width from the outer panel.
-   bool solo=Convert.ToString(page.Tag)=="gaming-general-tab";
+   bool isGeneralTab=Convert.ToString(page.Tag)=="gaming-general-tab";
    Panel outer=page.Parent as Panel;
-   int pw=(!solo||outer==null)?(page.Parent==null?page.ClientSize.Width:page.Parent.ClientSize.Width):outer.ClientSize.Width;
+   int pw=(!isGeneralTab||outer==null)?(page.Parent==null?page.ClientSize.Width:page.Parent.ClientSize.Width):outer.ClientSize.Width;
    // Content width is clamped between 320 and 950 (nested) or 1060 (full page). Example: a full
    // page 1000 wide gives min(1060, 1000-108) = 892.
-   int left=solo?18:54,w=Math.Max(320,Math.Min(solo?950:1060,pw-(solo?54:108))),boostTop=solo?12:132,analyzeTop=solo?258:378,improveTop=solo?548:668;
-   if(!solo)
+   int left=isGeneralTab?18:54,w=Math.Max(320,Math.Min(isGeneralTab?950:1060,pw-(isGeneralTab?54:108))),boostTop=isGeneralTab?12:132,analyzeTop=isGeneralTab?258:378,improveTop=isGeneralTab?548:668;
+   if(!isGeneralTab)
    {
     Panel tabPanel=page.Controls.OfType<Panel>().FirstOrDefault(x=>Convert.ToString(x.Tag)=="gaming-section-tabs");
     if(tabPanel!=null)
@@ -34,7 +34,7 @@ namespace TorlaVo
      tabPanel.Width=Math.Max(320,pw-tabPanel.Left-24);
      Panel generalTab=tabPanel.Controls.OfType<Panel>().FirstOrDefault(x=>Convert.ToString(x.Tag)=="gaming-general-tab");
      Panel gpuTab=tabPanel.Controls.OfType<Panel>().FirstOrDefault(x=>Convert.ToString(x.Tag)=="gaming-gpu-tab");
-     // The General tab is laid out by calling this method again, which is the solo path. Its size
+     // The General tab is laid out by calling this method again, which is the General-tab path. Its size
      // is set first so that call reads the right width.
      if(generalTab!=null){if(generalTab.Size!=tabPanel.ClientSize)generalTab.Size=tabPanel.ClientSize;ApplyCompactGamingLayoutCore(generalTab);}
      if(gpuTab!=null){if(gpuTab.Size!=tabPanel.ClientSize)gpuTab.Size=tabPanel.ClientSize;ApplyCompactGpuOptimizationLayout(gpuTab);}
@@ -68,7 +68,7 @@ namespace TorlaVo
    Card stepWorkflow=cards.FirstOrDefault(x=>Convert.ToString(x.Tag)=="gaming-step2-workflow");
    Card analyzeCard=cards.FirstOrDefault(x=>x.Controls.OfType<Label>().Any(l=>l.Text=="STEP 1 · ANALYZE"));
    // Icons inside the nested analyze card are hidden only on the General tab.
-   if(solo&&stepWorkflow!=null)
+   if(isGeneralTab&&stepWorkflow!=null)
    {
     Card nestedAnalyze=Descendants(stepWorkflow).OfType<Card>().FirstOrDefault(x=>x.Controls.OfType<Label>().Any(l=>l.Text=="STEP 1 · ANALYZE"));
     if(nestedAnalyze!=null)
@@ -78,7 +78,7 @@ namespace TorlaVo
     }
    }
    Card preferences=cards.FirstOrDefault(x=>x.Controls.OfType<Label>().Any(l=>l.Text.StartsWith("STEP 3 · CHOOSE")));
-   Card legacyPanels=cards.FirstOrDefault(x=>Convert.ToString(x.Tag)=="gaming-readiness-frame");
+   Card legacyReadinessFrame=cards.FirstOrDefault(x=>Convert.ToString(x.Tag)=="gaming-readiness-frame");
    // One-time regrouping: when no workflow card exists yet, the analyze and choose cards, the
    // readiness heading, caption and tiles move into a new workflow card. On later passes
    // stepWorkflow is found by Tag and this block is skipped.
@@ -90,7 +90,7 @@ namespace TorlaVo
     preferences.Flat=true;preferences.BackColor=Color.Transparent;
     // The old readiness frame is removed and disposed; its tiles are reparented into the workflow
     // card in the next steps.
-    if(legacyPanels!=null){page.Controls.Remove(legacyPanels);legacyPanels.Dispose();}
+    if(legacyReadinessFrame!=null){page.Controls.Remove(legacyReadinessFrame);legacyReadinessFrame.Dispose();}
     Label legacyTitle=page.Controls.OfType<Label>().FirstOrDefault(x=>Convert.ToString(x.Tag)=="gaming-readiness-heading");
     Label legacyCaption=page.Controls.OfType<Label>().FirstOrDefault(x=>x.Text.StartsWith("These tiles show what Windows reports"));
     Control[] moved=new Control[]{legacyTitle,legacyCaption};
@@ -323,10 +323,10 @@ namespace TorlaVo
    }
    // The General tab packs everything from the boosts card height down, overriding the fixed tops
    // used above.
-   if(solo)
+   if(isGeneralTab)
    {
     Card boostCard=cards.FirstOrDefault(x=>x.Controls.OfType<Label>().Any(l=>l.Text.StartsWith("STEP 1 · OPTIONAL GAMING BOOSTS")));
-    // In the solo layout, boosts use three columns on wide pages instead of four.
+    // In the General-tab layout, boosts use three columns on wide pages instead of four.
     int columns=w<760?2:3;
     if(boostCard!=null)
     {

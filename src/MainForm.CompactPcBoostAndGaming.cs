@@ -136,20 +136,20 @@ namespace TorlaVo
             int top = 56;
             // Each section's top is the previous top plus a fixed allowance; the 56 offset
             // reserves room above the title.
-            int analyzeHeight = 96 + top;
-            int readinessHeight = analyzeHeight + 72;
-            int improvementsHeight = readinessHeight + 134;
-            int gamingHeight = improvementsHeight + 88;
-            int sessionHeight = gamingHeight + 242;
+            int analyzeTop = 96 + top;
+            int readinessTop = analyzeTop + 72;
+            int improvementsTop = readinessTop + 134;
+            int gamingTop = improvementsTop + 88;
+            int sessionTop = gamingTop + 242;
             // Spare height below a fixed-height stack is shared out by section: readiness moves
             // down a quarter, improvements half, boosts three quarters and the session card all of
             // it, so the gaps between the five steps grow evenly. With 400 spare pixels the
             // offsets are 100, 200, 300 and 400.
-            int remaining = Math.Max(0, page.ClientSize.Height - 18 - (sessionHeight + 116));
-            readinessHeight += remaining / 4;
-            improvementsHeight += remaining / 2;
-            gamingHeight += remaining * 3 / 4;
-            sessionHeight += remaining;
+            int remaining = Math.Max(0, page.ClientSize.Height - 18 - (sessionTop + 116));
+            readinessTop += remaining / 4;
+            improvementsTop += remaining / 2;
+            gamingTop += remaining * 3 / 4;
+            sessionTop += remaining;
             int cardX = 54;
             int cardWidth = Math.Max(600, page.ClientSize.Width - 108);
 
@@ -160,7 +160,7 @@ namespace TorlaVo
             Card analyze = cards.FirstOrDefault(x => x.Controls.OfType<Label>().Any(l => l.Text == "STEP 1 · ANALYZE"));
             if (analyze != null)
             {
-                analyze.Location = new Point(cardX, analyzeHeight);
+                analyze.Location = new Point(cardX, analyzeTop);
                 analyze.Size = new Size(cardWidth, 64);
                 foreach (Control child in analyze.Controls)
                 {
@@ -179,17 +179,17 @@ namespace TorlaVo
             Card readiness = cards.FirstOrDefault(x => Convert.ToString(x.Tag) == "gaming-readiness-frame");
             // The frame starts 32 pixels below the section top, leaving room for the heading at +0
             // and the help line at +16.
-            if (readiness != null) { readiness.Location = new Point(cardX, readinessHeight + 32); readiness.Size = new Size(cardWidth, 96); readiness.SendToBack(); }
+            if (readiness != null) { readiness.Location = new Point(cardX, readinessTop + 32); readiness.Size = new Size(cardWidth, 96); readiness.SendToBack(); }
             Label readinessHeading = page.Controls.OfType<Label>().FirstOrDefault(x => Convert.ToString(x.Tag) == "gaming-readiness-heading");
-            if (readinessHeading != null) { readinessHeading.Location = new Point(cardX + 18, readinessHeight); readinessHeading.Size = new Size(500, 16); fontSmall(readinessHeading); }
+            if (readinessHeading != null) { readinessHeading.Location = new Point(cardX + 18, readinessTop); readinessHeading.Size = new Size(500, 16); fontSmall(readinessHeading); }
             Label readinessHelp = page.Controls.OfType<Label>().FirstOrDefault(x => x.Text.StartsWith("These tiles show what Windows reports"));
-            if (readinessHelp != null) { readinessHelp.Location = new Point(cardX + 18, readinessHeight + 16); readinessHelp.Size = new Size(cardWidth - 36, 14); fontSmall(readinessHelp); }
+            if (readinessHelp != null) { readinessHelp.Location = new Point(cardX + 18, readinessTop + 16); readinessHelp.Size = new Size(cardWidth - 36, 14); fontSmall(readinessHelp); }
             // Three tiles share the frame's width with two 12 pixel gaps and 18 pixel insets; for
             // a 960 wide frame each tile is 300 wide.
             int statusWidth = readiness == null ? 315 : (readiness.Width - 60) / 3;
             int statusGap = 12;
             int statusLeft = readiness == null ? 45 : readiness.Left + 18;
-            int statusTop = readiness == null ? readinessHeight + 38 : readiness.Top + 5;
+            int statusTop = readiness == null ? readinessTop + 38 : readiness.Top + 5;
             if (gamingReadinessPanels != null)
             {
                 for (int i = 0; i < gamingReadinessPanels.Length; i++)
@@ -214,7 +214,7 @@ namespace TorlaVo
             if (readinessHelp != null) { readinessHelp.BringToFront(); }
             if (gamingReadinessPanels != null) { foreach (Panel status in gamingReadinessPanels) { if (status != null) { status.BringToFront(); } } }
             Card improvements = cards.FirstOrDefault(x => x.Controls.OfType<Label>().Any(l => l.Text.StartsWith("STEP 3")));
-            if (improvements != null) { improvements.Location = new Point(cardX, improvementsHeight); improvements.Size = new Size(cardWidth, 80);
+            if (improvements != null) { improvements.Location = new Point(cardX, improvementsTop); improvements.Size = new Size(cardWidth, 80);
                 foreach (Control control in improvements.Controls) { if (control is Label label) { if (label.Text.StartsWith("STEP 3")) { label.Location = new Point(18, 7); label.Size = new Size(520, 15); fontSmall(label); } else if (label.Text.StartsWith("Select only what you want")) { label.Location = new Point(18, 24); label.Size = new Size(Math.Max(400, cardWidth - 340), 18); SetContentFont(label, 9F); } else { label.Location = new Point(cardWidth - 312, 27); label.Size = new Size(295, 16); fontSmall(label); } } }
                 if (gamingImprovementPanels != null)
                 {
@@ -234,7 +234,7 @@ namespace TorlaVo
                 }
             }
             Card gaming = cards.FirstOrDefault(x => x.Controls.OfType<Label>().Any(l => l.Text.StartsWith("STEP 4 · OPTIONAL")));
-            if (gaming != null) { gaming.Location = new Point(cardX, gamingHeight); gaming.Size = new Size(cardWidth, 234);
+            if (gaming != null) { gaming.Location = new Point(cardX, gamingTop); gaming.Size = new Size(cardWidth, 234);
                 Label[] labels = gaming.Controls.OfType<Label>().ToArray();
                 foreach (Label label in labels)
                 {
@@ -272,7 +272,7 @@ namespace TorlaVo
                 }
             }
             Card session = cards.FirstOrDefault(x => x.Controls.OfType<Label>().Any(l => l.Text.StartsWith("STEP 5 · APPLY")));
-            if (session != null) { session.Location = new Point(cardX, sessionHeight); session.Size = new Size(cardWidth, 116);
+            if (session != null) { session.Location = new Point(cardX, sessionTop); session.Size = new Size(cardWidth, 116);
                 foreach (Control control in session.Controls) { if (control is Label label) { if (label.Text.StartsWith("STEP 5")) { label.Location = new Point(16, 7); label.Size = new Size(255, 15); fontSmall(label); } else if (label.Text == "RELATED WINDOWS SETTINGS") { label.Location = new Point(274, 7); label.Size = new Size(Math.Max(300, cardWidth - 292), 15); fontSmall(label); } else if (label.Text.StartsWith("Only the boxes")) { label.Location = new Point(16, 25); label.Size = new Size(250, 44); SetContentFont(label, 7.5F); } else if (label.Text.StartsWith("Choose a shortcut")) { label.Location = new Point(274, 21); label.Size = new Size(Math.Max(300, cardWidth - 292), 12); fontSmall(label); } else { label.Visible = false; } } else if (control is Button button) {
                     if (ReferenceEquals(button, gamingApply)) { button.Location = new Point(16, 73); button.Size = new Size(220, 18); SetContentFont(button, "Segoe UI Semibold", 7F, FontStyle.Regular); }
                     else if (ReferenceEquals(button, gamingUndo)) { button.Location = new Point(16, 94); button.Size = new Size(220, 18); SetContentFont(button, "Segoe UI Semibold", 7F, FontStyle.Regular); }
@@ -280,7 +280,7 @@ namespace TorlaVo
                 } }
             // Scrolling is turned on only when the session card's bottom, plus a 12 pixel margin,
             // no longer fits the page height.
-            int contentBottom = sessionHeight + 116; page.AutoScroll = contentBottom > page.ClientSize.Height; page.AutoScrollMinSize = page.AutoScroll ? new Size(0, contentBottom + 12) : Size.Empty;
+            int contentBottom = sessionTop + 116; page.AutoScroll = contentBottom > page.ClientSize.Height; page.AutoScrollMinSize = page.AutoScroll ? new Size(0, contentBottom + 12) : Size.Empty;
         }
 
         private void ApplyCompactGamingLayout(Control page)

@@ -137,7 +137,7 @@ public partial class MainForm : Form {
     /// loaded programmatically, so value-changed events raised during a refresh don't mark the form
     /// dirty.
     /// </summary>
-    void Pending(){
+    void UpdateCpuPendingState(){
         if (loadingCpuControls) return; UpdateCpuValidation(); uint target; bool valid=TryFrequencyInput(out target);
         // With the custom editor off, the typed number is ignored: the target becomes 0 (no
         // ceiling) when Boost asked for unlimited, otherwise the current active value, and it
@@ -171,7 +171,7 @@ public partial class MainForm : Form {
             var s=controller.Read(); Display(s);
             batteryCpuDiff=(s.BatteryBoost.HasValue && (int)s.BatteryBoost.Value!=(s.Boost==0?0:1)) || (cpuCustomFrequencyToggle!=null && cpuCustomFrequencyToggle.Checked && s.BatteryFrequency.HasValue && s.BatteryFrequency.Value!=s.Frequency);
             // The loading flag must wrap every control assignment; otherwise each assignment would
-            // call Pending and re-read Windows mid-update.
+            // call UpdateCpuPendingState and re-read Windows mid-update.
             loadingCpuControls=true;
             boostUnlimitedRequested=false;
             // Clamped to 10000 so a larger stored value can't throw on the editor's Maximum;
@@ -352,13 +352,13 @@ public partial class MainForm : Form {
             // before the next label on roughly the same row, keeping at least 55 px.
             if (summaryCard && object.ReferenceEquals(label, topLabel)) {
                 label.Left=bounds.Right+5;
-                int travel=card.Width-10;
+                int rightLimit=card.Width-10;
                 foreach (Control other in card.Controls) {
                     var otherLabel=other as Label;
                     if (otherLabel==null || object.ReferenceEquals(otherLabel,label) || Math.Abs(otherLabel.Top-label.Top)>10 || otherLabel.Left<=label.Left) continue;
-                    travel=Math.Min(travel,otherLabel.Left-5);
+                    rightLimit=Math.Min(rightLimit,otherLabel.Left-5);
                 }
-                label.Width=Math.Max(55,travel-label.Left);
+                label.Width=Math.Max(55,rightLimit-label.Left);
             } else {
                 int width=bounds.Left-7-label.Left;
                 // A wide-card title that would shrink below 90 px aborts decoration, though labels
@@ -393,7 +393,7 @@ public partial class MainForm : Form {
         card.Controls.Add(cpuCustomFrequencyToggle);
         // Toggling only reflows the layout and recomputes pending state; it never writes to
         // Windows.
-        cpuCustomFrequencyToggle.CheckedChanged+=delegate { ApplyCompactPcBoostLayout((TabPage)card.Parent); Pending(); };
+        cpuCustomFrequencyToggle.CheckedChanged+=delegate { ApplyCompactPcBoostLayout((TabPage)card.Parent); UpdateCpuPendingState(); };
         SetHelp(cpuCustomFrequencyToggle,"Show custom Windows maximum-frequency controls. Turning this switch on or off only changes the editor; it does not change Windows. When Boost is turned on, Apply also removes the frequency ceiling for plugged-in and battery power.");
     }
 

@@ -155,22 +155,22 @@ namespace TorlaVo
         {
             if (scanning || lastScan == null) return;
             bool[] selected = windowsCleanupChecks.Select(c => c.Checked).ToArray();
-            bool windows = windowsCleanupResults != null && selected.Any(x => x), dism = false;
+            bool cleanWindowsCategories = windowsCleanupResults != null && selected.Any(x => x), needsDism = false;
             // The Cleanup area and the "Temporary files" category both cover the user's temp folder, so each path counts once.
             HashSet<string> paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (int i in new[] { 0, 3 }) if (scanIncludes[i].Checked && lastScan[i] != null) paths.UnionWith(lastScan[i].Candidates);
-            for (int i = 0; windows && i < selected.Length; i++)
+            for (int i = 0; cleanWindowsCategories && i < selected.Length; i++)
             {
                 if (!selected[i]) continue;
-                if (windowsCleanupResults[i].WindowsManaged) dism = true; else paths.UnionWith(windowsCleanupResults[i].Files);
+                if (windowsCleanupResults[i].WindowsManaged) needsDism = true; else paths.UnionWith(windowsCleanupResults[i].Files);
             }
             int files = paths.Count;
             long bytes = paths.Sum(p => { try { return new FileInfo(p).Length; } catch { return 0L; } });
-            if (MessageBox.Show(this, "Move " + files.ToString("N0") + " files (" + SizeText(bytes) + ") to Rescue Center?\r\n\r\nFiles currently in use will be skipped. Passwords, cookies, history and personal documents are excluded." + (dism ? "\r\n\r\nWindows-managed items run DISM component cleanup and need administrator approval." : ""), "Clean selected findings", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
+            if (MessageBox.Show(this, "Move " + files.ToString("N0") + " files (" + SizeText(bytes) + ") to Rescue Center?\r\n\r\nFiles currently in use will be skipped. Passwords, cookies, history and personal documents are excluded." + (needsDism ? "\r\n\r\nWindows-managed items run DISM component cleanup and need administrator approval." : ""), "Clean selected findings", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
             await ResolveScanResults(false);
             // A failed resolve has already reported itself and keeps the results for another try.
             if (!scanProgress.Text.StartsWith("Complete")) return;
-            if (windows)
+            if (cleanWindowsCategories)
             {
                 scanning = true;
                 try
@@ -186,7 +186,7 @@ namespace TorlaVo
                 finally { scanning = false; }
             }
             windowsCleanupResults = null;
-            dashboardOrb.Completed = false; dashboardOrb.Progress = 0; SetOrbCleanPosition(false);
+            dashboardOrb.Completed = false; dashboardOrb.Progress = 0; RefreshOrbCleanState(false);
             if (dashboardScanStatus != null) dashboardScanStatus.Text = "Cleanup complete  ·  ready for the next system scan";
             if (optimizationImpactText != null) optimizationImpactText.Text = "Cleanup completed. Run a new scan to calculate the next available improvements.";
             // The Rescue Center card on the Activity page lists the new sessions.
@@ -215,7 +215,7 @@ namespace TorlaVo
 
         // The orb keeps its place in the concept layout; only its caption (drawn from Completed)
         // and its help change.
-        void SetOrbCleanPosition(bool clean)
+        void RefreshOrbCleanState(bool clean)
         {
             if (dashboardOrb == null) return;
             dashboardOrb.BringToFront(); dashboardOrb.Invalidate();

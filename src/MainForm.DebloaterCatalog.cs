@@ -142,9 +142,9 @@ namespace TorlaVo
             // Page scroll height is the lowest bottom edge among the fixed controls, plus 20
             // pixels of margin. Controls not yet created are skipped, so this can run before every
             // optional part exists.
-            foreach (Control visibleOption in new Control[] { advancedDebloaterPanel, debloaterRestorePoint, debloaterSelectionCount, debloaterApplyButton,
+            foreach (Control fixedControl in new Control[] { advancedDebloaterPanel, debloaterRestorePoint, debloaterSelectionCount, debloaterApplyButton,
                 debloaterApplyProgressText, debloaterApplyProgress, automaticDebloatButton, automaticDebloatGuidance })
-                if (visibleOption != null) fixedBottom = Math.Max(fixedBottom, visibleOption.Bottom);
+                if (fixedControl != null) fixedBottom = Math.Max(fixedBottom, fixedControl.Bottom);
             // The report panel counts toward the scroll extent only while shown; the details
             // toggle resizes it (150 or 375) and calls back here so the page can scroll to its new
             // bottom.

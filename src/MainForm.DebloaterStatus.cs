@@ -82,7 +82,7 @@ namespace TorlaVo
                 List<string> defaultFeatures;
                 // "Leave unchanged" starts checked when the group has no saved selection or an
                 // empty one; otherwise the choice whose feature ids match the saved list in the
-                // same order is checked at line 91.
+                // same order is checked in the loop below.
                 if (!debloaterSelectedGroups.TryGetValue(groupId, out defaultFeatures) || defaultFeatures.Count == 0) unchanged.Checked = true;
                 unchanged.CheckedChanged += delegate { if (unchanged.Checked) { debloaterSelectedGroups.Remove(groupId); UpdateDebloaterSelectionCount(); } };
                 choices.Controls.Add(unchanged);

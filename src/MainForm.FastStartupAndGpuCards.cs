@@ -52,7 +52,7 @@ namespace TorlaVo
             {
                 var choice = MessageBox.Show(this, "Turn Fast Startup ON or OFF?\r\n\r\nYes = On   ·   No = Off   ·   Cancel = no change\r\n\r\nThis setting applies after shutdown, not Restart. Hibernation support is required for Fast Startup.", FastStartupBackup, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
                 if (choice == DialogResult.Cancel) return;
-                bool turn = choice == DialogResult.Yes;
+                bool turnOn = choice == DialogResult.Yes;
                 try
                 {
                     var originalSnapshot = PcBoostTools.CaptureFastStartup();
@@ -65,13 +65,13 @@ namespace TorlaVo
                         throw new InvalidOperationException("Fast Startup is managed by Windows policy.");
                     // Hibernation support is checked only when turning the setting on; turning it
                     // off goes ahead without it.
-                    if (turn && !PcBoostTools.FastStartupHiberfilePresent()) throw new InvalidOperationException("Windows hibernation support could not be verified. Fast Startup was not enabled.");
+                    if (turnOn && !PcBoostTools.FastStartupHiberfilePresent()) throw new InvalidOperationException("Windows hibernation support could not be verified. Fast Startup was not enabled.");
                     // The snapshot is taken before the checks, and the backup is written only
                     // after all of them pass and before the change is applied. A refused change
                     // therefore leaves no backup behind.
                     BoostBackupStore.Capture(FastStartupBackup, () => originalSnapshot);
-                    string r = PcBoostTools.ApplyFastStartup(turn);
-                    state.Text = r.StartsWith("APPLIED:") ? (turn ? "Setting on · verified." : "Setting off · verified.") : "Change not confirmed.";
+                    string r = PcBoostTools.ApplyFastStartup(turnOn);
+                    state.Text = r.StartsWith("APPLIED:") ? (turnOn ? "Setting on · verified." : "Setting off · verified.") : "Change not confirmed.";
                     if (!r.StartsWith("APPLIED:")) MessageBox.Show(this, r, FastStartupBackup, MessageBoxButtons.OK, MessageBoxIcon.Warning); else RecordRecent("Fast Startup: " + r);
                 }
                 catch (Exception ex) { state.Text = "Change not confirmed."; MessageBox.Show(this, ex.Message, FastStartupBackup, MessageBoxButtons.OK, MessageBoxIcon.Warning); }
@@ -142,10 +142,10 @@ namespace TorlaVo
             // This does nothing until the cards have been created and added to this same page, so
             // a layout pass on another page cannot move them.
             if (nvidiaGlobalCard == null || !ReferenceEquals(nvidiaGlobalCard.Parent, page)) return;
-            int optionalWidth = optional.Width, gap = 12;
+            int gap = 12;
             // The two cards split the width of the optional area with a 12 px gap. For example, a
             // width of 1012 gives two cards 500 px wide each.
-            int cardWidth = (optionalWidth - gap) / 2;
+            int cardWidth = (optional.Width - gap) / 2;
             // The general gaming tab puts the cards at the top of the page; any other page places
             // them 132 px down.
             int top = Convert.ToString(page.Tag) == "gaming-general-tab" ? 12 : 132;
@@ -174,13 +174,13 @@ namespace TorlaVo
             float factor;
             using (Graphics graphics = CreateGraphics())
             {
-                float width = (ClientSize.Width - centimeters * graphics.DpiX / 2.54F) / ClientSize.Width;
-                float height = (ClientSize.Height - centimeters * graphics.DpiY / 2.54F) / ClientSize.Height;
+                float widthFactor = (ClientSize.Width - centimeters * graphics.DpiX / 2.54F) / ClientSize.Width;
+                float heightFactor = (ClientSize.Height - centimeters * graphics.DpiY / 2.54F) / ClientSize.Height;
                 // The factor is held between 0.78 and 0.96, so the window always shrinks by at
                 // least 4% and never below 78%, whatever the centimeter request works out to.
                 // Example: at 96 DPI, 1 cm is about 37.8 px; on a 1000 px wide client that gives
                 // 0.962, which is clamped to 0.96.
-                factor = Math.Max(0.78F, Math.Min(0.96F, Math.Min(width, height)));
+                factor = Math.Max(0.78F, Math.Min(0.96F, Math.Min(widthFactor, heightFactor)));
             }
             // Minimum and maximum sizes are cleared first because Scale cannot shrink the form
             // past a fixed MinimumSize; both are pinned again to the new Size afterwards so the

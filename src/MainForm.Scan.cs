@@ -134,7 +134,7 @@ namespace TorlaVo
                 }
                 if (dashboardOrb != null)
                 {
-                    dashboardOrb.Completed = true; SetOrbCleanPosition(true);
+                    dashboardOrb.Completed = true; RefreshOrbCleanState(true);
                 }
                 // Moves the journey to its review step; this is only reached when every selected
                 // area and the Windows cleanup measurement finished without throwing.
@@ -206,7 +206,7 @@ namespace TorlaVo
                 scanActivity.AppendText("COMPLETE\r\n\r\n" + combined.Moved.ToString("N0") + " files removed  ·  " + combined.Failed.ToString("N0") + " skipped  ·  " + reviewed + " categories reviewed");
                 scanProgress.Text = "Complete  ·  " + combined.Moved.ToString("N0") + " files removed";
                 // Only a confirmed resolve resets the orb for the next scan.
-                if (confirm && dashboardOrb != null) { dashboardOrb.Completed = false; dashboardOrb.Progress = 0; SetOrbCleanPosition(false); }
+                if (confirm && dashboardOrb != null) { dashboardOrb.Completed = false; dashboardOrb.Progress = 0; RefreshOrbCleanState(false); }
                 if (dashboardScanStatus != null) dashboardScanStatus.Text = confirm ? "Cleanup complete  ·  ready for the next system scan" : "Finishing cleanup...";
                 if (optimizationImpactText != null) optimizationImpactText.Text = confirm ? "Cleanup completed. Run a new scan to calculate the next available improvements." : "Finishing the selected cleanup areas...";
             }

@@ -68,12 +68,12 @@ public partial class MainForm : Form {
     controls.Controls.Add(frequency);
     // ValueChanged and TextChanged are both handled so the apply button also reacts to typing that
     // has not yet been committed to Value.
-    frequency.ValueChanged += (s,e) => Pending();
-    frequency.TextChanged += (s,e) => Pending();
+    frequency.ValueChanged += (s,e) => UpdateCpuPendingState();
+    frequency.TextChanged += (s,e) => UpdateCpuPendingState();
     SetHelp(frequency, "Sets the maximum Windows CPU frequency value in MHz for the active power plan for plugged-in and battery power. Enter 0 for Unlimited.\nRecommendation: Start with the documented base frequency and monitor temperatures.");
     LabelAt(controls, "MHz", 171, 46, 55, 28, 11, Color.FromArgb(210,229,246));
     var quick = ButtonAt(controls, "No frequency ceiling", 314, 40, 268, 40, false);
-    quick.Click += (s,e) => { frequency.Value = 0; Pending(); };
+    quick.Click += (s,e) => { frequency.Value = 0; UpdateCpuPendingState(); };
     LabelAt(controls, "Enter 0 for Unlimited. Other values set a Windows frequency ceiling; this does not change CPU voltage or firmware ratios.", 14, 98, 570, 36, 9, Color.FromArgb(210,229,246));
     var cpu = new Panel {
       Location=new Point(635,122), Size=new Size(190,98), BackColor=Color.FromArgb(17,56,91)
@@ -97,7 +97,7 @@ public partial class MainForm : Form {
     // loadingCpuControls keeps programmatic updates from being treated as user intent. Only a user
     // switching Boost on records the request and clears the ceiling to 0 (Unlimited). Text and
     // colours always follow Checked.
-    boost.CheckedChanged += (s,e) => { boost.Text = boost.Checked ? "BOOST ON" : "BOOST OFF"; boost.BackColor = boost.Checked ? Color.FromArgb(33,139,255) : Color.FromArgb(35,57,85); boost.FlatAppearance.BorderColor = boost.Checked ? Color.FromArgb(91,230,255) : Color.FromArgb(21,191,255); if (!loadingCpuControls) { boostUnlimitedRequested = boost.Checked; if (boost.Checked) frequency.Value = 0; } Pending(); };
+    boost.CheckedChanged += (s,e) => { boost.Text = boost.Checked ? "BOOST ON" : "BOOST OFF"; boost.BackColor = boost.Checked ? Color.FromArgb(33,139,255) : Color.FromArgb(35,57,85); boost.FlatAppearance.BorderColor = boost.Checked ? Color.FromArgb(91,230,255) : Color.FromArgb(21,191,255); if (!loadingCpuControls) { boostUnlimitedRequested = boost.Checked; if (boost.Checked) frequency.Value = 0; } UpdateCpuPendingState(); };
     SetHelp(boost, "Allows or disables the processor's manufacturer-controlled Boost behavior. Enabling Boost can increase CPU power use and temperature.\nRecommendation: Monitor CPU temperatures during sustained gaming and keep cooling within the manufacturer's limits.");
     var boostGuide = new Panel { Location=new Point(840,228), Size=new Size(200,40), BackColor=Color.FromArgb(74,50,101) };
     card.Controls.Add(boostGuide);
@@ -118,7 +118,7 @@ public partial class MainForm : Form {
       uint parsedFrequency;
       // Invalid input leaves the value untouched and only refreshes the pending state, so Execute
       // is never reached with an unparsed value.
-      if (!TryFrequencyInput(out parsedFrequency)) { Pending(); return; }
+      if (!TryFrequencyInput(out parsedFrequency)) { UpdateCpuPendingState(); return; }
       // The parsed value is written back before Execute(0), so the control shows exactly the
       // number being applied.
       frequency.Value = parsedFrequency;
@@ -144,8 +144,8 @@ public partial class MainForm : Form {
     status = LabelAt(this,"",32,644,1040,42,10,Color.FromArgb(167,190,220));
     // Order matters: the Gaming tab must exist before AddGamingTabs looks it up with First, which
     // throws if it is missing. Help coverage and scrolling are set up after all controls are
-    // added. Pending runs last so the apply button reflects the finished controls.
-    OrganizePages(); AddComputerDetails(); ConfigureScrollFreeViews(); MoveSupportToLastPage(); AddGamingTabs(Pages.TabPages.Cast<TabPage>().First(x=>x.Text=="Gaming")); IntegrateCpuConfiguration(); EnsureHelpCoverage(this); ConfigureResponsivePageScrolling(); Pending(); if (showStartupCover) AddStartupCover();
+    // added. UpdateCpuPendingState runs last so the apply button reflects the finished controls.
+    OrganizePages(); AddComputerDetails(); ConfigureScrollFreeViews(); MoveSupportToLastPage(); AddGamingTabs(Pages.TabPages.Cast<TabPage>().First(x=>x.Text=="Gaming")); IntegrateCpuConfiguration(); EnsureHelpCoverage(this); ConfigureResponsivePageScrolling(); UpdateCpuPendingState(); if (showStartupCover) AddStartupCover();
     // Sizing and layout that depend on the real window handle and DPI wait for Load. The Gaming
     // tab lookup here tolerates the tab being absent.
     Load += (s,e)=> { ExpandRightEdgeByCentimeter(); var g = Pages.TabPages.Cast<TabPage>().FirstOrDefault(x=>x.Text=="Gaming"); if (g != null) ApplyCompactGamingLayout(g); RefreshAllResponsivePageScroll(); ApplyNeonDesign(); CompactNeonWindow(); };
