@@ -187,9 +187,9 @@ namespace TorlaVo
                 {
                     key.SetValue("GameDVR_Enabled", 0, RegistryValueKind.DWord);
                 }
-                using (RegistryKey key2 = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\GameDVR"))
+                using (RegistryKey gameDvrKey = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\GameDVR"))
                 {
-                    key2.SetValue("AppCaptureEnabled", 0, RegistryValueKind.DWord);
+                    gameDvrKey.SetValue("AppCaptureEnabled", 0, RegistryValueKind.DWord);
                 }
                 // Set only after both writes succeed; if the second write fails, the first stays
                 // at 0 with no Undo offered.

@@ -47,12 +47,12 @@ namespace TorlaVo
                         SetSelectedImprovementStates(result.Statuses);
                         // Finds the frame by its Tag rather than a field. If several controls
                         // carry the same Tag, the last one wins.
-                        Card header = null;
+                        Card readinessFrameCard = null;
                         foreach (Control control in page.Controls)
                         {
                             if (Object.Equals(control.Tag, "gaming-readiness-frame"))
                             {
-                                header = (Card)control;
+                                readinessFrameCard = (Card)control;
                             }
                         }
                         Label analyzedHeading = null;
@@ -63,11 +63,11 @@ namespace TorlaVo
                                 analyzedHeading = (Label)control;
                             }
                         }
-                        if (header != null)
+                        if (readinessFrameCard != null)
                         {
                             // Only the height changes here, from 134 to 580. The width and
                             // location stay as created.
-                            header.Size = new Size(header.Width, 580);
+                            readinessFrameCard.Size = new Size(readinessFrameCard.Width, 580);
                         }
                         if (analyzedHeading != null)
                         {

@@ -114,8 +114,8 @@ public partial class MainForm : Form {
                 };
                 gamingSessionTimer.Start();
             } catch (Exception ex) {
-                // If the failure came before line 72, the session owns no snapshot and nothing is
-                // restored. After that point, the saved values are written back.
+                // If the failure came before gamingSessionOwnsSnapshot was set, the session owns no
+                // snapshot and nothing is restored. After that point, the saved values are written back.
                 StopGamingSession(false);
                 gamingSummary.Text = "The game could not be launched; any temporary settings were restored.";
                 MessageBox.Show(this, ex.Message, "Game session could not start", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -224,10 +224,10 @@ public partial class MainForm : Form {
             state.Text = "Reading the current Windows setting…";
             try {
                 string current = detect();
-                string currentSavedValue = capture();
+                string capturedValue = capture();
                 // An empty capture means the option does not exist on this PC. Apply therefore
                 // needs a non-blank captured value.
-                bool available = !string.IsNullOrWhiteSpace(currentSavedValue);
+                bool available = !string.IsNullOrWhiteSpace(capturedValue);
                 analyzed = available;
                 boost.Enabled = available && !undo.Enabled;
                 setActionStyle(boost, boost.Enabled);

@@ -179,8 +179,7 @@ private static string[] ViewTitles(string page)
             }
             // The scrolling-child coordinates may be relative, so convert to
             // parent-relative placement without changing either card's owned children.
-            Point scroll = page.AutoScrollPosition;
-            int y = scroll.Y, x = page.AutoScrollPosition.X;
+            int y = page.AutoScrollPosition.Y, x = page.AutoScrollPosition.X;
             if (history != null) { history.Location = new Point(30 + x, 537 + y); }
             if (rescue != null) { rescue.Location = new Point((stacked ? 30 : 30 + width + gap) + x,
                 stacked ? 784 + y : 537 + y); }
@@ -229,9 +228,9 @@ private static string[] ViewTitles(string page)
                 foreach (Control child in history.Controls)
                 {
                     if (!(child is Button)) { continue; }
-                    if (((Button)child).Text == "Refresh History")
+                    if (child.Text == "Refresh History")
                     { child.Location = new Point(20, 190); child.Size = new Size(225, 34); }
-                    else if (((Button)child).Text == "Export Diagnostic Log")
+                    else if (child.Text == "Export Diagnostic Log")
                     { child.Location = new Point(255, 190); child.Size = new Size(245, 34); }
                 }
             }
@@ -244,9 +243,9 @@ private static string[] ViewTitles(string page)
                 foreach (Control child in rescue.Controls)
                 {
                     if (!(child is Button)) { continue; }
-                    if (((Button)child).Text == "Restore Latest Cleanup")
+                    if (child.Text == "Restore Latest Cleanup")
                     { child.Location = new Point(20, 190); child.Size = new Size(225, 34); }
-                    else if (((Button)child).Text == "Create Restore Point")
+                    else if (child.Text == "Create Restore Point")
                     { child.Location = new Point(255, 190); child.Size = new Size(245, 34); }
                 }
             }
@@ -321,11 +320,11 @@ private void CompactNeonWindow()
             // Top/Left/Height settings change proportionally rather than relying on two
             // hand-maintained sets of per-control sizes.
             var baseFonts = Descendants(this).ToDictionary(
-                c => (Control)c, c => c.Font);
+                c => c, c => c.Font);
             this.neonSizing = true;
             this.SuspendLayout();
-            // Size limits are cleared before scaling so the form can shrink, then line 384 pins
-            // the form to its new size.
+            // Size limits are cleared before scaling so the form can shrink, then the end of this
+            // method pins the form to its new size.
             this.MinimumSize = Size.Empty;
             this.MaximumSize = Size.Empty;
             try
@@ -338,7 +337,7 @@ private void CompactNeonWindow()
                     item.Key.Font = new Font(item.Value.FontFamily,
                         item.Value.SizeInPoints * 0.86f, item.Value.Style);
                 foreach (var page in responsiveContentWidths.Keys.ToArray())
-                    responsiveContentWidths[page] = (int)Math.Round((double)(responsiveContentWidths[page] * 0.86f));
+                    responsiveContentWidths[page] = (int)Math.Round(responsiveContentWidths[page] * 0.86f);
             }
             finally
             {

@@ -11,7 +11,7 @@ namespace TorlaVo
 {
     public partial class MainForm : Form
     {
-        #region v1.1.2 Design Overhaul
+        #region Pages and window
         private void OrganizePages()
         {
             // The controls that exist before the rebuild are copied out first, because new panels
@@ -220,7 +220,7 @@ namespace TorlaVo
             page.Controls.Add(strip);
             var generalButton=ButtonAt(strip,"General",0,0,140,26,true); var gpuButton=ButtonAt(strip,"GPU optimization",146,0,170,26,false);
             // The layout skips a pass while the page size is unchanged, so the saved size is cleared.
-            Action<bool> show=g=>{host.AccessibleName=g?"gpu":"general";gpu.Visible=g;general.Visible=!g;generalButton.BackColor=g?VisualTheme.SecondaryButton:VisualTheme.PrimaryButton;gpuButton.BackColor=g?VisualTheme.PrimaryButton:VisualTheme.SecondaryButton;gamingLayoutClientSize=Size.Empty;ApplyCompactGamingLayout(page);RefreshResponsivePageScroll(page);};
+            Action<bool> show=showGpu=>{host.AccessibleName=showGpu?"gpu":"general";gpu.Visible=showGpu;general.Visible=!showGpu;generalButton.BackColor=showGpu?VisualTheme.SecondaryButton:VisualTheme.PrimaryButton;gpuButton.BackColor=showGpu?VisualTheme.PrimaryButton:VisualTheme.SecondaryButton;gamingLayoutClientSize=Size.Empty;ApplyCompactGamingLayout(page);RefreshResponsivePageScroll(page);};
             generalButton.Click+=delegate{show(false);}; gpuButton.Click+=delegate{show(true);};
             page.Controls.Add(host); host.BringToFront();
             AddGlobalGpuCards(general);

@@ -47,8 +47,7 @@ namespace TorlaVo {
         }
 
         private void ResponsivePageSelectionChanged(object sender, EventArgs e) {
-            TabPage page = Pages.SelectedTab;
-            RefreshResponsivePageScroll(page);
+            RefreshResponsivePageScroll(Pages.SelectedTab);
         }
 
         private void ResponsivePageSizeChanged(object sender, EventArgs e) {
@@ -264,14 +263,14 @@ namespace TorlaVo {
             // example, 5 rows totalling 900 px with gaps 4*8 = 32: 932 > 730, so scale = (730 -
             // 32) / 900 ≈ 0.776.
             const int contentBottom = 875,contentTop=145;int rawHeight=0;foreach(ContentRow row in rows)rawHeight+=row.Bottom-row.Top;int gap=rows.Count>1?8:0;int availableHeight=Math.Max(320,contentBottom-contentTop);double rowScale=rawHeight+gap*Math.Max(0,rows.Count-1)>availableHeight?Math.Max(0.56,(double)(availableHeight-gap*Math.Max(0,rows.Count-1))/Math.Max(1,rawHeight)):1;
-            int top2=contentTop;var groups=new List<List<Control>>{new List<Control>()};
+            int rowTop=contentTop;var groups=new List<List<Control>>{new List<Control>()};
             // A scaled row is at least 30 px and never shorter than its tallest card, because
             // cards keep their height.
             foreach(ContentRow row in rows){int rowHeight=row.Bottom-row.Top;int scaledRowHeight=Math.Max(30,(int)Math.Round(rowHeight*rowScale));int cardHeight=0;foreach(Control item in row.Items)if(item is Card)cardHeight=Math.Max(cardHeight,item.Height);scaledRowHeight=Math.Max(scaledRowHeight,cardHeight);
                 // Only tall (>45 px) non-card, non-button items shrink, and only to a minimum of
                 // 36 px. Activity items of 250 px or more are kept, like cards.
-                foreach(Control item in row.Items){Point p=originalContentPositions[item];item.Location=new Point(p.X,top2+(int)Math.Round((p.Y-row.Top)*rowScale));bool protectedCard=item is Card||(page.Text=="Activity"&&item.Height>=250);if(rowScale<.98&&!protectedCard&&!(item is Button)&&item.Height>45){if(!originalContentHeights.ContainsKey(item))originalContentHeights[item]=item.Height;item.Height=Math.Max(36,(int)Math.Round(item.Height*rowScale));}groups[groups.Count-1].Add(item);}
-                top2+=scaledRowHeight+gap;
+                foreach(Control item in row.Items){Point p=originalContentPositions[item];item.Location=new Point(p.X,rowTop+(int)Math.Round((p.Y-row.Top)*rowScale));bool protectedCard=item is Card||(page.Text=="Activity"&&item.Height>=250);if(rowScale<.98&&!protectedCard&&!(item is Button)&&item.Height>45){if(!originalContentHeights.ContainsKey(item))originalContentHeights[item]=item.Height;item.Height=Math.Max(36,(int)Math.Round(item.Height*rowScale));}groups[groups.Count-1].Add(item);}
+                rowTop+=scaledRowHeight+gap;
             }
             contentViews[page]=groups;
             page.AutoScroll=true;page.AutoScrollMinSize=new Size(0,AdaptivePageHeight);

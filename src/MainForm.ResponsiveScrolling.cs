@@ -24,14 +24,14 @@ public partial class MainForm : Form {
                 // The tagline takes the right 30% of the header, and every other header label is
                 // capped to end 24 pixels before that split, but never narrower than 100 pixels.
                 // At a width of 1200 the split falls at 840.
-                int headerWidth = (int)Math.Round(dashboardHeader.Width * 0.70);
-                tagline.Location = new Point(headerWidth, 45);
-                tagline.Size = new Size(dashboardHeader.Width - headerWidth - 16, 40);
+                int taglineLeft = (int)Math.Round(dashboardHeader.Width * 0.70);
+                tagline.Location = new Point(taglineLeft, 45);
+                tagline.Size = new Size(dashboardHeader.Width - taglineLeft - 16, 40);
                 tagline.TextAlign = ContentAlignment.TopRight;
                 SetContentFont(tagline, 20F);
                 // The header labels are matched by their exact visible text, so changing that text
                 // stops the layout from finding them.
-                foreach (Label other in dashboardHeader.Controls.OfType<Label>().Where(x => !ReferenceEquals(x, tagline))) { other.Width = Math.Max(100, headerWidth - other.Left - 24); }
+                foreach (Label other in dashboardHeader.Controls.OfType<Label>().Where(x => !ReferenceEquals(x, tagline))) { other.Width = Math.Max(100, taglineLeft - other.Left - 24); }
                 // Other labels can still reach into the tagline's area when the 100-pixel minimum
                 // wins, so the tagline is raised to stay on top.
                 tagline.BringToFront();
@@ -144,44 +144,42 @@ public partial class MainForm : Form {
             // runs only when that card exists.
             if (step3Top(page, cards) >= 0)
             {
-                // These variables are off by one from their label text: step4 holds the STEP 3
-                // card, step5 the STEP 4 card and step6 the STEP 5 card. Each card is stacked
-                // under the one before, so the STEP 4 card must be sized before its Bottom is
-                // read.
-                Card step4 = cards.FirstOrDefault(x => x.Controls.OfType<Label>().Any(l => l.Text.StartsWith("STEP 3")));
-                Card step5 = cards.FirstOrDefault(x => x.Controls.OfType<Label>().Any(l => l.Text.StartsWith("STEP 4")));
-                Card step6 = cards.FirstOrDefault(x => x.Controls.OfType<Label>().Any(l => l.Text.StartsWith("STEP 5")));
-                if (step4 != null && step5 != null && step6 != null)
+                // Each card is stacked under the one before, so the STEP 4 card must be sized
+                // before its Bottom is read.
+                Card step3Card = cards.FirstOrDefault(x => x.Controls.OfType<Label>().Any(l => l.Text.StartsWith("STEP 3")));
+                Card step4Card = cards.FirstOrDefault(x => x.Controls.OfType<Label>().Any(l => l.Text.StartsWith("STEP 4")));
+                Card step5Card = cards.FirstOrDefault(x => x.Controls.OfType<Label>().Any(l => l.Text.StartsWith("STEP 5")));
+                if (step3Card != null && step4Card != null && step5Card != null)
                 {
-                    step5.Top = step4.Bottom + 5;
-                    step6.Top = step5.Bottom + 8;
+                    step4Card.Top = step3Card.Bottom + 5;
+                    step5Card.Top = step4Card.Bottom + 8;
                     // The apply card only grows here, never shrinks, so the undo button at y = 92
                     // with height 21 (bottom at 113) still fits inside 118.
-                    step6.Height = Math.Max(step6.Height, 118);
-                    foreach (Control c in step6.Controls)
+                    step5Card.Height = Math.Max(step5Card.Height, 118);
+                    foreach (Control c in step5Card.Controls)
                     {
                         Label applyLabel = c as Label;
                         if (applyLabel != null)
                         {
                             if (applyLabel.Text.StartsWith("STEP 5") || applyLabel.Text == "RELATED WINDOWS SETTINGS") SetContentFont(applyLabel, 8.5F);
                             else if (applyLabel.Text.StartsWith("Only the boxes")) { applyLabel.Location = new Point(14, 22); applyLabel.Size = new Size(215, 41); SetContentFont(applyLabel, 8.5F); }
-                            else if (applyLabel.Text.StartsWith("Choose a shortcut")) { applyLabel.Location = new Point(240, 20); applyLabel.Size = new Size(step6.Width - 255, 15); SetContentFont(applyLabel, 8.1F); }
+                            else if (applyLabel.Text.StartsWith("Choose a shortcut")) { applyLabel.Location = new Point(240, 20); applyLabel.Size = new Size(step5Card.Width - 255, 15); SetContentFont(applyLabel, 8.1F); }
                         }
-                        Button applyButton = c as Button;
-                        if (applyButton != null)
+                        Button applyCardButton = c as Button;
+                        if (applyCardButton != null)
                         {
-                            if (ReferenceEquals(applyButton, gamingApply)) { applyButton.Location = new Point(14, 68); applyButton.Size = new Size(200, 21); }
-                            else if (ReferenceEquals(applyButton, gamingUndo)) { applyButton.Location = new Point(14, 92); applyButton.Size = new Size(200, 21); }
+                            if (ReferenceEquals(applyCardButton, gamingApply)) { applyCardButton.Location = new Point(14, 68); applyCardButton.Size = new Size(200, 21); }
+                            else if (ReferenceEquals(applyCardButton, gamingUndo)) { applyCardButton.Location = new Point(14, 92); applyCardButton.Size = new Size(200, 21); }
                             else
                             {
-                                int toolIndex = gamingSessionTools == null ? -1 : Array.IndexOf(gamingSessionTools, applyButton);
+                                int toolIndex = gamingSessionTools == null ? -1 : Array.IndexOf(gamingSessionTools, applyCardButton);
                                 // Session tools flow three to a row on a grid 18 pixels high, to
                                 // the right of the apply and undo buttons. The slot step uses
                                 // Width - 255 and the button width uses Width - 275, so a 20-pixel
                                 // total spare is split between the columns as gaps.
-                                if (toolIndex >= 0) { applyButton.Location = new Point(240 + (toolIndex % 3) * ((step6.Width - 255) / 3), 39 + (toolIndex / 3) * 18); applyButton.Size = new Size((step6.Width - 275) / 3, 16); }
+                                if (toolIndex >= 0) { applyCardButton.Location = new Point(240 + (toolIndex % 3) * ((step5Card.Width - 255) / 3), 39 + (toolIndex / 3) * 18); applyCardButton.Size = new Size((step5Card.Width - 275) / 3, 16); }
                             }
-                            SetContentFont(applyButton, 7.8F);
+                            SetContentFont(applyCardButton, 7.8F);
                         }
                     }
                 }

@@ -159,10 +159,10 @@ namespace TorlaVo
             if (scanning || lastScan == null) return;
             // A category counts only if it is checked now and also has a result, since the
             // checkboxes may have changed since the scan.
-            bool temp = scanIncludes[0].Checked && lastScan[0] != null;
-            bool traces = scanIncludes[3].Checked && lastScan[3] != null;
-            int filesToDelete = (temp ? lastScan[0].Candidates.Length : 0) + (traces ? lastScan[3].Candidates.Length : 0);
-            long bytesToDelete = (temp ? lastScan[0].CandidateBytes : 0) + (traces ? lastScan[3].CandidateBytes : 0);
+            bool cleanTempFiles = scanIncludes[0].Checked && lastScan[0] != null;
+            bool cleanTraces = scanIncludes[3].Checked && lastScan[3] != null;
+            int filesToDelete = (cleanTempFiles ? lastScan[0].Candidates.Length : 0) + (cleanTraces ? lastScan[3].Candidates.Length : 0);
+            long bytesToDelete = (cleanTempFiles ? lastScan[0].CandidateBytes : 0) + (cleanTraces ? lastScan[3].CandidateBytes : 0);
             // Uses MiB at 1,048,576 bytes or more, otherwise KiB; for example, 3,145,728 bytes
             // shows as "3.0 MiB".
             string selectedSpace = bytesToDelete >= 1048576 ? (bytesToDelete / 1048576.0).ToString("0.0") + " MiB" : (bytesToDelete / 1024.0).ToString("0.0") + " KiB";

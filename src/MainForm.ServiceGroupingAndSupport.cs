@@ -105,8 +105,8 @@ namespace TorlaVo {
             // Three equal buttons with 4 pixel gaps fill the inner width. For example, a width of
             // 461 gives (461 - 36) / 3 = 141, with buttons at x = 14, 159 and 304.
             int buttonWidth = (width - 36) / 3;
-            Button[] actions = { applyButton, compactCpuRestore, compactCpuRefresh };
-            for (int i = 0; i < actions.Length; i++) { if (actions[i] != null) { actions[i].Visible = true; actions[i].SetBounds(14 + i * (buttonWidth + 4), actionY, buttonWidth, 24); actions[i].Font = new Font("Segoe UI Semibold", 8); } }
+            Button[] actionButtons = { applyButton, compactCpuRestore, compactCpuRefresh };
+            for (int i = 0; i < actionButtons.Length; i++) { if (actionButtons[i] != null) { actionButtons[i].Visible = true; actionButtons[i].SetBounds(14 + i * (buttonWidth + 4), actionY, buttonWidth, 24); actionButtons[i].Font = new Font("Segoe UI Semibold", 8); } }
             if (compactCpuRestore != null) { compactCpuRestore.Text = "Restore"; }
             if (compactCpuRefresh != null) { compactCpuRefresh.Text = "Refresh"; }
 

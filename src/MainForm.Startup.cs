@@ -90,10 +90,10 @@ public partial class MainForm : Form {
     LabelAt(profiles, "OPTIONAL EXPERIMENT", 9, 7, 182, 17, 7, Color.FromArgb(123,218,255));
     LabelAt(profiles, "Try the detected base-speed limit with Boost Off. It may reduce heat or power use on some PCs; compare results.", 9, 27, 182, 64, 8, Color.White);
 
-    var bp= new Panel{Location=new Point(635,228),Size=new Size(190,40),BackColor=Color.FromArgb(17,56,91)};
-    card.Controls.Add(bp);LabelAt(bp,"Processor Boost",9,12,104,20,9,Color.White);
+    var boostPanel= new Panel{Location=new Point(635,228),Size=new Size(190,40),BackColor=Color.FromArgb(17,56,91)};
+    card.Controls.Add(boostPanel);LabelAt(boostPanel,"Processor Boost",9,12,104,20,9,Color.White);
     boost = new MotionToggle { Appearance=Appearance.Button, Text="BOOST OFF", TextAlign=ContentAlignment.MiddleCenter, FlatStyle=FlatStyle.Flat, Location=new Point(116,4), Size=new Size(70,32), Font=new Font("Segoe UI Semibold",8F), BackColor=Color.FromArgb(35,57,85), AccessibleName="Boost ON or OFF" };
-    bp.Controls.Add(boost);
+    boostPanel.Controls.Add(boost);
     // loadingCpuControls keeps programmatic updates from being treated as user intent. Only a user
     // switching Boost on records the request and clears the ceiling to 0 (Unlimited). Text and
     // colours always follow Checked.

@@ -115,7 +115,7 @@ namespace TorlaVo
             workflowCard.Top = step1.Bottom + 12;
             // Below 700 px the text wraps, so every element after the headline moves down 48 px to
             // make room for it.
-            int narrow = size < 700 ? 48 : 0;
+            int narrowOffset = size < 700 ? 48 : 0;
 
             var stage = workflowCard.Controls.OfType<Card>()
                 .FirstOrDefault(c => c.Controls.OfType<Label>()
@@ -123,23 +123,23 @@ namespace TorlaVo
             if (stage != null) {
                 stage.Tag = "neon-analyze-stage";
                 stage.Bounds = new Rectangle(14, 22, size - 28,
-                    126 + narrow);
+                    126 + narrowOffset);
                 foreach (var label in stage.Controls.OfType<Label>()) {
                     if (label.Text.StartsWith("STEP 1")) { label.Visible = false; }
                     else if (label.Text.StartsWith("Prepare this computer")) {
-                        label.Bounds = new Rectangle(18, narrow > 0 ? 10 : 16,
-                            size - (narrow > 0 ? 176 : 230),
-                            narrow > 0 ? 48 : 25);
-                        SetContentFont(label, "Segoe UI", narrow > 0 ? 12F : 14F,
+                        label.Bounds = new Rectangle(18, narrowOffset > 0 ? 10 : 16,
+                            size - (narrowOffset > 0 ? 176 : 230),
+                            narrowOffset > 0 ? 48 : 25);
+                        SetContentFont(label, "Segoe UI", narrowOffset > 0 ? 12F : 14F,
                             FontStyle.Bold);
                     } else {
-                        label.Bounds = new Rectangle(18, narrow > 0 ? 62 : 48, size - (narrow > 0 ? 176 : 230), narrow > 0 ? 58 : 32);
-                        SetContentFont(label, narrow > 0 ? 8F : 9F);
+                        label.Bounds = new Rectangle(18, narrowOffset > 0 ? 62 : 48, size - (narrowOffset > 0 ? 176 : 230), narrowOffset > 0 ? 58 : 32);
+                        SetContentFont(label, narrowOffset > 0 ? 8F : 9F);
                     }
                 }
                 foreach (var button in stage.Controls.OfType<Button>()) {
                     if (button == gamingLaunchButton) {
-                        button.Bounds = new Rectangle(18, 88 + narrow,
+                        button.Bounds = new Rectangle(18, 88 + narrowOffset,
                             Math.Min(250, size - 64), 27);
                         SetContentFont(button, "Segoe UI", 8F, FontStyle.Regular);
                     } else {
@@ -159,9 +159,9 @@ namespace TorlaVo
                 if (Convert.ToString(label.Tag) == "gaming-step2-heading") {
                     label.Bounds = new Rectangle(18, 5, size - 36, 16);
                 } else if (label.Text == "READ-ONLY RESULTS") {
-                    label.Bounds = new Rectangle(18, 157 + narrow, size - 36, 18);
+                    label.Bounds = new Rectangle(18, 157 + narrowOffset, size - 36, 18);
                 } else if (label.Text.StartsWith("These tiles show")) {
-                    label.Bounds = new Rectangle(18, 176 + narrow, size - 36, 17);
+                    label.Bounds = new Rectangle(18, 176 + narrowOffset, size - 36, 17);
                 }
             }
             var readinessPanels = (gamingReadinessPanels ?? new Panel[0])
@@ -178,7 +178,7 @@ namespace TorlaVo
                 // pitch with 65 px tall tiles.
                 panel.Bounds = new Rectangle(
                     18 + i % statusColumns * (statusWidth + 8),
-                    199 + narrow + i / statusColumns * 73,
+                    199 + narrowOffset + i / statusColumns * 73,
                     statusWidth, 65);
                 panel.BackColor = Color.FromArgb(21, 46, 77);
                 var labels = panel.Controls.OfType<Label>().OrderBy(l => l.Top)
@@ -195,8 +195,8 @@ namespace TorlaVo
             int readinessRows = (readinessPanels.Length + statusColumns - 1)
                 / statusColumns;
             // The apply card sits 5 px after the last tile row. For example, with 6 tiles in 3
-            // columns and no narrow offset, it sits at 204 + 2*73 = 350.
-            int applyCardTop = 204 + narrow + readinessRows * 73;
+            // columns and no narrowOffset offset, it sits at 204 + 2*73 = 350.
+            int applyCardTop = 204 + narrowOffset + readinessRows * 73;
             var applyCard = workflowCard.Controls.OfType<Card>()
                 .FirstOrDefault(c => c.Controls.OfType<Label>()
                     .Any(l => l.Text == "WINDOWS CHANGES"));

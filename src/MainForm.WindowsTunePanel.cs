@@ -58,7 +58,7 @@ namespace TorlaVo
         private static string WindowsTuneReport()
         {
             // A missing value reads as 1 (on), as Windows treats it.
-            Func<string, string, int> user = delegate(string path, string name)
+            Func<string, string, int> readUserDword = delegate(string path, string name)
             {
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey(path))
                     return Convert.ToInt32((key == null ? null : key.GetValue(name)) ?? 1);
@@ -74,11 +74,11 @@ namespace TorlaVo
             }
             catch { lines.Add("Startup apps: unavailable"); }
             // Recording is off only when both values Apply writes are 0.
-            try { lines.Add("Background recording: " + (user(@"System\GameConfigStore", "GameDVR_Enabled") == 0 && user(@"Software\Microsoft\Windows\CurrentVersion\GameDVR", "AppCaptureEnabled") == 0 ? "Off" : "On")); }
+            try { lines.Add("Background recording: " + (readUserDword(@"System\GameConfigStore", "GameDVR_Enabled") == 0 && readUserDword(@"Software\Microsoft\Windows\CurrentVersion\GameDVR", "AppCaptureEnabled") == 0 ? "Off" : "On")); }
             catch { lines.Add("Background recording: unavailable"); }
             try { lines.Add("Free space on system drive: " + (new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory)).AvailableFreeSpace / 1073741824.0).ToString("0.0") + " GiB"); }
             catch { lines.Add("Free space on system drive: unavailable"); }
-            try { lines.Add("Notifications: " + (user(@"Software\Microsoft\Windows\CurrentVersion\PushNotifications", "ToastEnabled") == 0 ? "Off" : "On")); }
+            try { lines.Add("Notifications: " + (readUserDword(@"Software\Microsoft\Windows\CurrentVersion\PushNotifications", "ToastEnabled") == 0 ? "Off" : "On")); }
             catch { lines.Add("Notifications: unavailable"); }
             return string.Join("\r\n", lines.ToArray());
         }
