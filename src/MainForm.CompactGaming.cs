@@ -136,7 +136,7 @@ namespace TorlaVo
      else
      {
       l.Location=new Point(18,20);l.Size=new Size(w-36,13);
-      fontSmall(l);
+      SetSmallContentFont(l);
      }
     }
     Control[] cardsToBoost=boosts.Controls.Cast<Control>().Where(c=>Convert.ToString(c.Tag)=="gaming-boost-card").ToArray();
@@ -153,8 +153,8 @@ namespace TorlaVo
      c.Location=new Point(18+col*(cardWidth+8),38+r*64);c.Size=new Size(cardWidth,64);
      Label[] cardLabels=c.Controls.OfType<Label>().OrderBy(x=>x.Top).ToArray();
      if(cardLabels.Length>0){cardLabels[0].Location=new Point(8,3);cardLabels[0].Size=new Size(c.Width-16,15);cardLabels[0].AutoEllipsis=true;SetContentFont(cardLabels[0],"Segoe UI Semibold",8,FontStyle.Bold);}
-     if(cardLabels.Length>1){cardLabels[1].Location=new Point(8,18);cardLabels[1].Size=new Size(c.Width-16,12);fontSmall(cardLabels[1]);cardLabels[1].AutoEllipsis=false;}
-     if(cardLabels.Length>2){cardLabels[2].Location=new Point(8,30);cardLabels[2].Size=new Size(c.Width-16,11);fontSmall(cardLabels[2]);}
+     if(cardLabels.Length>1){cardLabels[1].Location=new Point(8,18);cardLabels[1].Size=new Size(c.Width-16,12);SetSmallContentFont(cardLabels[1]);cardLabels[1].AutoEllipsis=false;}
+     if(cardLabels.Length>2){cardLabels[2].Location=new Point(8,30);cardLabels[2].Size=new Size(c.Width-16,11);SetSmallContentFont(cardLabels[2]);}
      foreach(Control child in c.Controls)
      {
       Button button=child as Button;
@@ -217,9 +217,9 @@ namespace TorlaVo
      }
     }
     Label readinessHeading=stepWorkflow.Controls.OfType<Label>().FirstOrDefault(x=>Convert.ToString(x.Tag)=="gaming-readiness-heading");
-    if(readinessHeading!=null){readinessHeading.Location=new Point(18,76);readinessHeading.Size=new Size(500,15);fontSmall(readinessHeading);}
+    if(readinessHeading!=null){readinessHeading.Location=new Point(18,76);readinessHeading.Size=new Size(500,15);SetSmallContentFont(readinessHeading);}
     Label readinessCaption=stepWorkflow.Controls.OfType<Label>().FirstOrDefault(x=>x.Text.StartsWith("These tiles show what Windows reports"));
-    if(readinessCaption!=null){readinessCaption.Location=new Point(18,91);readinessCaption.Size=new Size(w-36,13);fontSmall(readinessCaption);}
+    if(readinessCaption!=null){readinessCaption.Location=new Point(18,91);readinessCaption.Size=new Size(w-36,13);SetSmallContentFont(readinessCaption);}
     int tileWidth=(w-60)/3;
     // Only tiles 1, 2, 4, 5, 6 and 7 are shown, in a 3-by-2 grid. Tiles at other indexes keep
     // their old bounds.
@@ -250,7 +250,7 @@ namespace TorlaVo
       {
        if(label.Text=="WINDOWS CHANGES")
        {
-        label.Location=new Point(4,2);label.Size=new Size(Math.Max(180,preferenceWidth-8),15);fontSmall(label);
+        label.Location=new Point(4,2);label.Size=new Size(Math.Max(180,preferenceWidth-8),15);SetSmallContentFont(label);
        }
        else if(label.Text.StartsWith("Select only what you want"))
        {
@@ -258,7 +258,7 @@ namespace TorlaVo
        }
        else if(label.Text=="Both choices are optional.")
        {
-        label.Location=new Point(Math.Max(4,preferenceWidth-304),18);label.Size=new Size(Math.Min(300,preferenceWidth-8),14);fontSmall(label);
+        label.Location=new Point(Math.Max(4,preferenceWidth-304),18);label.Size=new Size(Math.Min(300,preferenceWidth-8),14);SetSmallContentFont(label);
        }
        else label.Visible=false;
       }
@@ -294,11 +294,11 @@ namespace TorlaVo
       {
        if(label.Text.StartsWith("STEP 3")||label.Text.StartsWith("STEP 5"))
        {
-        label.Text="STEP 3 · APPLY OR UNDO";label.Location=new Point(16,7);label.Size=new Size(255,15);fontSmall(label);
+        label.Text="STEP 3 · APPLY OR UNDO";label.Location=new Point(16,7);label.Size=new Size(255,15);SetSmallContentFont(label);
        }
-       else if(label.Text=="RELATED WINDOWS SETTINGS"){label.Location=new Point(274,7);label.Size=new Size(Math.Max(100,w-292),15);fontSmall(label);}
+       else if(label.Text=="RELATED WINDOWS SETTINGS"){label.Location=new Point(274,7);label.Size=new Size(Math.Max(100,w-292),15);SetSmallContentFont(label);}
        else if(label.Text.StartsWith("Only the boxes")){label.Location=new Point(16,25);label.Size=new Size(Math.Min(250,w-32),44);SetContentFont(label,7.5f);}
-       else if(label.Text=="Choose a shortcut to review Windows options."){label.Location=new Point(274,21);label.Size=new Size(Math.Max(100,w-292),12);fontSmall(label);}
+       else if(label.Text=="Choose a shortcut to review Windows options."){label.Location=new Point(274,21);label.Size=new Size(Math.Max(100,w-292),12);SetSmallContentFont(label);}
        else label.Visible=false;
       }
       else if(child is Button)

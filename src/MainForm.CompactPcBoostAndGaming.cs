@@ -181,9 +181,9 @@ namespace TorlaVo
             // and the help line at +16.
             if (readiness != null) { readiness.Location = new Point(cardX, readinessTop + 32); readiness.Size = new Size(cardWidth, 96); readiness.SendToBack(); }
             Label readinessHeading = page.Controls.OfType<Label>().FirstOrDefault(x => Convert.ToString(x.Tag) == "gaming-readiness-heading");
-            if (readinessHeading != null) { readinessHeading.Location = new Point(cardX + 18, readinessTop); readinessHeading.Size = new Size(500, 16); fontSmall(readinessHeading); }
+            if (readinessHeading != null) { readinessHeading.Location = new Point(cardX + 18, readinessTop); readinessHeading.Size = new Size(500, 16); SetSmallContentFont(readinessHeading); }
             Label readinessHelp = page.Controls.OfType<Label>().FirstOrDefault(x => x.Text.StartsWith("These tiles show what Windows reports"));
-            if (readinessHelp != null) { readinessHelp.Location = new Point(cardX + 18, readinessTop + 16); readinessHelp.Size = new Size(cardWidth - 36, 14); fontSmall(readinessHelp); }
+            if (readinessHelp != null) { readinessHelp.Location = new Point(cardX + 18, readinessTop + 16); readinessHelp.Size = new Size(cardWidth - 36, 14); SetSmallContentFont(readinessHelp); }
             // Three tiles share the frame's width with two 12 pixel gaps and 18 pixel insets; for
             // a 960 wide frame each tile is 300 wide.
             int statusWidth = readiness == null ? 315 : (readiness.Width - 60) / 3;
@@ -215,7 +215,7 @@ namespace TorlaVo
             if (gamingReadinessPanels != null) { foreach (Panel status in gamingReadinessPanels) { if (status != null) { status.BringToFront(); } } }
             Card improvements = cards.FirstOrDefault(x => x.Controls.OfType<Label>().Any(l => l.Text.StartsWith("STEP 3")));
             if (improvements != null) { improvements.Location = new Point(cardX, improvementsTop); improvements.Size = new Size(cardWidth, 80);
-                foreach (Control control in improvements.Controls) { if (control is Label label) { if (label.Text.StartsWith("STEP 3")) { label.Location = new Point(18, 7); label.Size = new Size(520, 15); fontSmall(label); } else if (label.Text.StartsWith("Select only what you want")) { label.Location = new Point(18, 24); label.Size = new Size(Math.Max(400, cardWidth - 340), 18); SetContentFont(label, 9F); } else { label.Location = new Point(cardWidth - 312, 27); label.Size = new Size(295, 16); fontSmall(label); } } }
+                foreach (Control control in improvements.Controls) { if (control is Label label) { if (label.Text.StartsWith("STEP 3")) { label.Location = new Point(18, 7); label.Size = new Size(520, 15); SetSmallContentFont(label); } else if (label.Text.StartsWith("Select only what you want")) { label.Location = new Point(18, 24); label.Size = new Size(Math.Max(400, cardWidth - 340), 18); SetContentFont(label, 9F); } else { label.Location = new Point(cardWidth - 312, 27); label.Size = new Size(295, 16); SetSmallContentFont(label); } } }
                 if (gamingImprovementPanels != null)
                 {
                     // Only improvements 0 and 3 are laid out here, side by side in two columns;
@@ -239,7 +239,7 @@ namespace TorlaVo
                 foreach (Label label in labels)
                 {
                     if (label.Text.StartsWith("STEP 4")) { label.Location = new Point(18, 4); label.Size = new Size(520, 16); SetContentFont(label, "Segoe UI Semibold", 8F, FontStyle.Bold); }
-                    else { label.Location = new Point(18, 20); label.Size = new Size(cardWidth - 36, 13); fontSmall(label); }
+                    else { label.Location = new Point(18, 20); label.Size = new Size(cardWidth - 36, 13); SetSmallContentFont(label); }
                 }
                 Control[] gamingBoosts = gaming.Controls.Cast<Control>().Where(x => Convert.ToString(x.Tag) == "gaming-boost-card").ToArray();
                 for (int i = 0; i < gamingBoosts.Length; i++)
@@ -256,8 +256,8 @@ namespace TorlaVo
                     card.Size = new Size(boostWidth, 64);
                     Label[] text = card.Controls.OfType<Label>().OrderBy(x => x.Top).ToArray();
                     if (text.Length > 0) { text[0].Location = new Point(8, 3); text[0].Size = new Size(card.Width - 16, 15); text[0].AutoEllipsis = true; SetContentFont(text[0], "Segoe UI Semibold", 8F, FontStyle.Bold); }
-                    if (text.Length > 1) { text[1].Location = new Point(8, 18); text[1].Size = new Size(card.Width - 16, 12); fontSmall(text[1]); text[1].AutoEllipsis = false; }
-                    if (text.Length > 2) { text[2].Location = new Point(8, 30); text[2].Size = new Size(card.Width - 16, 11); fontSmall(text[2]); }
+                    if (text.Length > 1) { text[1].Location = new Point(8, 18); text[1].Size = new Size(card.Width - 16, 12); SetSmallContentFont(text[1]); text[1].AutoEllipsis = false; }
+                    if (text.Length > 2) { text[2].Location = new Point(8, 30); text[2].Size = new Size(card.Width - 16, 11); SetSmallContentFont(text[2]); }
                     foreach (Control child in card.Controls)
                     {
                         Button button = child as Button; if (button == null) { continue; }
@@ -273,7 +273,7 @@ namespace TorlaVo
             }
             Card session = cards.FirstOrDefault(x => x.Controls.OfType<Label>().Any(l => l.Text.StartsWith("STEP 5 · APPLY")));
             if (session != null) { session.Location = new Point(cardX, sessionTop); session.Size = new Size(cardWidth, 116);
-                foreach (Control control in session.Controls) { if (control is Label label) { if (label.Text.StartsWith("STEP 5")) { label.Location = new Point(16, 7); label.Size = new Size(255, 15); fontSmall(label); } else if (label.Text == "RELATED WINDOWS SETTINGS") { label.Location = new Point(274, 7); label.Size = new Size(Math.Max(300, cardWidth - 292), 15); fontSmall(label); } else if (label.Text.StartsWith("Only the boxes")) { label.Location = new Point(16, 25); label.Size = new Size(250, 44); SetContentFont(label, 7.5F); } else if (label.Text.StartsWith("Choose a shortcut")) { label.Location = new Point(274, 21); label.Size = new Size(Math.Max(300, cardWidth - 292), 12); fontSmall(label); } else { label.Visible = false; } } else if (control is Button button) {
+                foreach (Control control in session.Controls) { if (control is Label label) { if (label.Text.StartsWith("STEP 5")) { label.Location = new Point(16, 7); label.Size = new Size(255, 15); SetSmallContentFont(label); } else if (label.Text == "RELATED WINDOWS SETTINGS") { label.Location = new Point(274, 7); label.Size = new Size(Math.Max(300, cardWidth - 292), 15); SetSmallContentFont(label); } else if (label.Text.StartsWith("Only the boxes")) { label.Location = new Point(16, 25); label.Size = new Size(250, 44); SetContentFont(label, 7.5F); } else if (label.Text.StartsWith("Choose a shortcut")) { label.Location = new Point(274, 21); label.Size = new Size(Math.Max(300, cardWidth - 292), 12); SetSmallContentFont(label); } else { label.Visible = false; } } else if (control is Button button) {
                     if (ReferenceEquals(button, gamingApply)) { button.Location = new Point(16, 73); button.Size = new Size(220, 18); SetContentFont(button, "Segoe UI Semibold", 7F, FontStyle.Regular); }
                     else if (ReferenceEquals(button, gamingUndo)) { button.Location = new Point(16, 94); button.Size = new Size(220, 18); SetContentFont(button, "Segoe UI Semibold", 7F, FontStyle.Regular); }
                     else { int index = gamingSessionTools == null ? -1 : Array.IndexOf(gamingSessionTools, button); if (index >= 0) { int column = index % 3; int row = index / 3; int toolWidth = (cardWidth - 310) / 3; button.Location = new Point(274 + column * (toolWidth + 12), 39 + row * 18); button.Size = new Size(toolWidth, 16); SetContentFont(button, "Segoe UI Semibold", 7.5F, FontStyle.Regular); } } }

@@ -220,13 +220,13 @@ namespace TorlaVo {
         }
         private void CompactMemoryCard(Control card) {
             foreach(Control c in card.Controls){
-                if(c is Label&&c.Text=="MEMORY CLEANUP"){c.Top=7;c.Height=14;fontSmall(c);}
+                if(c is Label&&c.Text=="MEMORY CLEANUP"){c.Top=7;c.Height=14;SetSmallContentFont(c);}
                 else if(c is Label&&c.Text=="Release reclaimable RAM"){c.Top=24;c.Height=22;SetContentFont(c,10F);}
                 else if(c is Label&&c.Text=="Use before gaming when RAM is high."){c.Top=48;c.Height=19;SetContentFont(c,8F);}
                 else if(c is Label&&c.Left>=700){c.Top=13;c.Height=30;}else if(c is Label&&c.Left>=280&&c.Top<20){c.Top=13;c.Height=24;}else if(c is ScanProgressBar)c.Top=46;else if(c is Button){c.Top=43;c.Height=26;}
             }
         }
-        private void fontSmall(Control control){SetContentFont(control,7F);}
+        private void SetSmallContentFont(Control control){SetContentFont(control,7F);}
         private void CompactInsightCard(Control card) {
             foreach (Control c in card.Controls){
                 if(c is Label&&c.Top<20){c.Top=8;c.Height=17;SetContentFont(c,8F);}else if(c is Label){c.Top=28;c.Height=58;SetContentFont(c,8F);}

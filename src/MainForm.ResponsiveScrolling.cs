@@ -140,9 +140,9 @@ public partial class MainForm : Form {
                     }
                 }
             }
-            // step3Top returns -1 when no card carries a STEP 3 label, so the restacking below
+            // Step3CardTop returns -1 when no card carries a STEP 3 label, so the restacking below
             // runs only when that card exists.
-            if (step3Top(page, cards) >= 0)
+            if (Step3CardTop(page, cards) >= 0)
             {
                 // Each card is stacked under the one before, so the STEP 4 card must be sized
                 // before its Bottom is read.
@@ -253,7 +253,7 @@ public partial class MainForm : Form {
                 foreach (Label line in card.Controls.OfType<Label>()) if (Convert.ToString(line.Tag) == "performance-tip") { line.Size = new Size(card.Width - 28, 16); SetContentFont(line, 8.5F); }
             }
     }
-    private int step3Top(TabPage page, Card[] cards) { Card step3 = cards.FirstOrDefault(x => x.Controls.OfType<Label>().Any(l => l.Text.StartsWith("STEP 3"))); return step3 == null ? -1 : step3.Top; }
+    private int Step3CardTop(TabPage page, Card[] cards) { Card step3 = cards.FirstOrDefault(x => x.Controls.OfType<Label>().Any(l => l.Text.StartsWith("STEP 3"))); return step3 == null ? -1 : step3.Top; }
     private void ConfigureScrollFreeViews()
     {
         ConfigureDashboardViews();
